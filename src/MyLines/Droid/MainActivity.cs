@@ -1,0 +1,81 @@
+using Android.App;
+using Android.Content.PM;
+using Android.OS;
+
+using Plugin.CurrentActivity;
+using Plugin.InAppBilling;
+
+
+namespace Theatre.MyLines.Droid
+{
+    /// <summary>
+    /// Orientation and screen size changes do not restart the activity, so the Forms app is not
+    /// rebuilt on rotation.
+    /// </summary>
+    [Activity(Label = "MyLines", Icon = "@drawable/icon", 
+        Theme = "@style/MyTheme", ConfigurationChanges = ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
+    public class MainActivity : global::Xamarin.Forms.Platform.Android.FormsAppCompatActivity
+    {
+        /// <summary>
+        /// Layouts must be set before base.OnCreate, which inflates them.
+        /// </summary>
+        protected override void OnCreate(Bundle bundle)
+        {
+            TabLayoutResource = Resource.Layout.Tabbar;
+            ToolbarResource = Resource.Layout.Toolbar;
+
+            base.OnCreate(bundle);
+
+            global::Xamarin.Forms.Forms.Init(this, bundle);
+
+            // The current-activity plugin needs this for the billing plugin to start store
+            // purchases.
+            CrossCurrentActivity.Current.Activity = this;
+
+
+            LoadApplication(new App(1));
+        }
+
+        public void OnActivityCreated(Android.App.Activity activity, Android.OS.Bundle savedInstanceState)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivityDestroyed(Android.App.Activity activity)
+        {
+        }
+
+        public void OnActivityPaused(Android.App.Activity activity)
+        {
+        }
+
+        public void OnActivityResumed(Android.App.Activity activity)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivitySaveInstanceState(Android.App.Activity activity, Android.OS.Bundle outState)
+        {
+        }
+
+        public void OnActivityStarted(Android.App.Activity activity)
+        {
+            CrossCurrentActivity.Current.Activity = activity;
+        }
+
+        public void OnActivityStopped(Android.App.Activity activity)
+        {
+        }
+
+        /// <summary>
+        /// Purchase results come back here; the billing plugin must see them for a purchase to
+        /// complete.
+        /// </summary>
+        protected override void OnActivityResult(int requestCode, Result resultCode, Android.Content.Intent data)
+        {
+            base.OnActivityResult(requestCode, resultCode, data);
+            InAppBillingImplementation.HandleActivityResult(requestCode, resultCode, data);
+        }
+    }
+
+}
