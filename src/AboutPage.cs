@@ -1,6 +1,5 @@
 using System;
 using Android.Runtime;
-using Theatre.Interfaces;
 using Xamarin.Forms;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;

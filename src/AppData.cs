@@ -809,7 +809,7 @@ namespace Theatre
 			// r = false means something happened, turn off production
 			List<string> vals = new List<string>();
 			CloudAccess cloud = new CloudAccess(page);
-			string msg = await cloud.GetExpirationInformation(vals);
+			string msg = await cloud.GetExpirationInformation(vals, false);
 			bool r = true;
 			if (msg == "OK")  // most common - get account information and process the results
 			{

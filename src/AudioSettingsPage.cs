@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Android.Runtime;
-using Theatre.Interfaces;
 using Xamarin.Forms;
 
 namespace Theatre

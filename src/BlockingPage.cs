@@ -39,7 +39,7 @@ namespace Theatre
         SelectableItem       MenuShowPageNumbers;
 
         HybridWebView        ScriptHtml;
-        EnhancedEditor       DlgLine;
+        CustomExtendedEditor DlgLine;
         Button               CancelButton;
         Button               SplitLineBtn;
         Button               RemoveSplitBtn;
@@ -442,7 +442,7 @@ namespace Theatre
             *  
             */
             LblDialog = new Label { Text = "Dialog", TextColor = Color.Black, VerticalOptions=LayoutOptions.Center };
-            DlgLine = new EnhancedEditor { BackgroundColor = Color.White, Text = "", HeightRequest = 200, TextColor = Color.Black };
+            DlgLine = new CustomExtendedEditor { BackgroundColor = Color.White, Text = "", HeightRequest = 200, TextColor = Color.Black };
             Utils.FormatEditor(DlgLine);
             DlgLine.Text = "";
             DlgLine.FontSize = 20;

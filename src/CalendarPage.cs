@@ -481,7 +481,7 @@ namespace Theatre
             }
 
             // Phones get a shorter label for the calendar.
-            string sizeLabel = (Ad.DeviceLevel == DeviceLevel.Phone ? "Day" : "Events");
+            string sizeLabel = (Ad.DeviceLevel == DeviceType.Phone ? "Day" : "Events");
             Cal = new FullCalendar(sizeLabel, CurEvts);
             Cal.SetSelectedAction(DateCellTapped);
 

@@ -376,7 +376,7 @@ namespace Theatre
 
             if (cm.IsCrewMember)
             {
-                PromptForText("ENTER_CREW_ROLE", cm.Role, "Enter crew title");
+                PromptForText("ENTER_CREW_ROLE", cm.Role, "Enter crew title", 1, 133);
                 return;
             }
 
@@ -877,7 +877,7 @@ namespace Theatre
         /// </summary>
         public override void PopupIsComplete()
         {
-            if (PopupCloseType == PopupCloseTypes.PopupCompleted)
+            if (PopupCloseType == PopupResult.Ok)
             {
                 switch (PopupId)
                 {
@@ -938,7 +938,7 @@ namespace Theatre
 
             if (newRoleVal != CastMemberToProcess.Role)
             {
-                CurrentEditedCastCell.UpdateRolesColumn(newRoleVal);
+                CurrentEditedCastCell.UpdateRolesColumn(newRoleVal, false);
             }
         }
 
@@ -962,7 +962,7 @@ namespace Theatre
                     rolesSelected += si.Id;
                 }
             }
-            CurrentEditedCastCell.UpdateRolesColumn(rolesSelected);
+            CurrentEditedCastCell.UpdateRolesColumn(rolesSelected, false);
         }
 
 

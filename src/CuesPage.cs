@@ -28,7 +28,7 @@ namespace Theatre {
     List<SelectableItem> SelItems;
     int           SelectedSceneNum;
 
-    EnhancedEditor LineEditor;
+    CustomExtendedEditor LineEditor;
     LineItem    CurrentLineRec;
 
     List<TechCue> OrigCues;
@@ -189,7 +189,7 @@ namespace Theatre {
 
 
 
-      LineEditor = new EnhancedEditor() {
+      LineEditor = new CustomExtendedEditor() {
           BackgroundColor = Color.White,
           Text = "",
         TextColor = Color.Black,

@@ -4,7 +4,7 @@ using Xamarin.Forms;
 namespace Theatre
 {
     // CustomExtendedEditor allows us to move the cursor after editing html. (and change the text color also)
-    public class CustomExtendedEditor : ExtendedEditor
+    public class CustomExtendedEditor : EnhancedEditor
     {
         public Color TextColor { get; set; }
         public int WorkAroundCursorPos { get; set; }

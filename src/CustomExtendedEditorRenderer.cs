@@ -12,7 +12,7 @@ namespace Theatre
 	/// <summary>
 	/// Applies the element's text colour and moves the cursor on a CustomExtendedEditor.
 	/// </summary>
-	public class CustomExtendedEditorRenderer : ExtendedEditorRenderer
+	public class CustomExtendedEditorRenderer : EditorRenderer
 	{
 		public CustomExtendedEditorRenderer() : base()
 		{

@@ -304,7 +304,7 @@ namespace Theatre
 
         void PromptTextArea()
         {
-            PromptForText("EnterMultiLine", "Some info", "Enter Lines", 4, (int)InputTypes.TEXT_FLAG_MULTI_LINE | (int)InputTypes.TEXT_FLAG_CAP_WORDS , null , 'T');
+            PromptForText("EnterMultiLine", "Some info", "Enter Lines", 4, 133 , null , 'T');
         }
 
         /// <summary>
@@ -331,11 +331,11 @@ namespace Theatre
         {
             if (validate)
             {
-                PromptForText("EnterLine", "Default Line", "Enter 1 validated Line", 1, (int)InputTypes.TEXT_FLAG_MULTI_LINE | (int)InputTypes.TEXT_FLAG_CAP_WORDS, new FunctionOneStringParameter(RequireValue) , 'T');
+                PromptForText("EnterLine", "Default Line", "Enter 1 validated Line", 1, 133, new FunctionOneStringParameter(RequireValue) , 'T');
             }
             else
             {
-                PromptForText("EnterLine", "Default Line", "Enter 1 Line", 1, (int)InputTypes.TEXT_FLAG_MULTI_LINE | (int)InputTypes.TEXT_FLAG_CAP_WORDS, null , 'T');
+                PromptForText("EnterLine", "Default Line", "Enter 1 Line", 1, 133, null , 'T');
             }
         }
 
@@ -358,7 +358,7 @@ namespace Theatre
             Console.WriteLine("\nPopupComplete CloseType:{0} ID:{1} Text:{2}", PopupCloseType , PopupId , PopupSelText);
             // Any close reason other than INPUT_VALUE is reported as a cancel, and the switch on
             // PopupId is skipped.
-            if (PopupCloseType != (int)CloseReasons.INPUT_VALUE) // cancelled
+            if (PopupCloseType != PopupResult.Ok) // cancelled
             {
                 ShowResult("Cancel Pressed");
                 return;

@@ -234,17 +234,7 @@ namespace Theatre
                     Ad.saveSetting("UserID", Tag);
                 }
 
-                await ca.UploadToCloud(isRehearsal: false,
-                                       shareToAll: false,
-                                       moveWeeklyFiles: false,
-                                       uploadDefaultFiles: false,
-                                       uploadVocabulary: false,
-                                       supportUpload: true,
-                                       showMessages: true,
-                                       successMessage: "",
-                                       errMsg: "",
-                                       filenameSuffix: "",
-                                       uploadSupportInfo: suo);
+                await ca.UploadToCloud(false, false, false, false, false, true, false, uploadOptions: suo);
 
                 // UnRegistered was captured before the temporary tag was saved, so only a tag
                 // written here is cleared; an existing UserID is left untouched.

@@ -64,7 +64,7 @@ namespace Theatre
 				Constraint.Constant (20));			
 
 			var iv = new Image {
-				Source = ImageSource.FromResource("page_btn_left.png", null),
+				Source = ImageSource.FromResource("page_btn_left.png"),
 				Opacity = 0.2
 			};
 			iv.GestureRecognizers.Add (new TapGestureRecognizer () {
@@ -73,7 +73,7 @@ namespace Theatre
 				}) });
 
 			var iv2 = new Image {
-				Source = ImageSource.FromResource("page_btn_right.png", null),
+				Source = ImageSource.FromResource("page_btn_right.png"),
 				Opacity = 0.2,
 			};
 			iv2.GestureRecognizers.Add (new TapGestureRecognizer () {
@@ -353,7 +353,7 @@ namespace Theatre
 		{
 			Console.WriteLine ("\nPopupComplete CloseType:{0} ID:{1} Text:{2}", PopupCloseType, PopupId, PopupSelText);
 
-			if (PopupCloseType == PopupCloseResultType.Selected) {
+			if (PopupCloseType == PopupResult.Ok) {
 			switch (PopupId) {
 				case "SEL_ROLE":
 					Console.WriteLine ("Selected role:" + PopupSelText);

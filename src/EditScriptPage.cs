@@ -92,7 +92,7 @@ namespace Theatre
 			if (curLinePosOfCell >= 0) {			
 				// false opens the page to edit this line. AddLine passes true to add a line after
 				// the given position.
-				EditLinePage editLinePage = new EditLinePage (curLinePosOfCell, false);
+				EditLinePage editLinePage = new EditLinePage (curLinePosOfCell, false, null);
 				ad.EditScript.Navigation.PushAsync(editLinePage);
 			}
 		}
@@ -381,7 +381,7 @@ namespace Theatre
 			} else {
 				editPos = SelectedRowLinePos;
 			}
-			EditLinePage elPage = new EditLinePage (editPos, true);
+			EditLinePage elPage = new EditLinePage (editPos, true, null);
 			ad.EditScript.Navigation.PushAsync (elPage);
 
 		}
@@ -447,7 +447,7 @@ namespace Theatre
 			Console.WriteLine ("After Selection");
 
 			// if they did not select or cancel, then return
-			if (PopupCloseType == PopupCloseSave.ClosedNoAction) {
+			if (PopupCloseType == PopupResult.Cancel) {
 				return;
 			}
 

@@ -253,7 +253,7 @@ namespace Theatre
         /// </summary>
         public override void PopupIsComplete()
         {
-            if (PopupCloseType == PopupCloseKind.OK)
+            if (PopupCloseType == PopupResult.Ok)
             {
                 string id = PopupId;
 

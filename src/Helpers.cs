@@ -12,6 +12,7 @@ using Android.Views;
 using Theatre;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(Helpers))]
 /// <summary>
 /// Fills the shared AppData with storage paths, version strings, device name and display width, and
 /// copies bundled assets into app storage.

@@ -124,7 +124,7 @@ namespace Theatre
             // "R" in the page capabilities makes the page read-only. That disables the editor and
             // OK, and blocks New Meeting and Email Notes.
             IsReadOnly = Ad.PageCapabilities[MenuPage.CurrentMenuOption] == "R";
-            AdjustTitle(IsReadOnly);
+            AdjustTitle(IsReadOnly, false);
             CurrentInstance = this;
 
             Notes = Pd.MeetingNotes;

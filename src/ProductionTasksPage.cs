@@ -238,7 +238,7 @@ namespace Theatre
         public override void PopupIsComplete()
         {
             Console.WriteLine("\nES - PopupComplete CloseType:{0} SelID:{1} Text:{2} POS:{3}  ID:{4}", PopupCloseType, PopupSelId, PopupSelText, PopupSelRow, PopupId);
-            if (PopupCloseType == PopupReturnValue.Cancel) return;
+            if (PopupCloseType == PopupResult.Cancel) return;
 
             switch (PopupId)
             {

@@ -45,7 +45,7 @@ namespace Theatre
 
         FunctionOneStringParameter ValidateStringEntry;
 
-        public FunctionWithNoParameters RightMenuPressedAction;
+        public FunctionNoParameters RightMenuPressedAction;
 
         string TipsHtmlFile = "";
         string CurrentViewedPdfFile = "";
@@ -993,7 +993,7 @@ namespace Theatre
                 this.PopupEditorView = new CustomExtendedEditor
                 {
                     BackgroundColor = Color.White,
-                    Font = Font.SystemFontOfSize(20d),
+                    FontSize = 20,
                     HeightRequest = numLines * 3,
                     Keyboard = Keyboard.Default,
                     Text = initialValue,

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using Android.OS;
 using System.IO;
-using PCLCrypto;
 
 namespace Theatre
 {
@@ -1305,7 +1304,7 @@ namespace Theatre
                 if (name != "")
                 {
                     pos = lines[i].Id;
-                    bk = new Bookmark(name, pos, i);
+                    bk = new Bookmark(name, pos, i, li.PersonalBookmark);
 					if (isSongBookmark)
 					{
 						SongBookmarks.Add(bk);
@@ -1849,7 +1848,7 @@ namespace Theatre
             try
             {
                 openScript(scriptPath);
-                val = Utils.GetDataBaseSetting(connection, "Title");
+                val = Utils.GetDataBaseSetting(connection, "Title", "");
                 closeScript();
             }
 
@@ -1920,7 +1919,7 @@ namespace Theatre
             }
             settings.OverrideHilightRole = role;
             settings.OverrideHilightCue = cue;
-            settings.SaveToFile(refreshScript: true);
+            settings.SaveToFile(true);
         }
 
 

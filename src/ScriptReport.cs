@@ -7,7 +7,6 @@ using Xfinium.Pdf;
 using Xfinium.Pdf.Graphics;
 using Xfinium.Pdf.Graphics.FormattedContent;
 
-using Theatre.Repository;
 using System.Threading.Tasks;
 
 namespace Theatre

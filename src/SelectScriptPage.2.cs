@@ -338,7 +338,7 @@ namespace Theatre
             {
                 // The popup result comes back through PopupIsComplete with the ID "Rename", and
                 // the name is checked by ValidateScriptName.
-                PromptForText("Rename", SelectedScriptName, "Enter New Name", Keyboard.Text, 133, new FunctionOneStringParameter (ValidateScriptName), 'T' );
+                PromptForText("Rename", SelectedScriptName, "Enter New Name", 1, 133, new FunctionOneStringParameter (ValidateScriptName), 'T' );
             }
         }
 
@@ -349,7 +349,7 @@ namespace Theatre
 
             // With an empty start text the user types the new title. The result arrives in
             // PopupIsComplete under "Create".
-            PromptForText("Create", "", "Enter Script", Keyboard.Text, 133, new FunctionOneStringParameter (ValidateScriptName), 'T');
+            PromptForText("Create", "", "Enter Script", 1, 133, new FunctionOneStringParameter (ValidateScriptName), 'T');
         }
 
 		async void ShowSampleScript()

@@ -5,7 +5,6 @@ using System.Text;
 using Newtonsoft.Json;
 
 using Xamarin.Forms;
-using PCLCrypto;
 using Plugin.Settings;
 using Java.IO;
 

@@ -72,7 +72,7 @@ namespace Theatre
             IsReadOnly = Ad.PageCapabilities[MenuPage.CurrentMenuOption] == "R";
 
             // Adds the (Limited Access) to the heading of Right menu page
-            AdjustTitle(IsReadOnly);
+            AdjustTitle(IsReadOnly, false);
 
             // To Do List Items Table
             ToDoItemsView = new ListView()
@@ -633,7 +633,7 @@ namespace Theatre
         public override void PopupIsComplete()
         {
             // Test for intended behavior
-            if (PopupCloseType != PopupResultCode.OK) { return; }
+            if (PopupCloseType != PopupResult.Ok) { return; }
 
             switch (PopupId)
             {

@@ -22,7 +22,7 @@ namespace Theatre
         /// Only one pending callback is held; a second TimedProcedure call before the first timer
         /// fires replaces it, and the first timer then runs the newer callback.
         /// </summary>
-        static FunctionWithNoParameters TimedProcCallback = null;
+        static FunctionNoParameters TimedProcCallback = null;
 
         /// <summary>
         /// Returns 0 for null, blank or non-numeric text, so a stored "0" and a bad value look the
@@ -46,7 +46,7 @@ namespace Theatre
         /// <summary>
         /// Runs cBack once after mSec milliseconds through the Forms timer, on the UI thread.
         /// </summary>
-        public static void TimedProcedure(int mSec,FunctionWithNoParameters cBack)
+        public static void TimedProcedure(int mSec,FunctionNoParameters cBack)
         {
             TimedProcCallback = cBack;
 

@@ -156,14 +156,14 @@ namespace Theatre
                     Constraint.RelativeToParent((parent) => { return parent.Height; })
                 );
 
-            var bg = new Image { Source = ImageSource.FromResource("page_btn_left.png", null), Opacity = 0.15 };
+            var bg = new Image { Source = ImageSource.FromResource("page_btn_left.png"), Opacity = 0.15 };
             bg.GestureRecognizers.Add(
                 new TapGestureRecognizer((sender) =>
                 {
                     prevGroup();
                 }));
 
-            var bi = new Image { Source = ImageSource.FromResource("page_btn_right.png", null), Opacity = 0.15 };
+            var bi = new Image { Source = ImageSource.FromResource("page_btn_right.png"), Opacity = 0.15 };
             bi.GestureRecognizers.Add(
                 new TapGestureRecognizer((sender) =>
                 {

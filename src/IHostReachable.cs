@@ -1,0 +1,7 @@
+namespace Theatre
+{
+    public interface IHostReachable
+    {
+        bool IsHostReachable();
+    }
+}

@@ -1,0 +1,8 @@
+namespace Theatre
+{
+    public interface IHtmlFiles
+    {
+        string GetBaseUrl();
+        string GetFileContent(string fileName);
+    }
+}
