@@ -173,9 +173,9 @@ namespace Theatre
 				return;
 			}
 
-			// Any device level other than Tablet loses the tablet items. These are the same
-			// instances that were added to the script list, so removing them by reference works.
-			if (ad.DeviceLevel != DeviceType.Tablet) 
+			// Phones (below Tablet) lose the tablet items. These are the same instances that were
+			// added to the script list, so removing them by reference works.
+			if (ad.DeviceLevel < DeviceType.Tablet) 
 			{
 				foreach (MainMenuItem mi in MenuItemsForTablet) 
 				{

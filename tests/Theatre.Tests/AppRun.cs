@@ -111,7 +111,7 @@ namespace Theatre.Tests
 
         public Button Button(string text, Element root = null)
         {
-            return Find<Button>(root ?? Current).First(b => b.Text == text);
+            return Find<Button>(root ?? Current).First(b => string.Equals(b.Text, text, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Tap(Button button)
