@@ -12,7 +12,7 @@ namespace Theatre.Tests
     /// One start of the app as Android starts it: the head's real MainActivity, created and started
     /// through the host stand-in in a HOME of its own, with its main loop pumped by the test.
     /// </summary>
-    public class AppRun
+    public partial class AppRun
     {
         public MainLoop Loop { get; private set; }
         public string Home { get; private set; }
