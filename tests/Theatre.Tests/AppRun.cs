@@ -125,6 +125,46 @@ namespace Theatre.Tests
             Tap(Button(buttonText));
         }
 
+        /// <summary>
+        /// The top in-page popup of a RightMenuWithPopupsPage (a prompt, a list, a custom popup).
+        /// </summary>
+        public View Popup()
+        {
+            Until(() => ((ContentPage)Current).Content is RelativeLayout panel && panel.Children.OfType<Frame>().Any());
+            return ((RelativeLayout)((ContentPage)Current).Content).Children.OfType<Frame>().Last().Content;
+        }
+
+        /// <summary>
+        /// Types into the open prompt and taps OK.
+        /// </summary>
+        public void EnterText(string text)
+        {
+            View popup = Popup();
+            InputView input = Find<InputView>(popup).First();
+            input.SetValue(input is Entry ? Entry.TextProperty : Editor.TextProperty, text);
+            Tap(Button("OK", popup));
+        }
+
+        /// <summary>
+        /// Taps the row of the open list popup with this title.
+        /// </summary>
+        public void Choose(string title)
+        {
+            ListView list = Find<ListView>(Popup()).First();
+            list.SelectedItem = ((IEnumerable<SelectableItem>)list.ItemsSource).First(i => i.Title == title);
+            Idle();
+        }
+
+        /// <summary>
+        /// Taps the item of the page's right-hand menu with this id.
+        /// </summary>
+        public void RightMenu(string id)
+        {
+            ListView menu = Find<ListView>(Current).First(l => l.ItemsSource is IEnumerable<SelectableItem> items && items.Any(i => i.Id == id));
+            menu.SelectedItem = ((IEnumerable<SelectableItem>)menu.ItemsSource).First(i => i.Id == id);
+            Idle();
+        }
+
         public Dictionary<string, string> Settings()
         {
             Dictionary<string, string> values = new Dictionary<string, string>();
