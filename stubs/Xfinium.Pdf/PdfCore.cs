@@ -382,10 +382,6 @@ namespace Xfinium.Pdf.Graphics
             if (slo.Height > 0 && content.Height > slo.Height)
             {
                 content = content.SplitByBox(width, slo.Height);
-                if (content == null)
-                {
-                    return;
-                }
             }
             double y = slo.Y;
             if (slo.Height > 0 && slo.VerticalAlign == PdfStringVerticalAlign.Middle)

@@ -90,7 +90,9 @@ namespace Xfinium.Pdf.Graphics.FormattedContent
 
         /// <summary>
         /// Moves the whole lines that fit into height (from the top) into a new content, which is
-        /// returned wrapped; the original keeps the rest, wrapped again. Null when nothing fits.
+        /// returned wrapped; the original keeps the rest, wrapped again. When not one line fits, the
+        /// returned content is empty (Height 0) and the original keeps all: ScriptReport's caller
+        /// then carries the whole cell to a new page.
         /// The last moved paragraph's SpacingAfter may reach past height.
         /// </summary>
         public PdfFormattedContent SplitByBox(double width, double height)
@@ -125,10 +127,6 @@ namespace Xfinium.Pdf.Graphics.FormattedContent
                     rest.SpacingBefore = 0;
                 }
                 break;
-            }
-            if (fitted.Paragraphs.Count == 0)
-            {
-                return null;
             }
             Paragraphs.RemoveRange(0, whole);
             if (rest != null)
