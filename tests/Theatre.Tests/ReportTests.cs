@@ -39,5 +39,92 @@ namespace Theatre.Tests
             }
             Assert.Contains("\"ScriptLineNumbers\":true", File.ReadAllText(Path.Combine(run.Personal, "SAMP_EARNEST", "ScriptData.txt")));
         });
+
+        [Fact]
+        public void ToDoReportListsTheChosenItemsAndALaterStartKeepsTheOptions()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+                run.Open("mnuReports");
+                run.Tap("To Do");
+                run.Tap("All");
+                run.Tap("Portrait");
+                List<string> lines = AppRun.PdfLines(run.Generate("To Do")).Single();
+
+                Assert.Equal(new[] { "Task Due By Responsible Status",
+                    "- Book the rehearsal room for January. 11/30/2026 Robert Lowe Closed",
+                    "- Buy cucumbers and bread for the sandwiches. 1/20/2027 Robert Lowe Open",
+                    "- Choose the piano music heard before Act 1. Sarah Bennett Open" }, lines.SkipWhile(l => !l.StartsWith("Task")));
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false);
+                run.Open("mnuReports");
+
+                Assert.Equal(new[] { 1, 1, 2 }, AppRun.Find<SegmentControl>(run.Current).Select(s => s.SelectedSegment));
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void PropsReportGroupsThePropsByTypeWithTheirQuantities() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuReports");
+            run.Tap("Props");
+            run.Tap("Type");
+            List<string> lines = AppRun.PdfLines(run.Generate("Props")).Single();
+
+            Assert.Equal(new[] { "HAND", "- 12 Cucumber sandwiches Hand SR Table To Do", "- 6 Muffins Hand SL Table To Do",
+                "- 1 Silver salver Hand SR Table Finished", "- 1 Tea-cake Hand SL Table To Do", "PERSONAL",
+                "- 1 Gloves Personal Actor To Do", "SET", "- 1 Tea set Set SL Table To Do" }, lines.SkipWhile(l => l != "HAND"));
+        });
+
+        [Fact]
+        public void SignInSheetHasTheSignInEventsInTheDaysChosenAndTheCastWhoSignIn() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuReports");
+            run.Tap("Sign In");
+            run.Tick("Task");
+            AppRun.Find<DatePicker>(run.Current).First().Date = new DateTime(2027, 1, 1);
+            AppRun.Find<DatePicker>(run.Current).Last().Date = new DateTime(2027, 1, 31);
+            AppRun.Find<Entry>(run.Current).Last().Text = "Sign in on arrival";
+            List<string> lines = AppRun.PdfLines(run.Generate("Sign In")).Single();
+
+            Assert.Equal(new[] { "1/05 1/07 1/12", "7:00p 7:00p 7:00p", "Read-through Blocking Act 1 Blocking Acts",
+                "Sarah Bennett", "Thomas Hale", "Robert Lowe", "Peter Quinn", "Daniel Reed", "Margaret Shaw", "Emily Stone",
+                "Sign in on arrival" }, lines.Skip(1));
+        });
+
+        [Fact]
+        public void RolesBySceneReportListsTheRolesThatSpeakInEachScene() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuReports");
+            string path = run.Generate("Miscellaneous", 0);
+
+            Assert.Equal(Path.Combine(run.Home, "external", "RolesByScene.pdf"), path);
+            Assert.Equal(new[] { "Roles By Scene", "The Importance of Being Earnest",
+                "Act 1 - Morning-room in Algernon's flat in Half-Moon Street", "ALGERNON", "GWENDOLEN", "JACK", "LADY BRACKNELL", "LANE",
+                "Act 2 - Garden at the Manor House, Woolton", "ALGERNON", "JACK",
+                "Act 3 - Morning-room at the Manor House, Woolton", "GWENDOLEN", "JACK", "LADY BRACKNELL",
+                "NOTE: Scenes include only characters who speak a line." },
+                AppRun.PdfLines(path).Single().SkipWhile(l => l != "Roles By Scene"));
+        });
+
+        [Fact]
+        public void ProgramInfoReportListsTheCastInOrderOfAppearance() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuReports");
+            string path = run.Generate("Miscellaneous", 1);
+
+            Assert.Equal(Path.Combine(run.Home, "external", "ProgramInfo.pdf"), path);
+            Assert.Equal(new[] { "Cast (In Order of Appearance)", "Daniel Reed ............... ALGERNON",
+                "Peter Quinn ............... LANE", "Thomas Hale ............... JACK",
+                "Margaret Shaw ............... LADY BRACKNELL", "Emily Stone ............... GWENDOLEN" },
+                AppRun.PdfLines(path).Single().SkipWhile(l => !l.StartsWith("Cast (")).Take(6));
+        });
     }
 }
