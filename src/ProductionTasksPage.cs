@@ -434,7 +434,7 @@ namespace Theatre
                 StatusLabel.Text = "Upload All Files";
                 var ca = new CloudAccess(this);
                 // The flags are positional; only the last two are set.
-                await ca.UploadToCloud(false, false, false, false, false, true, true);
+                await ca.UploadToCloud(false, false, false, false, false, true, true, uploadOptions: new SupportUploadOptions { SupportInfo = "", SendAllScripts = true, SendLogs = true, SendPdfs = true });
                 StatusLabel.Text = "";
             }
         }
