@@ -279,8 +279,8 @@ namespace Theatre
 
 
         /// <summary>
-        /// Row template showing character name above line text; the Record button is built but not
-        /// added to the row.
+        /// Row template showing character name above line text, with a Record button that opens the
+        /// line's recording page as a tap on the row does.
         /// </summary>
         class LineRecordCell : ViewCell
         {
@@ -329,7 +329,7 @@ namespace Theatre
                     BackgroundColor = Color.White,
                     Orientation = StackOrientation.Horizontal,
                     VerticalOptions = LayoutOptions.CenterAndExpand,
-                    Children = { line1 }
+                    Children = { line1, EditButton }
                 };
 
                 View = RowPanel;
@@ -339,7 +339,7 @@ namespace Theatre
 
             async void RecordLine()
             {
-
+                AppData.Instance.RecordScript.ShowRecordLine(CurLine);
             }
 
 

@@ -191,6 +191,30 @@ namespace Theatre.Tests
         }
 
         [Fact]
+        public void RecordScriptRecordsPlaysAndDeletesALine() => Fresh.Run(() =>
+        {
+            AppRun.MakeScript("TEST1");
+            AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:TEST1");
+            run.Open("mnuRecordScript");
+            run.On<RecordScriptPage>();
+            run.TapInRow(run.Ad.script.lines[3], "Record");
+            run.On<RecordLinePage>();
+            run.Tap("Record");
+            run.Tap("Stop Record");
+            string file = Path.Combine(run.Ad.AudioBasePath, "TEST1", "000004.3gp");
+            Assert.True(File.Exists(file));
+            Assert.Equal(new[] { file }, HostDevice.Recorded);
+
+            run.Tap("Play");
+            run.Until(() => run.Shows("Play"));
+            Assert.Equal(new[] { file }, HostDevice.Played);
+            run.Tap("Delete");
+            run.Answer("Yes");
+            Assert.False(File.Exists(file));
+            Assert.False(run.Button("Play").IsEnabled);
+        });
+
+        [Fact]
         public void RoleVoicesAreSpokenSavedAndUsedByLearnScript()
         {
             Fresh.Run(() =>
