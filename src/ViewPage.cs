@@ -1722,7 +1722,10 @@ namespace Theatre
             if (AndroidPausePressed)
             {
                 AndroidPausePressed = false;
-                PlayCurrentLine();
+                // A line that ended during the pause is already counted, so step back one and go on
+                // as its completion would have: the next line, or the end of the group.
+                CurrentLinePlaying--;
+                LineIsDonePlaying();
             }
             else if (scr.settings.AudioPlaybackType == "TTS")
             {

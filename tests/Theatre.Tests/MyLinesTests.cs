@@ -51,6 +51,23 @@ namespace Theatre.Tests
         });
 
         [Fact]
+        public void LearnScriptPauseLetsTheLineEndAndResumeGoesOnWithTheNext() => Fresh.Run(() =>
+        {
+            AppRun.MakeScript("TEST1", 6, true, "AudioPlaybackType:TTS", "SelectedRoles:HAMLET");
+            AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:TEST1");
+            run.Open("mnuView");
+            ((IButtonController)run.Button("Play")).SendClicked();
+            for (int line = 1; line <= 3; line++)
+            {
+                run.Tap("Pause");
+                Assert.Equal(line, HostDevice.Spoken.Count);
+                ((IButtonController)run.Button("Resume")).SendClicked();
+            }
+            run.Until(() => run.Shows("Play"));
+            Assert.Equal(new[] { "My lord 2?", "My lord 4?", "My lord 6?" }, HostDevice.Spoken.Select(s => s.Text));
+        });
+
+        [Fact]
         public void PurchaseFromTheFiftyLinePromptAndFromInfoLeavesTheInstallUnpaid() => Fresh.Run(() =>
         {
             AppRun.MakeScript("LONG1", 60, iiap: false);
