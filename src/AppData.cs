@@ -608,7 +608,7 @@ namespace Theatre
 					scriptPath = "~~.~~~";
 				if (System.IO.File.Exists(scriptPath))
 				{
-					scriptID = Path.GetFileNameWithoutExtension(folder);
+					scriptID = Path.GetFileName(folder);
 					title = script.GetScriptTitle(scriptPath);
 					if (title == "")
 						title = scriptID;

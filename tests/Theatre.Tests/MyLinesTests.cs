@@ -304,19 +304,19 @@ namespace Theatre.Tests
             run.Tap("Create");
             run.EnterText("Bad:Name");
             Assert.Contains("Invalid chararacter ':' at position 4", run.Answer("OK"));
-            run.EnterText("My Play");
+            run.EnterText("My Play 2.0");
             run.On<EditScriptPage>();
-            Assert.Equal("My Play", run.Rows("My Play/Script.sdb", "select Value from Settings where Parameter = 'Title'")[0][0]);
-            Assert.Equal(new object[] { "S", "Introduction" }, run.Rows("My Play/Script.sdb", "select LineType, Line from Lines")[0]);
+            Assert.Equal("My Play 2.0", run.Rows("My Play 2.0/Script.sdb", "select Value from Settings where Parameter = 'Title'")[0][0]);
+            Assert.Equal(new object[] { "S", "Introduction" }, run.Rows("My Play 2.0/Script.sdb", "select LineType, Line from Lines")[0]);
             Assert.False(Directory.Exists(Path.Combine(run.Personal, "Bad:Name")));
 
             run.Open("mnuScriptMaint");
             ListView list = AppRun.Find<ListView>(run.On<SelectScriptPage>()).First();
-            list.SelectedItem = ((IEnumerable<AvailScriptInfo>)list.ItemsSource).Single(i => i.ID == "My Play");
+            list.SelectedItem = ((IEnumerable<AvailScriptInfo>)list.ItemsSource).Single(i => i.ID == "My Play 2.0");
             run.Tap("Delete");
             run.Answer("Yes");
-            Assert.False(Directory.Exists(Path.Combine(run.Personal, "My Play")));
-            Assert.DoesNotContain("My Play", ((IEnumerable<AvailScriptInfo>)list.ItemsSource).Select(i => i.ID));
+            Assert.False(Directory.Exists(Path.Combine(run.Personal, "My Play 2.0")));
+            Assert.DoesNotContain("My Play 2.0", ((IEnumerable<AvailScriptInfo>)list.ItemsSource).Select(i => i.ID));
         });
 
         [Fact]
