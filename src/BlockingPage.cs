@@ -1376,6 +1376,12 @@ namespace Theatre
             strBuilder.AppendLine(HtmBld.JsRowSelectFunctions("BL"));
             strBuilder.AppendLine(HtmBld.JsChangeTableCellData());
             strBuilder.AppendLine(HtmBld.JsMakeGridLinesVisible());
+            strBuilder.AppendLine("function ChangeDialog(id, text) {");
+            strBuilder.AppendLine("  var row = document.getElementById(id);");
+            strBuilder.AppendLine("  if (row) {");
+            strBuilder.AppendLine("    row.cells[2].textContent = text;");
+            strBuilder.AppendLine("  }");
+            strBuilder.AppendLine("}");
 
             strBuilder.AppendLine("</script>");
 

@@ -7,6 +7,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Theatre.CustomExtendedEditor), typeof(Theatre.CustomExtendedEditorRenderer))]
 namespace Theatre
 {
 	/// <summary>

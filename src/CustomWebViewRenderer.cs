@@ -2,6 +2,7 @@ using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(Theatre.CustomWebView), typeof(Theatre.CustomWebViewRenderer))]
 namespace Theatre
 {
 		public class CustomWebViewRenderer : WebViewRenderer

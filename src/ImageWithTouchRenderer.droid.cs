@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using System.ComponentModel;
 
+[assembly: ExportRenderer(typeof(Theatre.ImageWithTouch), typeof(Theatre.ImageWithTouchRenderer))]
 namespace Theatre
 {
     /// <summary>

@@ -1,6 +1,6 @@
-// Stand-in for Xamarin.Forms.Platform.Android: the activity that loads the Forms app, and the renderer
-// base classes the app derives from. Headless: LoadApplication does a renderer's share (see Screen), and
-// nothing instantiates renderers here.
+// Stand-in for Xamarin.Forms.Platform.Android: the activity that loads the Forms app, the renderer base
+// classes the app derives from, and the attribute that registers them. Headless: LoadApplication does a
+// renderer's share (see Screen), and nothing instantiates renderers here.
 using System.ComponentModel;
 
 namespace Xamarin.Forms.Platform.Android
@@ -73,5 +73,19 @@ namespace Xamarin.Forms.Platform.Android
 
     public class EditorRenderer : ViewRenderer<Editor, global::Android.Widget.EditText>
     {
+    }
+}
+
+namespace Xamarin.Forms
+{
+    /// <summary>
+    /// Names the renderer of a Forms view, as Forms' Android platform declares it. Nothing reads it in
+    /// the headless host.
+    /// </summary>
+    public sealed class ExportRendererAttribute : HandlerAttribute
+    {
+        public ExportRendererAttribute(System.Type handler, System.Type target) : base(handler, target)
+        {
+        }
     }
 }
