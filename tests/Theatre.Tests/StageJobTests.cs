@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Android.Views;
 using Mono.Data.Sqlite;
+using Plugin.Messaging;
 using Xamarin.Forms;
 using Xunit;
 
@@ -73,6 +74,108 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "Jack waits by the tea-table.|N" }, Rows(run, "Production.sdb", "select PrivateNote, Posted from PrivateScriptNotes where LineId = 24"));
             Assert.Equal(new[] { "1" }, Rows(run, "Production.sdb", "select Value from Settings where Parameter = 'BlockingScenePos'"));
             Assert.StartsWith("X Jack and Algernon", Rows(run, "Script.sdb", "select Line from Lines where id = 24").Single());
+        });
+
+        [Fact]
+        public void RehearsalNotesAreAddedFromAQuickNoteOrTypedForRolesThenEditedAndRemoved() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuRehearsalNotes");
+            run.RightMenu("NR");
+            run.EnterText("Run-through Act 2");
+            Native(run, AppRun.Find<HybridWebView>(run.On<NotesPage>()).Single(), "RowHtmlPressed", "r_25");
+
+            run.Tap("Missed Line");
+            Assert.Equal("Line was skipped.", AppRun.Find<Editor>(run.Popup()).Single().Text);
+            run.Tap(run.Button("OK", run.Popup()));
+            run.Tap("Add Note");
+            AppRun.Find<Editor>(run.Popup()).Single().Text = "Speak up.";
+            run.Tap(run.Button("No Roles", run.Popup()));
+            run.Choose("JACK");
+            run.Tap(run.Button("OK", run.Popup()));
+            Assert.Equal(new[] { "26|ALGERNON|Line was skipped.|N", "26|JACK|Speak up.|N" },
+                Rows(run, "Production.sdb", "select LineId, Roles, Note, Posted from RehearsalNotes where RehNum = 3 order by id"));
+
+            ListView notes = AppRun.Find<ListView>(run.Current).First(l => l.ItemsSource is List<RehearsalNote>);
+            notes.SelectedItem = ((List<RehearsalNote>)notes.ItemsSource).Single(n => n.Note == "Speak up.");
+            run.Tap("Edit Note");
+            AppRun.Find<Editor>(run.Popup()).Single().Text = "Speak up, please.";
+            run.Tap(run.Button("OK", run.Popup()));
+            notes.SelectedItem = ((List<RehearsalNote>)notes.ItemsSource).Single(n => n.Note == "Line was skipped.");
+            run.Tap("Remove Note");
+            run.Answer("Yes");
+
+            Assert.Equal(new[] { "3|Run-through Act 2" }, Rows(run, "Production.sdb", "select RehNum, Name from Rehearsals where RehNum = 3"));
+            Assert.Equal(new[] { "26|JACK|Speak up, please.|N" },
+                Rows(run, "Production.sdb", "select LineId, Roles, Note, Posted from RehearsalNotes where RehNum = 3"));
+            Assert.Equal(new[] { "N" }, Rows(run, "Production.sdb", "select Value from Settings where Parameter = 'Rehearsals_Posted'"));
+        });
+
+        [Fact]
+        public void RehearsalNotesAreMailedAsOneCombinedNoteOrOneNotePerRole() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuRehearsalNotes");
+            run.RightMenu("MN");
+            run.On<EmailNotes>();
+            run.Tap("Send One Combined Note");
+            run.Tap("Send Individual Notes");
+            Assert.Contains("Press OK to send next Note", run.Answer("OK"));
+
+            List<IEmailMessage> mails = CrossMessaging.Sent.Cast<IEmailMessage>().ToList();
+            Assert.Equal(new[] { "thomas.hale@example.com,margaret.shaw@example.com", "thomas.hale@example.com", "margaret.shaw@example.com" },
+                mails.Select(m => string.Join(",", m.Recipients)));
+            Assert.All(mails, m => Assert.Equal("'The Importance of Being Earnest' rehearsal notes for Blocking Act 1", m.Subject));
+            Assert.Contains("Did not go to the proper mark.", mails[0].Message);
+            Assert.Contains("Entrance was late.", mails[0].Message);
+            Assert.DoesNotContain("Entrance was late.", mails[1].Message);
+            Assert.Contains("Cast notes for: LADY BRACKNELL", mails[2].Message);
+        });
+
+        [Fact]
+        public void CuesArePlacedInATappedLineWithTheWarnStandByAndGoButtonsAndSaved() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuCues");
+            HybridWebView web = AppRun.Find<HybridWebView>(run.On<CuesPage>()).Single();
+            List<string> js = new List<string>();
+            web.EvalRequested += (sender, e) => js.Add(e.Script);
+            Native(run, web, "RowHtmlPressed", "r_3");
+            CustomExtendedEditor line = AppRun.Find<CustomExtendedEditor>(run.Current).Single();
+            Assert.Equal("I didn't think it polite to listen, sir.", line.Text);
+
+            AppRun.Find<Picker>(run.Current).Single().SelectedItem = "Sound";
+            // Where the caret is, as the editor's renderer reports it when the page asks.
+            line.WorkAroundCursorPos = 0;
+            run.Tap("Warning");
+            line.WorkAroundCursorPos = line.Text.IndexOf(" polite");
+            run.Tap("Stand By");
+            line.WorkAroundCursorPos = line.Text.Length;
+            run.Tap("Go");
+            Assert.Equal(" /S-Warning I didn't think it /S-StandBy  polite to listen, sir. /S-Go ", line.Text);
+            run.Tap("Save Changes");
+
+            Assert.Equal(new[] { "0|S-Warning|N", "17|S-StandBy|N", "40|S-Go|N" },
+                Rows(run, "Production.sdb", "select CharPos, CueLineId, Posted from Cues where LineId = 4 order by CharPos"));
+            Assert.StartsWith("ChangeColumnHtml('r_3', 2, ", js.Last());
+        });
+
+        [Fact]
+        public void CallShowShowsTheLinesOfTheScenesChosenWithTheirCues() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuCallShow");
+            run.Tap("Select Scenes");
+            run.Choose("Act 1 - Morning-room in Algernon's flat in Half-Moon Street");
+            run.Choose("Act 2 - Garden at the Manor House, Woolton");
+            run.Tap(run.Button("OK", run.Popup()));
+
+            string html = ((HtmlWebViewSource)AppRun.Find<WebView>(run.On<CallShowPage>()).Single().Source).Html;
+            Assert.Contains("Garden at the Manor House, Woolton", AppRun.Find<Label>(run.Current).First(l => l.Text.StartsWith("Act 1")).Text);
+            Assert.Contains("<td><span class='CueColor_1 CueHilite_1'> /S1-Go </span>Lane is arranging afternoon tea", html);
+            Assert.Contains("<td><span class='CueColor_1'>S1-Go: Piano music from the next room</span></td>", html);
+            Assert.Contains("I suppose a man may eat his own muffins", html);
+            Assert.DoesNotContain("My own one!", html);
         });
 
         /// <summary>
