@@ -811,6 +811,8 @@ namespace Theatre
                 {
                     CurrentLine.Blocking = new BlockingItem();
                     CurrentLine.Blocking.LineId = CurrentLine.Id;
+                    if (CurrentLine.SegNum < 0)
+                        Pd.Blocking.Add(CurrentLine.Blocking);
                 }
                 CurrentLine.Blocking.Stage = Path.GetFileNameWithoutExtension(CurrentStageName);
             }
@@ -825,9 +827,8 @@ namespace Theatre
                 }
                 else
                 {
-                    // The new Blocking item is added to Pd.Blocking only here, where the line
-                    // first gets positions. A Blocking item created above for a stage change alone
-                    // is not added.
+                    // A whole line's new Blocking item is added to Pd.Blocking where the line
+                    // first gets positions or a stage.
                     if (CurrentLine.Blocking == null)
                     {
                         CurrentLine.Blocking = new BlockingItem();

@@ -828,6 +828,7 @@ namespace Theatre {
 
       // In read-only mode the editing controls are disabled; the Save and Cancel buttons are left
       // to SetupScene.
+      IsReadOnly = false;
       if (Ad.PageCapabilities[MenuPage.CurrentMenuOption] == "R") {
         IsReadOnly = true;
         LineEditor.IsEnabled = false;

@@ -395,8 +395,9 @@ namespace Theatre
 
 			AdjustTitle (ad.PageCapabilities[MenuPage.CurrentMenuOption] == "R", ad.Performance.IsExpired);
 
-			// Read-only is a static flag read by LineEditCell when each cell is built. It is only
-			// ever set to true here, never cleared.
+			// Read-only is a static flag read by LineEditCell when each cell is built, set again
+			// each time the page appears.
+			IsReadOnly = false;
 			if (ad.PageCapabilities [MenuPage.CurrentMenuOption] == "R") {
 				IsReadOnly = true;
 				BtnRoles.IsEnabled = false;

@@ -74,6 +74,11 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "Jack waits by the tea-table.|N" }, Rows(run, "Production.sdb", "select PrivateNote, Posted from PrivateScriptNotes where LineId = 24"));
             Assert.Equal(new[] { "1" }, Rows(run, "Production.sdb", "select Value from Settings where Parameter = 'BlockingScenePos'"));
             Assert.StartsWith("X Jack and Algernon", Rows(run, "Script.sdb", "select Line from Lines where id = 24").Single());
+
+            // The page opened again shows the line's new blocking.
+            run.Open("mnuAbout");
+            run.Open("mnuBlocking");
+            Assert.Contains("<tr id='r_23' class='HasBlocking'", ((HtmlWebViewSource)AppRun.Find<HybridWebView>(run.Current).Single().Source).Html);
         });
 
         [Fact]
@@ -178,6 +183,127 @@ namespace Theatre.Tests
             Assert.DoesNotContain("My own one!", html);
         });
 
+        [Fact]
+        public void InformUpdatedScriptsMailsTheCastAndCrewWhoHaveAMyLinesAccount()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro");
+                Sql(Path.Combine(run.Personal, "__Masters__", "100001.sdb"),
+                    "update Contacts set MyLinesUserId = '200001' where ContactId in ('5002', '5007')");
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+                run.Open("mnuProdTasks");
+                run.Tap("Inform Updated Scripts");
+
+                IEmailMessage mail = Assert.IsAssignableFrom<IEmailMessage>(CrossMessaging.Sent.Single());
+                Assert.Equal(new[] { "thomas.hale@example.com", "robert.lowe@example.com" }, mail.Recipients);
+                Assert.Equal("Updated Script", mail.Subject);
+                Assert.Equal("The Script has been updated.  Please download the new version.", mail.Message);
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void MiscTasksChangesTheColourSchemeThatTheMenuFollowsSavesTheSchemesAndOpensTheLearnSettings()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST", "UserID:100001");
+                File.WriteAllText(Path.Combine(run.Personal, "ColorSchemes.txt"), "Night=MenuBackground:10,10,40;MenuText:250,250,0\n");
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro");
+                run.Open("mnuProdTasks");
+                run.Tap("Change Color Schemes");
+                run.Choose("Night");
+                Assert.Equal("Night", run.Settings()["ColorScheme"]);
+                Assert.Equal(Color.FromRgb(10, 10, 40), AppRun.Find<ListView>(run.Ad.MainMenu).First().BackgroundColor);
+
+                run.Tap("Save Color Schemes");
+                Assert.Equal(new[] { "Default=TextBackground:255,255,255;NavTint:40,60,110;MenuText:255,255,255;NavBarText:255,255,255;MenuBackground:50,50,60",
+                    "Night=TextBackground:255,255,255;NavTint:40,60,110;MenuText:250,250,0;NavBarText:255,255,255;MenuBackground:10,10,40" },
+                    File.ReadAllLines(Path.Combine(run.Personal, "ColorSchemes.txt")));
+                run.Tap("Learn Visual Settings");
+                run.On<VisualSettingsPage>();
+                run.Open("mnuProdTasks");
+                run.Tap("Learn Audio Settings");
+                run.On<AudioSettingsPage>();
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void APageTheUserMayNotUseIsRefusedAndOneTheUserMayOnlyReadOpensViewOnly()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", true);
+                Sql(Path.Combine(run.Personal, "SAMP_EARNEST", "Production.sdb"), "insert into Settings (Parameter, Value) values ('UserCapabilities', " +
+                    "'[{\"UserId\":\"100001\",\"EditAvatars\":\"R\"},{\"UserId\":\"200002\",\"EditAvatars\":\"N\",\"EditCues\":\"R\"}]')");
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST", "UserID:200002");
+                run.Open("mnuAvatars");
+                Assert.Equal("Alert: No Access / Access is not authorized for this option.  Contact your stage manager. [OK]", run.Answer("OK"));
+                run.On<AboutPage>();
+
+                run.Open("mnuCues");
+                Assert.Equal("Cues - (View Only)", run.On<CuesPage>().Title);
+                Assert.False(run.Button("Warning").IsEnabled);
+                Assert.False(AppRun.Find<CustomExtendedEditor>(run.Current).Single().IsEnabled);
+                run.Open("mnuBlocking");
+                Assert.Equal("Blocking", run.On<BlockingPage>().Title);
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void AnExpiredProductionOpensItsStagePagesAndItsScriptViewOnlyAndTheNextOneLoadedIsWritableAgain()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", true);
+                string production = Path.Combine(run.Personal, "XXX-100001-001");
+                Directory.CreateDirectory(production);
+                foreach (string file in Directory.GetFiles(Path.Combine(run.Personal, "SAMP_EARNEST")))
+                    File.Copy(file, Path.Combine(production, Path.GetFileName(file)));
+                Sql(Path.Combine(production, "Production.sdb"), "insert into Settings (Parameter, Value) values ('Expiration', '2020-06-30')");
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:XXX-100001-001");
+                Assert.True(run.Ad.Performance.IsExpired);
+                foreach (string page in new[] { "mnuAvatars", "mnuBlocking", "mnuRehearsalNotes", "mnuCues", "mnuEditScript" })
+                {
+                    run.Open(page);
+                    Assert.EndsWith(" - Expired - (View Only)", run.Current.Title);
+                }
+                Assert.Contains("Editing information", run.Answer("OK"));
+                Assert.False(run.Button("Add Lines").IsEnabled);
+                run.Open("mnuRehearsalNotes");
+                Assert.False(run.Button("Add Note").IsEnabled);
+                run.Open("mnuAvatars");
+                Assert.All(AppRun.Find<Editor>(run.Current), e => Assert.False(e.IsEnabled));
+                run.Open("mnuProps");
+                Assert.Equal("Props", run.Current.Title);
+
+                // The next production loaded is writable again, down to the cells of its lists.
+                run.Open("mnuSelect");
+                ListView scripts = AppRun.Find<ListView>(run.On<SelectScriptPage>()).First();
+                scripts.SelectedItem = ((IEnumerable<AvailScriptInfo>)scripts.ItemsSource).Single(s => s.ID == "SAMP_EARNEST");
+                run.Answer("OK");
+                run.Open("mnuCues");
+                Native(run, AppRun.Find<HybridWebView>(run.On<CuesPage>()).Single(), "RowHtmlPressed", "r_1");
+                Cell cue = ((ITemplatedItemsView<Cell>)AppRun.Find<ListView>(run.Current).Single(l => l.ItemsSource is List<TechCue>)).TemplatedItems[0];
+                Assert.All(AppRun.Find<Entry>(((ViewCell)cue).View), e => Assert.True(e.IsEnabled));
+                run.Open("mnuEditScript");
+                Cell line = ((ITemplatedItemsView<Cell>)AppRun.Find<ListView>(run.On<EditScriptPage>()).Single(l => l.ItemsSource is List<LineItem>)).TemplatedItems[0];
+                Assert.True(AppRun.Find<Button>(((ViewCell)line).View).Single().IsEnabled);
+            }, sameHome: true);
+        }
+
         /// <summary>
         /// Plays the ImageWithTouchRenderer's part for the stage of the page to come: a DrawView
         /// that takes each DrawSettings command of the ImageWithTouch once it is on screen.
@@ -239,6 +365,19 @@ namespace Theatre.Tests
                 }
             }
             return rows;
+        }
+
+        static void Sql(string path, string sql)
+        {
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + path))
+            {
+                db.Open();
+                using (SqliteCommand cmd = db.CreateCommand())
+                {
+                    cmd.CommandText = sql;
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }
     }
 }
