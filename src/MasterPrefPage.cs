@@ -873,11 +873,11 @@ namespace Theatre
                 seq++;
             }
 
-            SetupComputedSettingValues();
             // Sorting by Sequence rebuilds the list in the new order, so the list's index matches
             // each item's Sequence again. It also replaces the list object, which is why
             // ItemsSource is reassigned below.
             Preferences = Preferences.OrderBy(pi => pi.Sequence).ToList<PrefItem>();
+            SetupComputedSettingValues();
 
             SavePreferencesToDatabase();
 

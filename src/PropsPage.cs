@@ -1353,7 +1353,7 @@ namespace Theatre
         private void EditPropPageClosed()
         {
             Console.WriteLine("EditPropPageClosed");
-            if (BtnEditDone.Text == "Done")
+            if (BtnEditDone.Text.ToUpper() == "DONE")
             {
                 if (BtnEditDone.IsEnabled)
                     EditDonePressed();
