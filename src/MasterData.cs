@@ -1278,6 +1278,7 @@ namespace Theatre
         /// </summary>
         public void RemoveEvent(CalendarEvent ce)
         {
+            ce.Posted = "N";
             try
             {
                 OpenDb();

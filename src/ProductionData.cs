@@ -591,6 +591,7 @@ namespace Theatre
 			{
 				OpenDb();
 				BeginTransaction();
+				td.Posted = "N";
 				td.ChangedById = Ad.getSetting("UserID", "");
 				si = "insert";
 				if (td.Id <= 0)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Plugin.Messaging;
 using Xamarin.Forms;
@@ -49,26 +50,63 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "True", "True", "False" }, new[] { rows[0]["CastMember"], rows[0]["CrewMember"], rows[0]["SignIn"] });
             Assert.Equal("N", run.Rows(Pd, "select Value from Settings where Parameter = 'CastCrew_Posted'").Single()["Value"]);
         });
-    
-        [Fact]
-        public void RoleSetupAssignsActorsAndCastCrewRoleFollows() => Fresh.Run(() =>
-        {
-            AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
-            run.Open("mnuEnsemble");
-            ListView roles = AppRun.Find<ListView>(run.On<EnsembleRolePage>()).First();
-            EnsembleCell algernon = AppRun.Cell<EnsembleCell>(roles, 0);
-            run.TapView(AppRun.Find<Label>(algernon.View).ElementAt(1));
-            run.Choose("Thomas Hale");
-            run.Tap(run.Button("OK", run.Popup()));
-            Assert.Equal("Thomas Hale\nDaniel Reed", AppRun.Find<Label>(algernon.View).ElementAt(1).Text);
-            run.Open("mnuToDo");
 
-            var rows = run.Rows(Pd, "select ContactId, Role from CastCrew order by ContactId");
-            Assert.Equal("ALGERNON; JACK", rows.Single(r => r["ContactId"] == "5002")["Role"]);
-            Assert.Equal("ALGERNON", rows.Single(r => r["ContactId"] == "5001")["Role"]);
-            Assert.Equal("Director", rows.Single(r => r["ContactId"] == "5006")["Role"]);
-        });
-    
+        [Fact]
+        public void CastCrewOfANewProductionStartsFromTheRolesAndKeepsANameAndACrewTitle()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro");
+                Directory.CreateDirectory(Path.Combine(run.Personal, "PLAY1"));
+                File.Copy(Path.Combine(run.Personal, "SAMP_EARNEST", "Script.sdb"), Path.Combine(run.Personal, "PLAY1", "Script.sdb"));
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:PLAY1");
+                run.Open("mnuCastCrew");
+                ListView list = AppRun.Find<ListView>(run.On<CastPage>()).First();
+                List<CastMember> members = ((IEnumerable<CastMember>)list.ItemsSource).ToList();
+                Assert.Equal(new[] { "ALGERNON", "GWENDOLEN", "JACK", "LADY BRACKNELL", "LANE", "Director", "Stage Manager" }, members.Select(m => m.Role));
+                run.TapView(AppRun.Find<Label>(AppRun.Cell<CastCell>(list, 0).View).First());
+                run.Choose("Thomas Hale");
+                run.TapView(AppRun.Find<Label>(AppRun.Cell<CastCell>(list, 5).View).ElementAt(1));
+                run.EnterText("Director; Producer");
+                run.Open("mnuToDo");
+
+                Assert.Equal(new[] { "5002 ALGERNON True", "-1 GWENDOLEN True", "-1 JACK True", "-1 LADY BRACKNELL True", "-1 LANE True", "-1 Director; Producer False", "-1 Stage Manager False" },
+                    run.Rows("PLAY1/Production.sdb", "select * from CastCrew order by id").Select(r => r["ContactId"] + " " + r["Role"] + " " + r["CastMember"]));
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void RoleSetupAssignsActorsToRolesAndEnsemblesAndCastCrewRoleFollows()
+        {
+            Fresh.Run(() => AppRun.Start("StagePro").Exec("SAMP_EARNEST/Script.sdb", "insert into Characters (Name, CharType) values ('SERVANTS', 'E')"));
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
+                run.Open("mnuEnsemble");
+                ListView roles = AppRun.Find<ListView>(run.On<EnsembleRolePage>()).First();
+                Assert.Equal("Ensemble", AppRun.Find<Label>(AppRun.GroupHeader<ViewCell>(roles, 1).View).Single().Text);
+                EnsembleCell algernon = (EnsembleCell)((ITemplatedItemsView<Cell>)roles).TemplatedItems.GetGroup(0)[0];
+                run.TapView(AppRun.Find<Label>(algernon.View).ElementAt(1));
+                run.Choose("Thomas Hale");
+                run.Tap(run.Button("OK", run.Popup()));
+                Assert.Equal("Thomas Hale\nDaniel Reed", AppRun.Find<Label>(algernon.View).ElementAt(1).Text);
+                EnsembleCell servants = (EnsembleCell)((ITemplatedItemsView<Cell>)roles).TemplatedItems.GetGroup(1)[0];
+                run.TapView(AppRun.Find<Label>(servants.View).ElementAt(1));
+                run.Choose("Peter Quinn");
+                run.Choose("Emily Stone");
+                run.Tap(run.Button("OK", run.Popup()));
+                run.Open("mnuToDo");
+
+                var rows = run.Rows(Pd, "select ContactId, Role from CastCrew").ToDictionary(r => r["ContactId"], r => r["Role"]);
+                Assert.Equal(new[] { "ALGERNON", "ALGERNON; JACK", "LANE; SERVANTS", "GWENDOLEN; SERVANTS", "Director" },
+                    new[] { rows["5001"], rows["5002"], rows["5003"], rows["5005"], rows["5006"] });
+                Assert.Equal("N", run.Rows(Pd, "select Value from Settings where Parameter = 'CastCrew_Posted'").Single()["Value"]);
+            }, sameHome: true);
+        }
+
         [Fact]
         public void ToDoListAddsEditsCompletesDeletesAndFiltersByAssignee() => Fresh.Run(() =>
         {
@@ -97,13 +135,15 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "Buy cucumbers and bread for the sandwiches.", "Book the rehearsal room for January." },
                 ((IEnumerable<ToDoItem>)list.ItemsSource).Select(t => t.Note).OrderByDescending(n => n));
 
+            // What the next sync sends: the items flagged in memory.
+            Assert.Equal(new[] { 1, 4 }, run.Ad.Performance.ToDoItems.Where(t => t.Posted == "N").Select(t => t.Id).OrderBy(i => i));
             var rows = run.Rows(Pd, "select * from ToDoItems order by id");
             Assert.Equal(new[] { "1", "3", "4" }, rows.Select(r => r["id"]));
             Assert.Equal(new[] { "Y", "N" }, new[] { rows[0]["Completed"], rows[0]["Posted"] });
             Assert.Equal(new[] { "Print the programmes.", "5006", "Sarah Bennett", System.DateTime.Today.ToString("yyyy-MM-dd"), "N", "N" },
                 new[] { rows[2]["Note"], rows[2]["ResponsibleId"], rows[2]["ResponsibleName"], rows[2]["RequiredDTime"], rows[2]["Completed"], rows[2]["Posted"] });
         });
-    
+
         [Fact]
         public void MeetingNotesAddsAMeetingAndANoteByGroupAndMailsTheNotesToTheCrew() => Fresh.Run(() =>
         {
@@ -132,7 +172,7 @@ namespace Theatre.Tests
             var note = run.Rows(Pd, "select * from MeetingNotes where MeetingNum = 2").Single();
             Assert.Equal(new[] { "Props", "Borrow a piano stool.", "N" }, new[] { note["Type"], note["Note"], note["Posted"] });
         });
-    
+
         [Fact]
         public void CalendarAddsEditsDeletesEventsAndAddsARecurringOne() => Fresh.Run(() =>
         {
@@ -164,7 +204,7 @@ namespace Theatre.Tests
             run.TapView(AppRun.Find<Theatre.CheckBox>(popup).Single(c => c.Text == " Wednesday"));
             run.Tap(run.Button("OK", popup));
 
-            run.Tap(AppRun.Find<Button>(cal).Single(b => b.ClassId == "2027-01-20"));
+            run.Tap(AppRun.Find<Button>(cal).Single(b => b.ClassId == "2027-01-23"));
             events.SelectedItem = ((IEnumerable<CalendarEvent>)events.ItemsSource).Single();
             run.Idle();
             run.Tap(run.Button("Delete", run.Popup()));
@@ -177,9 +217,11 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "Photo call 01/05/2027 N", "Line run 01/18/2027 N", "Line run 01/20/2027 N", "Line run 01/25/2027 N", "Line run 01/27/2027 N" },
                 added.Select(r => r["EvtText"] + " " + r["EvtDate"] + " " + r["Posted"]));
             Assert.True(added.All(r => r["ProductionId"] == "SAMP_EARNEST"));
-            Assert.Equal("Y", added[2]["Deleted"]);
+            Assert.Equal("Set build Y N", string.Join(" ", rows.Where(r => r["Id"] == "5").Select(r => r["EvtText"] + " " + r["Deleted"] + " " + r["Posted"])));
+            // What the next sync sends: the events flagged in memory.
+            Assert.Equal(new[] { 1, 5 }, run.Ad.Master.CalendarEvents.Where(e => e.Posted == "N" && e.Id > 0).Select(e => e.Id).OrderBy(i => i));
         });
-    
+
         [Fact]
         public void CommunicationsMailsTextsAndCallsTheChosenPeople() => Fresh.Run(() =>
         {
@@ -222,7 +264,7 @@ namespace Theatre.Tests
                 Assert.DoesNotContain(AppRun.Find<Button>(run.Current), b => b.Text == "ADD EVENT");
             }, sameHome: true);
         }
-    
+
         [Fact]
         public void PropsAddsEditsOnThePhonePageAddsManyAndFilters() => Fresh.Run(() =>
         {
@@ -262,7 +304,7 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "SR Table", "W", "1" }, new[] { rows[6]["HomeLocation"], rows[6]["Get"], rows[6]["Quantity"] });
             Assert.Equal("3", rows[7]["Quantity"]);
         });
-    
+
         [Fact]
         public void PropsPhonePageClosedWhileEditingSavesTheChangeAndUnchangedCancels() => Fresh.Run(() =>
         {
@@ -281,7 +323,7 @@ namespace Theatre.Tests
 
             Assert.Equal(new[] { "5 Scones" }, run.Rows(Pd, "select * from Props where Posted = 'N'").Select(r => r["Id"] + " " + r["Name"]));
         });
-    
+
         [Fact]
         public void ContactsSearchesAddsEditsAndMailsTextsCallsOne() => Fresh.Run(() =>
         {
@@ -333,7 +375,7 @@ namespace Theatre.Tests
             run.Answer("Yes");
             run.On<ProductionTasksPage>();
         });
-    
+
         [Fact]
         public void CustomizeOptionsEditsEachListAndSavesItToOptions() => Fresh.Run(() =>
         {
@@ -387,6 +429,32 @@ namespace Theatre.Tests
             Assert.Equal("GO:-GO!", options("CueGo"));
             Assert.Equal("N", run.Rows(Md, "select Value from Settings where Parameter = 'Options_Posted'").Single()["Value"]);
             Assert.Equal(new[] { "General", "Costumes", "Lights", "Props", "Sound", "Scenery", "Publicity" }, run.Ad.Master.MeetingCategories.Select(m => m.NoteType));
+        });
+
+        [Fact]
+        public void OnATabletPickingAnotherPropOrContactSavesTheOpenEdit() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuProps");
+            ListView props = AppRun.Find<ListView>(run.On<PropsPage>()).Single(l => l.IsGroupingEnabled);
+            props.SelectedItem = run.Ad.Performance.Props.Single(p => p.Name == "Gloves");
+            run.Idle();
+            run.Tap("Edit");
+            AppRun.Find<Entry>(run.On<PropsPage>()).First().Text = "White gloves";
+            props.SelectedItem = run.Ad.Performance.Props.Single(p => p.Name == "Muffins");
+            run.Idle();
+
+            run.Open("mnuContacts");
+            ListView contacts = AppRun.Find<ListView>(run.On<ContactsPage>()).Single(l => l.IsGroupingEnabled);
+            contacts.SelectedItem = run.Ad.Master.Contacts.Single(c => c.LastName == "Lowe");
+            run.Idle();
+            run.Tap("Edit");
+            AppRun.Find<Entry>(run.Current).ElementAt(3).Text = "555-0177";
+            contacts.SelectedItem = run.Ad.Master.Contacts.Single(c => c.LastName == "Hale");
+            run.Idle();
+
+            Assert.Equal("4 White gloves", string.Join(",", run.Rows(Pd, "select * from Props where Posted = 'N'").Select(r => r["Id"] + " " + r["Name"])));
+            Assert.Equal("5007 555-0177", string.Join(",", run.Rows(Md, "select * from Contacts where Posted = 'N'").Select(r => r["ContactId"] + " " + r["Phone"])));
         });
     }
 }
