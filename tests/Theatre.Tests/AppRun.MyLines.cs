@@ -65,28 +65,6 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// The rows of a query on a file of the app, opened read-only.
-        /// </summary>
-        public List<object[]> Rows(string file, string sql)
-        {
-            List<object[]> rows = new List<object[]>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(Personal, file) + ";Read Only=True"))
-            {
-                db.Open();
-                using (SqliteDataReader r = new SqliteCommand(sql, db).ExecuteReader())
-                {
-                    while (r.Read())
-                    {
-                        object[] row = new object[r.FieldCount];
-                        r.GetValues(row);
-                        rows.Add(row);
-                    }
-                }
-            }
-            return rows;
-        }
-
-        /// <summary>
         /// A script's ScriptData.txt as key and value.
         /// </summary>
         public Dictionary<string, string> ScriptData(string id)
@@ -116,15 +94,6 @@ namespace Theatre.Tests
             HybridWebView view = Web;
             ((IWebViewController)view).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, view.Source,
                 HybridWebView.NativeUrlPrefix + name + "/" + Uri.EscapeDataString(data)));
-            Idle();
-        }
-
-        /// <summary>
-        /// The device's back key, as the activity hands it to the main page.
-        /// </summary>
-        public void Back()
-        {
-            Screen.App.MainPage.SendBackButtonPressed();
             Idle();
         }
 

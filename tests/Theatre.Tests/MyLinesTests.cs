@@ -175,8 +175,8 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "1000 S Act 1 Scene 1", "2000 D Enter HAMLET.", "3000 HORATIO Words, words, words.", "3100 HAMLET A new line.",
                 "4000 HORATIO My lord [bows] 2?", "5000 HAMLET To be (pauses) or not to be 3." },
                 run.Rows("TEST1/Script.sdb", "select SequenceNum, replace(replace(Character, 'ACT_SCENE', 'S'), 'SD', 'D'), Line from Lines order by SequenceNum")
-                    .Select(r => string.Join(" ", r)));
-            Assert.Equal(new[] { "HAMLET", "HORATIO", "OPHELIA" }, run.Rows("TEST1/Script.sdb", "select Name from Characters order by Name").Select(r => r[0]));
+                    .Select(r => string.Join(" ", r.Values)));
+            Assert.Equal(new[] { "HAMLET", "HORATIO", "OPHELIA" }, run.Rows("TEST1/Script.sdb", "select Name from Characters order by Name").Select(r => r["Name"]));
         });
 
         [Fact]
@@ -194,7 +194,7 @@ namespace Theatre.Tests
                 AppRun.Find<Editor>(run.On<EditLinePage>()).First().Text = "Words, words, words.";
                 run.Back();
                 Assert.Contains("Changes affecting dialog are not allowed", run.Answer("OK"));
-                Assert.Equal("To be (pauses) or not to be 1.", run.Rows("ABC-100001-001/Script.sdb", "select Line from Lines where id = 3")[0][0]);
+                Assert.Equal("To be (pauses) or not to be 1.", run.Rows("ABC-100001-001/Script.sdb", "select Line from Lines where id = 3")[0]["Line"]);
             });
             Fresh.Run(() =>
             {
@@ -306,8 +306,8 @@ namespace Theatre.Tests
             Assert.Contains("Invalid chararacter ':' at position 4", run.Answer("OK"));
             run.EnterText("My Play 2.0");
             run.On<EditScriptPage>();
-            Assert.Equal("My Play 2.0", run.Rows("My Play 2.0/Script.sdb", "select Value from Settings where Parameter = 'Title'")[0][0]);
-            Assert.Equal(new object[] { "S", "Introduction" }, run.Rows("My Play 2.0/Script.sdb", "select LineType, Line from Lines")[0]);
+            Assert.Equal("My Play 2.0", run.Rows("My Play 2.0/Script.sdb", "select Value from Settings where Parameter = 'Title'")[0]["Value"]);
+            Assert.Equal(new[] { "S", "Introduction" }, run.Rows("My Play 2.0/Script.sdb", "select LineType, Line from Lines")[0].Values);
             Assert.False(Directory.Exists(Path.Combine(run.Personal, "Bad:Name")));
 
             run.Open("mnuScriptMaint");
