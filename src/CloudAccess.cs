@@ -359,7 +359,7 @@ namespace Theatre
             {
                 string sPath = Ad.scriptBasePath;
 
-                string filePath = sPath + "/Master.sdb";
+                string filePath = sPath + "/__Masters__/" + Ad.getSetting("UserID", "") + ".sdb";
                 WebAccess.SaveEncodedStringToFile(encFile, filePath);
 
                 Ad.Master.LoadMasterData(Ad.getSetting("UserID", ""));

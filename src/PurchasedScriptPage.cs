@@ -522,7 +522,7 @@ namespace Theatre
                     wa.SetupNewServiceCall("DownloadMasterDatabase", this);
                     wa.AddParam("UserID", Ad.getSetting("UserID", ""));
                     string metaStr = "";
-                    string masterFile = Ad.scriptBasePath + "/Master.sdb";
+                    string masterFile = Ad.scriptBasePath + "/__Masters__/" + Ad.getSetting("UserID", "") + ".sdb";
                     ShowActivity(true);
                     // The activity indicator wraps only the network post. If PostData throws, the
                     // catch block clears it instead.
@@ -589,7 +589,7 @@ namespace Theatre
                     wa.SetupNewServiceCall("UploadMasterDatabase", this);
                     wa.AddParam("UserID", Ad.getSetting("UserID", ""));
                     string metaStr = "";
-                    string scriptFile1 = Ad.scriptBasePath + "/Master.sdb";
+                    string scriptFile1 = Ad.scriptBasePath + "/__Masters__/" + Ad.getSetting("UserID", "") + ".sdb";
                     // The whole Master.sdb is encoded into one string parameter, so memory use
                     // grows with the file size. The logged length is the encoded size, not the
                     // byte count.
@@ -669,7 +669,7 @@ namespace Theatre
                 {
                     // Contact Ids are strings and cast ContactIds are converted with ToString
                     // before comparing. If several contacts share the Id, only the first is used.
-                    List<ContactInfo> cl = contacts.Where(x => (x.Id == cm.ContactId.ToString())).ToList();
+                    List<ContactInfo> cl = contacts.Where(x => (x.ContactId == cm.ContactId.ToString())).ToList();
                     if (cl.Count() > 0)
                     {
                         ContactInfo ct = cl[0];

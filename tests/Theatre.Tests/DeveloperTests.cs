@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xamarin.Forms;
+using Plugin.InAppBilling;
+using Plugin.InAppBilling.Abstractions;
+using Plugin.Messaging;
+using Xunit;
+
+namespace Theatre.Tests
+{
+    /// <summary>
+    /// The developer menu's jobs (a developer UserID from AppData.IsDeveloper's list): Test Pages,
+    /// Demo API Page and Misc Tasks' developer buttons.
+    /// </summary>
+    public class DeveloperTests
+    {
+        [Fact]
+        public void TestPagesInAppOptionsListDeleteTheInAppFileAndShowAndConsumeTheStoresPurchase() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("MyLines", false, "UserID:100001");
+            Assert.True(InAppPurchasing.IsPurchased());
+            run.Open("mnuPurchased");
+            CrossInAppBilling.Purchases.Add(new InAppBillingPurchase { ProductId = "full_version", PurchaseToken = "t1" });
+
+            string printed = run.Printed(() =>
+            {
+                run.Tap("Directory of root / Type In-App File");
+                run.Tap("Show products");
+                run.Tap("Show Current purchases");
+            });
+            Assert.Contains("File: sys.txt", printed);
+            Assert.Contains("in-app file contents: [Y]", printed);
+            Assert.Contains("ProductID: [full_version]", printed);
+
+            run.Tap("Delete In-App File");
+            Assert.False(File.Exists(Path.Combine(run.Personal, "sys.txt")));
+            Assert.False(InAppPurchasing.IsPurchased());
+            Assert.Equal('Y', run.Ad.IsDemoMode);
+            run.Tap("Remove Purchase - Android");
+            Assert.Empty(CrossInAppBilling.Purchases);
+        });
+
+        [Fact]
+        public void TestPagesBlankTheUserIdRemakeTheSampleConvertLegacyFilesAndDeleteTheSettings() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("MyLines", false, "UserID:100001");
+            string sample = Path.Combine(run.Personal, "SAMP_EARNEST");
+            File.Copy(Path.Combine(sample, "Script.sdb"), Path.Combine(run.Personal, "Hamlet.sdb"));
+            Directory.Delete(sample, true);
+            run.Open("mnuPurchased");
+
+            run.Tap("Make Sample Script");
+            Assert.True(File.Exists(Path.Combine(sample, "Script.sdb")));
+            run.Tap("Convert Legacy Android Files");
+            Assert.True(File.Exists(Path.Combine(run.Personal, "Hamlet", "Script.sdb")));
+            run.Tap("Set UserID to Blank");
+            Assert.Equal("", run.Settings()["UserID"]);
+            Assert.False(run.Ad.IsDeveloper());
+            run.Tap("Delete App Settings");
+            Assert.False(File.Exists(Path.Combine(run.Personal, "AppSettings.txt")));
+        });
+
+        [Fact]
+        public void TestPagesSendATextAndCallAndHideAndShowLearnScript() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuPurchased");
+            run.Tap("Test Text message");
+            run.Tap("Test Phone call");
+            Assert.Equal(new object[] { "SMS to 555-010-0100: Message From Director's Cut", "Call 555-010-0199 (Alex Land Line)" }, CrossMessaging.Sent);
+
+            run.Tap("Hide Script Learn");
+            Assert.DoesNotContain("Learn Script", run.MenuNames());
+            run.Tap("Show Script Learn");
+            Assert.Equal("Learn Script", run.MenuNames()[run.MenuNames().IndexOf("General") - 1]);
+        });
+
+        [Fact]
+        public void TestPagesUploadTheMasterDatabaseAndDownloadTheServicesCopyIntoTheLoadedMaster()
+        {
+            using (ServiceRun.Start())
+                Fresh.Run(() =>
+                {
+                    AppRun run = AppRun.Start("StagePro", false, ServiceRun.Current.Setting, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                    run.Open("mnuPurchased");
+                    run.Tap("Master.sdb --> Web");
+                    Assert.Equal("Alert: Upload / Master successfully uploaded [OK]", run.Answer("OK"));
+                    string stored = Path.Combine(ServiceRun.Current.Store, "masters", "100001.sdb");
+                    Assert.Equal("7", AppRun.Scalar(stored, "select count(*) from Contacts"));
+
+                    AppRun.Exec(stored, "delete from Contacts where FirstName = 'Daniel'");
+                    run.Tap("Web --> Master.sdb");
+                    Assert.Equal("Alert: Upload / Master successfully downloaded [OK]", run.Answer("OK"));
+                    Assert.Equal("6", AppRun.Scalar(Path.Combine(run.Personal, "__Masters__", "100001.sdb"), "select count(*) from Contacts"));
+                    Assert.Equal(6, run.Ad.Master.Contacts.Count);
+                });
+        }
+
+        [Fact]
+        public void TestPagesPublishTheScriptToTheCastsMyLinesUsersWhoThenDownloadIt()
+        {
+            using (ServiceRun.Start())
+            {
+                Fresh.Run(() =>
+                {
+                    AppRun run = AppRun.Start("StagePro", true, ServiceRun.Current.Setting, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                    run.Open("mnuContacts");
+                    ListView contacts = AppRun.Find<ListView>(run.Current).First();
+                    contacts.SelectedItem = run.Ad.Master.Contacts.Single(c => c.FirstName == "Daniel");
+                    run.Tap("Edit");
+                    AppRun.Find<Entry>(run.Current).Single(e => e.Keyboard == Keyboard.Numeric).Text = "200001";
+                    run.Tap("Done");
+
+                    run.Open("mnuPurchased");
+                    run.Tap("'Publish' Sript");
+                    Assert.Equal("Alert: Upload / Script successfully uploaded [OK]", run.Answer("OK"));
+                });
+                Fresh.Run(() =>
+                {
+                    AppRun run = AppRun.Start("MyLines", false, ServiceRun.Current.Setting, "UserID:200001");
+                    ScriptInfo script = Assert.Single(run.DownloadList(out ListView list));
+                    Assert.Equal(("SAMP_EARNEST", "The Importance of Being Earnest", "100001"), (script.ID, script.Name, script.OwnerId));
+                    list.SelectedItem = script;
+                    run.Tap("Download");
+                    run.Answer("OK");
+                    Assert.Contains("Script Downloaded and Selected", run.Answer("OK"));
+                    run.Until(() => run.Current is ViewPage);
+                    Assert.Equal(7, run.Ad.Performance.Cast.Count);
+                });
+            }
+        }
+    }
+}
