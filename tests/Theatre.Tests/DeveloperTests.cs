@@ -130,5 +130,92 @@ namespace Theatre.Tests
                 });
             }
         }
+
+        [Fact]
+        public void DemoApiClearsTheScriptAndMasterFoldersSetsUpTheSampleAgainAndClearsTheDeviceId() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "UserID:100001");
+            string sample = Path.Combine(run.Personal, "SAMP_EARNEST"), masters = Path.Combine(run.Personal, "__Masters__");
+            run.Open("mnuDemoAPI");
+            run.Tap("Clear Script Folders");
+            Assert.Contains("clear SCRIPT folders", run.Answer("Yes"));
+            Assert.False(Directory.Exists(sample));
+            Assert.True(File.Exists(Path.Combine(masters, "100001.sdb")));
+
+            run.Tap("Setup Sample Data");
+            Assert.True(File.Exists(Path.Combine(sample, "Production.sdb")));
+            run.Tap("Clear Master Folder");
+            Assert.Contains("clear MASTER folder", run.Answer("Yes"));
+            Assert.False(Directory.Exists(masters));
+            Assert.True(Directory.Exists(sample));
+
+            Assert.NotEqual("", run.Settings()["AppID"]);
+            run.Tap("Clear Persistant Device ID");
+            Assert.Equal("", run.Settings()["AppID"]);
+            Assert.Contains(AppRun.Find<Label>(run.Current), l => l.Text == "Device Id: N/A");
+        });
+
+        [Fact]
+        public void DemoApiEncryptLinesStoresTheLinesEncryptedAndTheScriptStillReadsTheSame()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("MyLines", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                string sdb = Path.Combine(run.Personal, "SAMP_EARNEST", "Script.sdb");
+                File.WriteAllLines(Path.Combine(run.Home, "lines.txt"), run.Ad.script.lines.Select(l => l.Line));
+                string first = AppRun.Scalar(sdb, "select Line from Lines where LineType = 'L' order by SequenceNum");
+                run.Open("mnuDemoAPI");
+                run.Tap("Encrypt Lines");
+
+                Assert.Equal("1", AppRun.Scalar(sdb, "select Value from Settings where Parameter = 'ProtectLevel'"));
+                string stored = AppRun.Scalar(sdb, "select Line from Lines where LineType = 'L' order by SequenceNum");
+                Assert.NotEqual(first, stored);
+                Assert.Equal(first, Utils.DecryptString(stored));
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("MyLines");
+                Assert.Equal("SAMP_EARNEST", run.Ad.scriptID);
+                Assert.Equal(File.ReadAllLines(Path.Combine(run.Home, "lines.txt")), run.Ad.script.lines.Select(l => l.Line));
+            }, sameHome: true);
+        }
+
+        [Fact]
+        public void DemoApiPopupsShowWhatWasEnteredOrChosenAndTheRightMenuAndLeavePageOptions() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("MyLines", false, "UserID:100001");
+            run.Open("mnuDemoAPI");
+            DemoRightMenuPage page = run.On<DemoRightMenuPage>();
+            Func<string> result = () => AppRun.Find<Label>(page).First().Text;
+            run.Tap("Prompt Single Line");
+            run.EnterText("Exit, pursued by a bear");
+            Assert.Equal("Result: Entered Line: Exit, pursued by a bear", result());
+            run.Tap("Prompt Line & Validate");
+            run.EnterText(" ");
+            Assert.Equal("Alert: Edit / Value must be entered [OK]", run.Answer("OK"));
+            run.Tap(run.Button("Cancel", run.Popup()));
+            Assert.Equal("Result: Cancel Pressed", result());
+            run.Tap("Prompt Selection List");
+            run.Choose("Item 3");
+            Assert.Equal("Result: Single Select: Item 3", result());
+            run.Tap("Prompt Multi Selection List");
+            run.Choose("Item 0");
+            run.Choose("Item 1");
+            run.Tap(run.Button("OK", run.Popup()));
+            Assert.Equal("Result: Multi Select: Item 1, Item 2, Item 4, Item 6, Item 8", result());
+            run.Tap("User Defined Popup");
+            AppRun.Find<Entry>(run.Popup()).First().Text = "Lady Bracknell";
+            run.Tap(run.Button("OK", run.Popup()));
+            Assert.Equal("Result: OK Pressed from Popup: Lady Bracknell", result());
+
+            SelectableItem m1 = AppRun.Find<ListView>(page).Select(l => l.ItemsSource).OfType<System.Collections.Generic.IEnumerable<SelectableItem>>().SelectMany(i => i).Single(i => i.Id == "M1");
+            Assert.Equal("Set option 1 On", m1.Title);
+            run.RightMenu("M1");
+            Assert.Equal("Set option 1 Off", m1.Title);
+            run.Tap("OK to Exit Page");
+            run.Open("mnuAbout");
+            Assert.Equal("Alert: Exit Check / Cannot leave page [OK]", run.Answer("OK"));
+            Assert.Same(page, run.Current);
+        });
     }
 }
