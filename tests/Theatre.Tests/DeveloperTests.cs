@@ -217,5 +217,129 @@ namespace Theatre.Tests
             Assert.Equal("Alert: Exit Check / Cannot leave page [OK]", run.Answer("OK"));
             Assert.Same(page, run.Current);
         });
+
+        [Fact]
+        public void MiscTasksChangeServiceUrlSavesItAndTheNextCallDownloadsTheMasterFromThere()
+        {
+            using (ServiceRun.Start())
+                Fresh.Run(() =>
+                {
+                    AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                    string stored = Path.Combine(ServiceRun.Current.Store, "masters", "100001.sdb");
+                    Directory.CreateDirectory(Path.GetDirectoryName(stored));
+                    File.Copy(Path.Combine(run.Personal, "__Masters__", "100001.sdb"), stored);
+                    AppRun.Exec(stored, "delete from Contacts where FirstName = 'Daniel'");
+                    run.Open("mnuProdTasks");
+
+                    run.Tap("Change Service URL - http://www.script-service.example/ML_Service.svc/");
+                    run.EnterText(ServiceRun.Current.BaseUrl);
+                    Assert.Equal(ServiceRun.Current.BaseUrl, run.Settings()["LocalServiceUrl"]);
+                    run.Button("Change Service URL - " + ServiceRun.Current.BaseUrl);
+                    run.Tap("Download Master.Sdb");
+                    Assert.Contains("download Master.Sdb", run.Answer("Yes"));
+                    Assert.Equal("Alert: Cloud / Files successfully downloaded [OK]", run.Answer("OK"));
+                    Assert.Equal("6", AppRun.Scalar(Path.Combine(run.Personal, "__Masters__", "100001.sdb"), "select count(*) from Contacts"));
+                    Assert.Equal(6, run.Ad.Master.Contacts.Count);
+                });
+        }
+
+        [Fact]
+        public void MiscTasksUploadAllDataSendsEveryScriptFolderAndTheSettings()
+        {
+            using (ServiceRun.Start())
+                Fresh.Run(() =>
+                {
+                    AppRun run = AppRun.Start("StagePro", false, ServiceRun.Current.Setting, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                    run.Open("mnuProdTasks");
+                    run.Tap("Upload All Data to Cloud");
+                    run.Answer("Yes");
+                    Assert.Equal("Alert: Cloud / Files successfully uploaded [OK]", run.Answer("OK"));
+                    string upload = Assert.Single(Directory.GetDirectories(Path.Combine(ServiceRun.Current.Store, "uploads", "100001")));
+                    foreach (string file in new[] { "AppSettings.txt", "SAMP_EARNEST/Script.sdb", "SAMP_EARNEST/Production.sdb", "SAMP_EARNEST/Act_1.Png", "__Masters__/100001.sdb" })
+                        Assert.Equal(File.ReadAllBytes(Path.Combine(run.Personal, file)), File.ReadAllBytes(Path.Combine(upload, file)));
+                });
+        }
+
+        [Fact]
+        public void MiscTasksSaveAndRestoreTheProductionAndMasterFilesThroughTheDemoFolder() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+            string demo = Path.Combine(run.Personal, "__Demo__");
+            run.Open("mnuProdTasks");
+            run.Tap("Save Production To Device");
+            Assert.Contains("Copy Production to Demo Folder", run.Answer("Yes"));
+            Assert.Equal(new[] { "Act_1.Png", "Act_2.Png", "Act_3.Png", "Production.sdb", "Script.sdb" }, Directory.GetFiles(demo).Select(Path.GetFileName).OrderBy(f => f));
+            run.Tap("Save Master To Device");
+            run.Answer("Yes");
+            Assert.True(File.Exists(Path.Combine(demo, "AppSettings.txt")));
+
+            AppRun.Exec(Path.Combine(demo, "Production.sdb"), "delete from CastCrew where Role = 'LANE'");
+            File.AppendAllText(Path.Combine(demo, "AppSettings.txt"), "\nColorScheme:Night");
+            run.Tap("Restore Production from Device");
+            Assert.Contains("Copy Demo Folder to Production Data", run.Answer("Yes"));
+            Assert.Equal(6, run.Ad.Performance.Cast.Count);
+            run.Tap("Restore Master from  Device");
+            run.Answer("Yes");
+            Assert.Equal("Night", run.Settings()["ColorScheme"]);
+        });
+
+        [Fact]
+        public void MiscTasksChangeExpirationSettingsSavesTheAppAndProductionDates() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+            run.Open("mnuProdTasks");
+            run.Tap("Change Expiration Settings");
+            Entry[] dates = AppRun.Find<Entry>(run.Popup()).ToArray();
+            Assert.Equal(new[] { "2000-01-01", "2000-01-01", "2001-01-01" }, dates.Take(3).Select(e => e.Text));
+            dates[0].Text = "2031-01-31";
+            dates[1].Text = "2030-06-01";
+            dates[2].Text = "2030-12-31";
+            dates[3].Text = "2030-06-02";
+            run.Tap(run.Button("Save", run.Popup()));
+
+            Assert.Equal(("2031-01-31", "2030-06-01"), (run.Settings()["SubscriptionExpiration"], run.Settings()["LastCloudCheck"]));
+            string production = Path.Combine(run.Personal, "SAMP_EARNEST", "Production.sdb");
+            Assert.Equal("2030-12-31", AppRun.Scalar(production, "select Value from Settings where Parameter = 'Expiration'"));
+            Assert.Equal("2030-06-02", AppRun.Scalar(production, "select Value from Settings where Parameter = 'LastExpirationCheck'"));
+            Assert.Equal("2030-12-31", run.Ad.Performance.ProductionExpiration);
+        });
+
+        [Fact]
+        public void MiscTasksCopyALegacyScriptsPrivateNotesIntoTheProduction() => Fresh.Run(() =>
+        {
+            AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+            AppRun.Exec(Path.Combine(run.Personal, "SAMP_EARNEST", "Script.sdb"), "alter table Lines add column PrivateNotes; update Lines set PrivateNotes = 'Cross down left' where id = 3; update Lines set PrivateNotes = '' where id = 4");
+            run.Open("mnuProdTasks");
+            run.Tap("Private: Script --> Production");
+            run.Answer("OK");
+            Assert.Equal(new object[] { 3L, "Cross down left", "N", "100001" }, Assert.Single(run.Rows("SAMP_EARNEST/Production.sdb", "select LineId, PrivateNote, Posted, CreatedById from PrivateScriptNotes")));
+        });
+
+        [Fact]
+        public void MiscTasksChangeTheColourSchemeToOneReadFromItsFileAndSaveTheSchemes()
+        {
+            Fresh.Run(() =>
+            {
+                Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents"));
+                File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", "ColorSchemes.txt"), "Night=TextBackground:10,10,40;MenuText:200,200,0\n");
+                AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
+                run.Open("mnuProdTasks");
+                run.Tap("Change Color Schemes");
+                run.Choose("Night");
+                Assert.Equal("Night", run.Settings()["ColorScheme"]);
+                Assert.Equal(Color.FromRgb(10, 10, 40), App.TextBackground);
+                run.Tap("Save Color Schemes");
+                string[] saved = File.ReadAllLines(Path.Combine(run.Personal, "ColorSchemes.txt"));
+                Assert.Equal(2, saved.Length);
+                Assert.StartsWith("Night=TextBackground:10,10,40;NavTint:", saved[1]);
+                Assert.Contains(";MenuText:200,200,0;", saved[1]);
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro");
+                Assert.Equal("Night", run.Ad.Colors.SchemeName);
+                Assert.Equal(Color.FromRgb(10, 10, 40), App.TextBackground);
+            }, sameHome: true);
+        }
     }
 }
