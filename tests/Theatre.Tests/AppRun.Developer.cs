@@ -27,11 +27,12 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// Runs SQL on a SQLite file, as a tester changes data outside the app.
+        /// Runs SQL on a SQLite file (new or existing; a relative path is under HOME/Documents), as a
+        /// tester changes data outside the app.
         /// </summary>
         public static void Exec(string path, string sql)
         {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + path))
+            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", path)))
             {
                 db.Open();
                 new SqliteCommand(sql, db).ExecuteNonQuery();

@@ -47,18 +47,6 @@ namespace Theatre.Tests
             }
         }
 
-        /// <summary>
-        /// Runs SQL on a new or existing SQLite file under HOME/Documents.
-        /// </summary>
-        public static void MakeDb(string file, string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", file)))
-            {
-                db.Open();
-                Sql(db, sql);
-            }
-        }
-
         static void Sql(SqliteConnection db, string sql)
         {
             new SqliteCommand(sql, db).ExecuteNonQuery();

@@ -41,22 +41,6 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// Changes a .sdb under the app's files folder, as a test that makes its own production does.
-        /// </summary>
-        public void Exec(string sdb, string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + Path.Combine(Personal, sdb)))
-            {
-                db.Open();
-                using (SqliteCommand cmd = db.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    cmd.ExecuteNonQuery();
-                }
-            }
-        }
-
-        /// <summary>
         /// The cell a list shows for its row, made from the list's template as its renderer makes it.
         /// </summary>
         public static T Cell<T>(ListView list, int row) where T : Cell

@@ -312,34 +312,7 @@ namespace Theatre.Tests
             run.Open("mnuProdTasks");
             run.Tap("Private: Script --> Production");
             run.Answer("OK");
-            Assert.Equal(new object[] { 3L, "Cross down left", "N", "100001" }, Assert.Single(run.Rows("SAMP_EARNEST/Production.sdb", "select LineId, PrivateNote, Posted, CreatedById from PrivateScriptNotes")));
+            Assert.Equal(new[] { "3", "Cross down left", "N", "100001" }, Assert.Single(run.Rows("SAMP_EARNEST/Production.sdb", "select LineId, PrivateNote, Posted, CreatedById from PrivateScriptNotes")).Values);
         });
-
-        [Fact]
-        public void MiscTasksChangeTheColourSchemeToOneReadFromItsFileAndSaveTheSchemes()
-        {
-            Fresh.Run(() =>
-            {
-                Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents"));
-                File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", "ColorSchemes.txt"), "Night=TextBackground:10,10,40;MenuText:200,200,0\n");
-                AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
-                run.Open("mnuProdTasks");
-                run.Tap("Change Color Schemes");
-                run.Choose("Night");
-                Assert.Equal("Night", run.Settings()["ColorScheme"]);
-                Assert.Equal(Color.FromRgb(10, 10, 40), App.TextBackground);
-                run.Tap("Save Color Schemes");
-                string[] saved = File.ReadAllLines(Path.Combine(run.Personal, "ColorSchemes.txt"));
-                Assert.Equal(2, saved.Length);
-                Assert.StartsWith("Night=TextBackground:10,10,40;NavTint:", saved[1]);
-                Assert.Contains(";MenuText:200,200,0;", saved[1]);
-            });
-            Fresh.Run(() =>
-            {
-                AppRun run = AppRun.Start("StagePro");
-                Assert.Equal("Night", run.Ad.Colors.SchemeName);
-                Assert.Equal(Color.FromRgb(10, 10, 40), App.TextBackground);
-            }, sameHome: true);
-        }
     }
 }

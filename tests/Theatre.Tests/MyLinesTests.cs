@@ -185,7 +185,7 @@ namespace Theatre.Tests
             Fresh.Run(() =>
             {
                 AppRun.MakeScript("ABC-100001-001");
-                AppRun.MakeDb("ABC-100001-001/Production.sdb", "CREATE TABLE Settings(Parameter TEXT, Value TEXT); INSERT INTO Settings VALUES('Expiration','2099-12-31')");
+                AppRun.Exec("ABC-100001-001/Production.sdb", "CREATE TABLE Settings(Parameter TEXT, Value TEXT); INSERT INTO Settings VALUES('Expiration','2099-12-31')");
                 AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:ABC-100001-001", "LastCloudCheck:" + System.DateTime.Today.ToString("yyyy-MM-dd"));
                 run.Open("mnuEditScript");
                 Assert.Contains("restricted edits to only the stage directions", run.Answer("OK"));

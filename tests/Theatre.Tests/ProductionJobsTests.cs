@@ -81,7 +81,7 @@ namespace Theatre.Tests
         [Fact]
         public void RoleSetupAssignsActorsToRolesAndEnsemblesAndCastCrewRoleFollows()
         {
-            Fresh.Run(() => AppRun.Start("StagePro").Exec("SAMP_EARNEST/Script.sdb", "insert into Characters (Name, CharType) values ('SERVANTS', 'E')"));
+            Fresh.Run(() => { AppRun.Start("StagePro"); AppRun.Exec("SAMP_EARNEST/Script.sdb", "insert into Characters (Name, CharType) values ('SERVANTS', 'E')"); });
             Fresh.Run(() =>
             {
                 AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");

@@ -232,6 +232,7 @@ namespace Theatre.Tests
                 run.Tap("Learn Audio Settings");
                 run.On<AudioSettingsPage>();
             }, sameHome: true);
+            Fresh.Run(() => Assert.Equal("Night", AppRun.Start("StagePro").Ad.Colors.SchemeName), sameHome: true);
         }
 
         [Fact]
