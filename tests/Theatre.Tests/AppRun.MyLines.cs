@@ -75,11 +75,12 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// The page's JavaScript calls Native(name, data), as the web view's renderer passes it on.
+        /// The page's JavaScript calls Native(name, data) (in the page's last web view unless one is
+        /// given), as the web view's renderer passes it on.
         /// </summary>
-        public void Native(string name, string data)
+        public void Native(string name, string data, HybridWebView view = null)
         {
-            HybridWebView view = Web;
+            view = view ?? Web;
             ((IWebViewController)view).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, view.Source,
                 HybridWebView.NativeUrlPrefix + name + "/" + Uri.EscapeDataString(data)));
             Idle();
@@ -91,12 +92,6 @@ namespace Theatre.Tests
         public bool Shows(string buttonText)
         {
             return Find<Button>(Current).Any(b => b.IsEnabled && string.Equals(b.Text, buttonText, StringComparison.OrdinalIgnoreCase));
-        }
-
-        public void Check(CheckBox box)
-        {
-            box.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(box);
-            Idle();
         }
 
         /// <summary>

@@ -41,19 +41,12 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// The cell a list shows for its row, made from the list's template as its renderer makes it.
+        /// The cell a list shows for its row (for a grouped list, a group's header), made from the
+        /// list's template as its renderer makes it.
         /// </summary>
         public static T Cell<T>(ListView list, int row) where T : Cell
         {
             return (T)((ITemplatedItemsView<Cell>)list).TemplatedItems[row];
-        }
-
-        /// <summary>
-        /// The header cell of a grouped list's group, made as its renderer makes it.
-        /// </summary>
-        public static T GroupHeader<T>(ListView list, int group) where T : Cell
-        {
-            return (T)((ITemplatedItemsView<Cell>)list).TemplatedItems[group];
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace Theatre.Tests
             AppRun.Find<Slider>(page).ElementAt(1).Value = 20;
             AppRun.Find<Picker>(page).ElementAt(0).SelectedIndex = 0;
             AppRun.Find<Picker>(page).ElementAt(1).SelectedIndex = 1;
-            run.Check(AppRun.Find<CheckBox>(page).Last());
+            run.TapView(AppRun.Find<CheckBox>(page).Last());
             run.Back();
 
             Dictionary<string, string> data = run.ScriptData("TEST1");
@@ -134,8 +134,8 @@ namespace Theatre.Tests
             run.RightMenu("CAS");
             AudioSettingsPage page = run.On<AudioSettingsPage>();
             run.Tap("TTS");
-            run.Check(AppRun.Find<CheckBox>(page).First());
-            run.Check(AppRun.Find<CheckBox>(page).Last());
+            run.TapView(AppRun.Find<CheckBox>(page).First());
+            run.TapView(AppRun.Find<CheckBox>(page).Last());
             AppRun.Find<Slider>(page).First().Value = 200;
             run.Back();
 

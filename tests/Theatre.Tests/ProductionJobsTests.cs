@@ -87,7 +87,7 @@ namespace Theatre.Tests
                 AppRun run = AppRun.Start("StagePro", false, "CurrentScriptID:SAMP_EARNEST");
                 run.Open("mnuEnsemble");
                 ListView roles = AppRun.Find<ListView>(run.On<EnsembleRolePage>()).First();
-                Assert.Equal("Ensemble", AppRun.Find<Label>(AppRun.GroupHeader<ViewCell>(roles, 1).View).Single().Text);
+                Assert.Equal("Ensemble", AppRun.Find<Label>(AppRun.Cell<ViewCell>(roles, 1).View).Single().Text);
                 EnsembleCell algernon = (EnsembleCell)((ITemplatedItemsView<Cell>)roles).TemplatedItems.GetGroup(0)[0];
                 run.TapView(AppRun.Find<Label>(algernon.View).ElementAt(1));
                 run.Choose("Thomas Hale");
@@ -153,7 +153,7 @@ namespace Theatre.Tests
             run.EnterText("Tech meeting");
             Assert.Equal("Meeting: Tech meeting", AppRun.Find<Label>(run.On<MeetingPage>()).First().Text);
             ListView notes = AppRun.Find<ListView>(run.Current).Single(l => l.IsGroupingEnabled);
-            run.Tap(AppRun.GroupHeader<ViewCell>(notes, 3).View.Descendants().OfType<Button>().Single());
+            run.Tap(AppRun.Cell<ViewCell>(notes, 3).View.Descendants().OfType<Button>().Single());
             View popup = run.Popup();
             Assert.Equal("Props", AppRun.Find<Label>(popup).ElementAt(1).Text);
             AppRun.Find<Editor>(popup).Single().Text = "Borrow a piano stool.";

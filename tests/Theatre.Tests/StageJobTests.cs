@@ -46,10 +46,10 @@ namespace Theatre.Tests
 
             run.Tap("Select Scene");
             run.Choose("Act 2 - Garden at the Manor House, Woolton");
-            Native(run, web, "_PageLoaded", "");
+            run.Native("_PageLoaded", "", web);
             Assert.Contains("function ChangeDialog(", ((HtmlWebViewSource)web.Source).Html);
             Assert.Equal(" ShowAndSelectLine('r_22',true)", js.Last());
-            Native(run, web, "RowHtmlPressed", "r_23");
+            run.Native("RowHtmlPressed", "r_23", web);
             run.Tap("Select Stage");
             run.Choose("Act_2.Png");
 
@@ -67,7 +67,7 @@ namespace Theatre.Tests
             ((IElementController)dialog).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
             ((IElementController)dialog).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
             run.Idle();
-            Native(run, web, "RowHtmlPressed", "r_24");
+            run.Native("RowHtmlPressed", "r_24", web);
 
             Assert.Contains("ShowAsBlocking('r_23', true)", js);
             Assert.Equal(new[] { "Act_2|Jack:501,400|N" }, Rows(run, "Production.sdb", "select Stage, Positions, Posted from Blocking where LineId = 24"));
@@ -88,7 +88,8 @@ namespace Theatre.Tests
             run.Open("mnuRehearsalNotes");
             run.RightMenu("NR");
             run.EnterText("Run-through Act 2");
-            Native(run, AppRun.Find<HybridWebView>(run.On<NotesPage>()).Single(), "RowHtmlPressed", "r_25");
+            run.On<NotesPage>();
+            run.Native("RowHtmlPressed", "r_25");
 
             run.Tap("Missed Line");
             Assert.Equal("Line was skipped.", AppRun.Find<Editor>(run.Popup()).Single().Text);
@@ -145,7 +146,7 @@ namespace Theatre.Tests
             HybridWebView web = AppRun.Find<HybridWebView>(run.On<CuesPage>()).Single();
             List<string> js = new List<string>();
             web.EvalRequested += (sender, e) => js.Add(e.Script);
-            Native(run, web, "RowHtmlPressed", "r_3");
+            run.Native("RowHtmlPressed", "r_3", web);
             CustomExtendedEditor line = AppRun.Find<CustomExtendedEditor>(run.Current).Single();
             Assert.Equal("I didn't think it polite to listen, sir.", line.Text);
 
@@ -189,7 +190,7 @@ namespace Theatre.Tests
             Fresh.Run(() =>
             {
                 AppRun run = AppRun.Start("StagePro");
-                Sql(Path.Combine(run.Personal, "__Masters__", "100001.sdb"),
+                AppRun.Exec(Path.Combine(run.Personal, "__Masters__", "100001.sdb"),
                     "update Contacts set MyLinesUserId = '200001' where ContactId in ('5002', '5007')");
             });
             Fresh.Run(() =>
@@ -241,7 +242,7 @@ namespace Theatre.Tests
             Fresh.Run(() =>
             {
                 AppRun run = AppRun.Start("StagePro", true);
-                Sql(Path.Combine(run.Personal, "SAMP_EARNEST", "Production.sdb"), "insert into Settings (Parameter, Value) values ('UserCapabilities', " +
+                AppRun.Exec(Path.Combine(run.Personal, "SAMP_EARNEST", "Production.sdb"), "insert into Settings (Parameter, Value) values ('UserCapabilities', " +
                     "'[{\"UserId\":\"100001\",\"EditAvatars\":\"R\"},{\"UserId\":\"200002\",\"EditAvatars\":\"N\",\"EditCues\":\"R\"}]')");
             });
             Fresh.Run(() =>
@@ -270,7 +271,7 @@ namespace Theatre.Tests
                 Directory.CreateDirectory(production);
                 foreach (string file in Directory.GetFiles(Path.Combine(run.Personal, "SAMP_EARNEST")))
                     File.Copy(file, Path.Combine(production, Path.GetFileName(file)));
-                Sql(Path.Combine(production, "Production.sdb"), "insert into Settings (Parameter, Value) values ('Expiration', '2020-06-30')");
+                AppRun.Exec(Path.Combine(production, "Production.sdb"), "insert into Settings (Parameter, Value) values ('Expiration', '2020-06-30')");
             });
             Fresh.Run(() =>
             {
@@ -296,7 +297,8 @@ namespace Theatre.Tests
                 scripts.SelectedItem = ((IEnumerable<AvailScriptInfo>)scripts.ItemsSource).Single(s => s.ID == "SAMP_EARNEST");
                 run.Answer("OK");
                 run.Open("mnuCues");
-                Native(run, AppRun.Find<HybridWebView>(run.On<CuesPage>()).Single(), "RowHtmlPressed", "r_1");
+                run.On<CuesPage>();
+                run.Native("RowHtmlPressed", "r_1");
                 Cell cue = ((ITemplatedItemsView<Cell>)AppRun.Find<ListView>(run.Current).Single(l => l.ItemsSource is List<TechCue>)).TemplatedItems[0];
                 Assert.All(AppRun.Find<Entry>(((ViewCell)cue).View), e => Assert.True(e.IsEnabled));
                 run.Open("mnuEditScript");
@@ -335,50 +337,12 @@ namespace Theatre.Tests
         }
 
         /// <summary>
-        /// A call from the page's script: Native(name, data).
-        /// </summary>
-        static void Native(AppRun run, HybridWebView view, string name, string data)
-        {
-            ((IWebViewController)view).SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, view.Source,
-                HybridWebView.NativeUrlPrefix + name + "/" + Uri.EscapeDataString(data)));
-            run.Idle();
-        }
-
-        /// <summary>
         /// The rows of a query on a file of the sample production (or the path given), each row's
         /// columns joined with '|'.
         /// </summary>
         static List<string> Rows(AppRun run, string file, string sql)
         {
-            string path = Path.IsPathRooted(file) ? file : Path.Combine(run.Personal, "SAMP_EARNEST", file);
-            List<string> rows = new List<string>();
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + path + ";Read Only=True"))
-            {
-                db.Open();
-                using (SqliteCommand cmd = db.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    using (SqliteDataReader reader = cmd.ExecuteReader())
-                    {
-                        while (reader.Read())
-                            rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => reader[i].ToString())));
-                    }
-                }
-            }
-            return rows;
-        }
-
-        static void Sql(string path, string sql)
-        {
-            using (SqliteConnection db = new SqliteConnection("Data Source=" + path))
-            {
-                db.Open();
-                using (SqliteCommand cmd = db.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    cmd.ExecuteNonQuery();
-                }
-            }
+            return run.Rows(Path.Combine("SAMP_EARNEST", file), sql).Select(r => string.Join("|", r.Values)).ToList();
         }
     }
 }
