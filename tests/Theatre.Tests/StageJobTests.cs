@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Android.Views;
-using Mono.Data.Sqlite;
 using Plugin.Messaging;
 using Xamarin.Forms;
 using Xunit;
