@@ -178,9 +178,11 @@ namespace Xamarin.Forms
             return new HeadlessStorage();
         }
 
+        /// <summary>
+        /// The app opens no links; the headless device has no browser to hand them to.
+        /// </summary>
         public void OpenUriAction(Uri uri)
         {
-            HostDevice.StartedActivities.Add(new global::Android.Content.Intent(global::Android.Content.Intent.ActionView).SetDataAndType(null, uri.ToString()));
         }
 
         public void QuitApplication()
