@@ -370,6 +370,7 @@ namespace Theatre
 
         void TestSendEmail()
         {
+            Messaging.SendEmail("Message From Director's Cut", "".Split(','), null, null, "Message From Director's Cut", false, "", this);
         }
 
         void TestSendText()

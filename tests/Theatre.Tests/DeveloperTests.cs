@@ -62,13 +62,15 @@ namespace Theatre.Tests
         });
 
         [Fact]
-        public void TestPagesSendATextAndCallAndHideAndShowLearnScript() => Fresh.Run(() =>
+        public void TestPagesSendAnEmailATextAndCallAndHideAndShowLearnScript() => Fresh.Run(() =>
         {
             AppRun run = AppRun.Start("StagePro", false, "UserID:100001", "CurrentScriptID:SAMP_EARNEST");
             run.Open("mnuPurchased");
+            run.Tap("Test Send Email");
             run.Tap("Test Text message");
             run.Tap("Test Phone call");
-            Assert.Equal(new object[] { "SMS to 555-010-0100: Message From Director's Cut", "Call 555-010-0199 (Alex Land Line)" }, CrossMessaging.Sent);
+            Assert.Equal("Message From Director's Cut", Assert.IsAssignableFrom<IEmailMessage>(CrossMessaging.Sent[0]).Subject);
+            Assert.Equal(new object[] { "SMS to 555-010-0100: Message From Director's Cut", "Call 555-010-0199 (Alex Land Line)" }, CrossMessaging.Sent.Skip(1));
 
             run.Tap("Hide Script Learn");
             Assert.DoesNotContain("Learn Script", run.MenuNames());
