@@ -233,7 +233,7 @@ namespace Theatre
 			return (recPath);
 		}
 
-		private void loadSettings()
+		public void loadSettings()
 		{
             LoadScriptUponStart = DeviceAppSettings.LoadScriptUponStart;
             
@@ -376,8 +376,8 @@ namespace Theatre
 
 			scriptTitle = scriptID;
 
-			appID = getSetting("AppID", "");
 			checkForNewInstallation();
+			appID = getSetting("AppID", "");
 			MoveMasterToFolderIfNeeded();
 
 			Hb = new HtmlBuilder();

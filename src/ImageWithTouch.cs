@@ -194,7 +194,7 @@ namespace Theatre
 
             foreach (AvatarInfo av in Avatars)
             {
-                if (av.CurY+av.CenterOffsetY >= StageYPos)
+                if ((Device.OS == TargetPlatform.Android ? av.CurY - av.CenterOffsetY : av.CurY + av.CenterOffsetY) >= StageYPos)
                 {
                     if (ret != "")
                         ret = ret + ";";

@@ -506,20 +506,24 @@ namespace Theatre
         //===========================================================================
         async private void CopyMasterToDemo()
         {
-            bool ans = await ConfirmAndCopy("Copy Master Data to Demo Folder?", "", "__Demo__", true, new string[] { "M*.sdb", "App*.txt" });
+            bool ans = await ConfirmAndCopy("Copy Master Data to Demo Folder?", "", "__Demo__", true, new string[] { "App*.txt" });
+            if (ans) File.Copy(Ad.Master.PathSDB, Ad.scriptBasePath + "/__Demo__/Master.sdb", true);
         }
         //===========================================================================
         async private void CopyDemoToMaster()
         {
             // emptyTarg is false here because the target is the script base path itself, so target
             // files that have no copy in the demo folder are left in place rather than deleted.
-            bool ans = await ConfirmAndCopy("Copy Demo Folder to Master Data?", "__Demo__", "", false, new string[] { "M*.sdb", "App*.txt" });
+            bool ans = await ConfirmAndCopy("Copy Demo Folder to Master Data?", "__Demo__", "", false, new string[] { "App*.txt" });
             if (ans)
             {
                 AppData ad = AppData.Instance;
                 MasterData md = ad.Master;
-                // Master data is reloaded for the current owner so the restored files take effect
-                // at once.
+                string demoMaster = ad.scriptBasePath + "/__Demo__/Master.sdb";
+                if (File.Exists(demoMaster)) File.Copy(demoMaster, md.PathSDB, true);
+                // Settings and master data are reloaded for the current owner so the restored
+                // files take effect at once, before anything saves the settings in memory.
+                ad.loadSettings();
                 md.LoadMasterData(md.OwnerID);
             }
         }

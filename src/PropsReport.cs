@@ -51,17 +51,17 @@ namespace Theatre
                     PropItem thisProp = Props[indx];
                     bool isAddnToList = false;
 
-                    // A prop matches when any selected category has a non-blank status; null
-                    // statuses would throw here.
-                    if (SelGet && thisProp.Get.Trim() != "")
+                    // A prop matches when any selected category is To Do or Finished ("W" or "C");
+                    // "N" and blank are n/a.
+                    if (SelGet && (thisProp.Get == "W" || thisProp.Get == "C"))
                     {
                         isAddnToList = true;
                     }
-                    if (SelBuy && thisProp.Buy.Trim() != "")
+                    if (SelBuy && (thisProp.Buy == "W" || thisProp.Buy == "C"))
                     {
                         isAddnToList = true;
                     }
-                    if (SelMake && thisProp.Make.Trim() != "")
+                    if (SelMake && (thisProp.Make == "W" || thisProp.Make == "C"))
                     {
                         isAddnToList = true;
                     }

@@ -239,7 +239,9 @@ namespace Theatre
                         ii.CharType = r["CharType"].ToString().Trim();
                         roles.Add(ii);
                     }
+                    r.Dispose();
                 }
+                closeScript();
             }
             catch (Exception ex)
             {

@@ -139,6 +139,7 @@ namespace Theatre.Tests
             AppRun run = AppRun.Start("StagePro", false, "UserID:100001");
             string sample = Path.Combine(run.Personal, "SAMP_EARNEST"), masters = Path.Combine(run.Personal, "__Masters__");
             run.Open("mnuDemoAPI");
+            Assert.Contains(AppRun.Find<Label>(run.Current), l => l.Text == "Device Id: [ " + run.Settings()["AppID"] + " ]");
             run.Tap("Clear Script Folders");
             Assert.Contains("clear SCRIPT folders", run.Answer("Yes"));
             Assert.False(Directory.Exists(sample));
@@ -276,13 +277,18 @@ namespace Theatre.Tests
             Assert.True(File.Exists(Path.Combine(demo, "AppSettings.txt")));
 
             AppRun.Exec(Path.Combine(demo, "Production.sdb"), "delete from CastCrew where Role = 'LANE'");
-            File.AppendAllText(Path.Combine(demo, "AppSettings.txt"), "\nColorScheme:Night");
+            AppRun.Exec(Path.Combine(run.Personal, "__Masters__", "100001.sdb"), "delete from Contacts");
+            run.Tap("Change Expiration Settings");
+            AppRun.Find<Entry>(run.Popup()).First().Text = "2031-01-31";
+            run.Tap(run.Button("Save", run.Popup()));
             run.Tap("Restore Production from Device");
             Assert.Contains("Copy Demo Folder to Production Data", run.Answer("Yes"));
             Assert.Equal(6, run.Ad.Performance.Cast.Count);
             run.Tap("Restore Master from  Device");
             run.Answer("Yes");
-            Assert.Equal("Night", run.Settings()["ColorScheme"]);
+            run.Open("mnuAbout");
+            Assert.False(run.Settings().ContainsKey("SubscriptionExpiration"));
+            Assert.Equal(7, run.Ad.Master.Contacts.Count);
         });
 
         [Fact]

@@ -155,6 +155,8 @@ namespace Theatre.Tests
             AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:TEST1");
             run.Open("mnuEditScript");
             run.On<EditScriptPage>();
+            run.Tap("Edit Roles");
+            run.EnterText("HAMLET\nHORATIO\nOPHELIA");
             run.TapInRow(run.Ad.script.lines[2], "Edit");
             EditLinePage page = run.On<EditLinePage>();
             AppRun.Find<Editor>(page).First().Text = "Words, words, words.";
@@ -169,8 +171,6 @@ namespace Theatre.Tests
             run.Tap("Delete");
             run.Answer("Yes");
             run.Back();
-            run.Tap("Edit Roles");
-            run.EnterText("HAMLET\nHORATIO\nOPHELIA");
 
             Assert.Equal(new[] { "1000 S Act 1 Scene 1", "2000 D Enter HAMLET.", "3000 HORATIO Words, words, words.", "3100 HAMLET A new line.",
                 "4000 HORATIO My lord [bows] 2?", "5000 HAMLET To be (pauses) or not to be 3." },

@@ -78,6 +78,8 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "HAND", "- 12 Cucumber sandwiches Hand SR Table To Do", "- 6 Muffins Hand SL Table To Do",
                 "- 1 Silver salver Hand SR Table Finished", "- 1 Tea-cake Hand SL Table To Do", "PERSONAL",
                 "- 1 Gloves Personal Actor To Do", "SET", "- 1 Tea set Set SL Table To Do" }, lines.SkipWhile(l => l != "HAND"));
+            run.Tick("Make");
+            Assert.Equal(new[] { "HAND", "- 1 Tea-cake Hand SL Table To Do" }, AppRun.PdfLines(run.Generate("Props")).Single().SkipWhile(l => l != "HAND"));
         });
 
         [Fact]

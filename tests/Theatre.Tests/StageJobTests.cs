@@ -38,6 +38,9 @@ namespace Theatre.Tests
         {
             AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
             DrawView stage = AttachStageRenderer();
+            // Nine labels take two home rows above the stage; only the one moved is on the stage.
+            run.Open("mnuAvatars");
+            AppRun.Find<Editor>(run.On<AvatarPage>()).First().Text = "Algy, Jack, Lane, LadyB, Gwen, Chasuble, Merriman, Cecily, Prism";
             run.Open("mnuBlocking");
             HybridWebView web = AppRun.Find<HybridWebView>(run.On<BlockingPage>()).Single();
             List<string> js = new List<string>();
