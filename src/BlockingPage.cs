@@ -165,6 +165,7 @@ namespace Theatre
                 SplitLineBtn.IsEnabled = false;
                 RemoveSplitBtn.IsEnabled = false;
                 MarkSplitBtn.IsEnabled = false;
+                SelectStageBtn.IsEnabled = false;
                 StageImage.IsReadOnly = true; 
                 foreach (View v1 in ButtonsLayout.Children)
                 {
@@ -1433,6 +1434,7 @@ namespace Theatre
 
             string sOut = fullHtml.ToString();
 
+            CheckToUpdateCurrentPositions();
             // The current line is cleared before the new HTML loads, so a click on a stale row
             // cannot save into a line from another scene.
             CurrentLine = null;
@@ -1566,6 +1568,8 @@ namespace Theatre
             if (lines.Length == 1)  //ignore split if it is end of line
                 return;
 
+            CheckToUpdateCurrentPositions();
+
             LineItem ln;
             LineItem ln2 = null;
             // Splitting a whole line works on that line. Splitting a segment works on its parent,
@@ -1627,6 +1631,7 @@ namespace Theatre
             // segments.
             ln.SegmentPositions = "";
             BuildBlockingFromSegments(ln);
+            Pd.PostUpdatedBlocking(ln.Blocking);
             SetupScene(Pd.CurrentBlockingScenePos, rowId);
         }
         /*
