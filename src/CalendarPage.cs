@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Xamarin.Forms;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Theatre
 {
@@ -608,7 +609,7 @@ namespace Theatre
                 EditDescrition.Text = evt.EvtText;
 
                 DateTime dt;
-                if (DateTime.TryParse(evt.EvtDate, out dt))
+                if (DateTime.TryParse(evt.EvtDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                 {
                     EditDateBegin.Date = dt;
                 }
