@@ -467,7 +467,7 @@ namespace Theatre
                     }
                     // Deleted members removed by RemoveCast are gone from CastList, so their
                     // contacts become available again.
-                    CastMember foundCM = CastList.Find(x => x.ContactId == iContId);
+                    CastMember foundCM = (iContId < 0) ? null : CastList.Find(x => x.ContactId == iContId);
 
                     if (foundCM == null || IncludeMember)
                     {
@@ -725,9 +725,10 @@ namespace Theatre
             bool action = await DisplayAlert("Reset", "Are you sure you want to remove the selected Cast/Crew?", "Yes", "No");
             if (action == true)
             {
-                // The save only happens if some member has DataChanged set. IsDeleted alone does
-                // not set that flag here.
+                // The save only happens if some member has DataChanged set, so it is set together
+                // with IsDeleted here.
                 SelectedCastMember.IsDeleted = true;
+                SelectedCastMember.DataChanged = true;
                 CheckToUpdateSDB();
                 CastList.Remove(SelectedCastMember);
                 SetCastListSource();
@@ -890,9 +891,15 @@ namespace Theatre
                     case "SEL_CONTACT":
                         // pop up selected result
                         string contactSelect = PopupSelId;
-                        // int.Parse throws on a non-numeric id. The contacts offered in
-                        // ChangeContactNameForMember exclude only empty ids.
-                        CastMemberToProcess.ContactId = int.Parse(contactSelect);
+                        // A non-numeric id becomes -1, which displays as unassigned. The contacts
+                        // offered in ChangeContactNameForMember exclude only empty ids.
+                        int iContactSel;
+                        if (!int.TryParse(contactSelect, out iContactSel))
+                        {
+                            iContactSel = -1;
+                        }
+                        CastMemberToProcess.ContactId = iContactSel;
+                        CastMemberToProcess.DataChanged = true;
                         break;
                 }
                 SelItems = null;
