@@ -382,6 +382,7 @@ namespace Theatre {
 
 			string userList = "";
 			string emailList = "";
+			bool uploaded = false;
 
 			// The script version is cleared before Script.sdb is read and encoded below.
 			ad.script.SetScriptVersion ("");
@@ -454,6 +455,7 @@ namespace Theatre {
 					if (posted == true) {
 						string res = wa.GetResultValue ("Result");
 						if (res == "OK") {
+							uploaded = true;
 							await this.DisplayAlert ("Upload", "Script successfully uploaded", "OK");
 						} else {
 							this.DisplayAlert ("Upload problems", res, "OK");
@@ -469,7 +471,7 @@ namespace Theatre {
 			}
 
 			//send emails
-			if (emailList != "") {
+			if (uploaded && emailList != "") {
 				string[] toList = emailList.Split (',');
 				Messaging.SendEmail ("Updated Script", toList, null, null, "The Script has been updated.  Please download the new version.", false, "", this);
 			}
