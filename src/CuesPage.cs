@@ -401,6 +401,7 @@ namespace Theatre {
 
 
     void SetupScene(int scenePos) {
+      CheckToUpdateCurrentLine();
       CurrentDisplayedScenePos = scenePos;
       Scene scene =  Sd.Scenes[scenePos];
       SceneLabel.Text = scene.Title;
@@ -537,6 +538,9 @@ namespace Theatre {
       }
 
       Pd.PostUpdatedCues(CurrentLineRec, CurrentCues);
+      CurrentCues.RemoveAll(tc => tc.Deleted == "Y");
+      CloneCues(CurrentCues, OrigCues);
+      CueDataOnLineHasChanged = false;
 
       Ad.Hb.FormatLineWithCues(CurrentLineRec, "CS", "html", null, null,
           out formattedTextLine, out formattedLineHtml);

@@ -166,6 +166,14 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "0|S-Warning|N", "17|S-StandBy|N", "40|S-Go|N" },
                 Rows(run, "Production.sdb", "select CharPos, CueLineId, Posted from Cues where LineId = 4 order by CharPos"));
             Assert.StartsWith("ChangeColumnHtml('r_3', 2, ", js.Last());
+
+            // A cue placed but not saved is saved when another scene is picked.
+            run.Native("RowHtmlPressed", "r_5", web);
+            line.WorkAroundCursorPos = 0;
+            run.Tap("Go");
+            run.Tap("Select Scene");
+            run.Choose("Act 2 - Garden at the Manor House, Woolton");
+            Assert.Equal(new[] { "0|S-Go|N" }, Rows(run, "Production.sdb", "select CharPos, CueLineId, Posted from Cues where LineId = 6"));
         });
 
         [Fact]
