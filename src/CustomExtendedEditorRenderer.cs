@@ -72,6 +72,7 @@ namespace Theatre
             }
             else
             {
+                cursorPos = Math.Min(cursorPos, ((EditText)Control).Text?.Length ?? 0);
                 ee.WorkAroundCursorPos = cursorPos;  // setting our workaround var
                 ((EditText)Control).SetSelection(cursorPos);
             }

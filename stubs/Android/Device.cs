@@ -236,6 +236,7 @@ namespace Android.Widget
         }
 
         public int SelectionStart { get; protected set; }
+        public string Text { get; set; } = "";
         public Android.Graphics.Color TextColor { get; private set; }
 
         public void SetTextColor(Android.Graphics.Color color)
