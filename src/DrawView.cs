@@ -48,6 +48,10 @@ namespace Theatre
         {
             BackgroundImagePath = di.ImagePath;
             CanvasBitmap = BitmapFactory.DecodeFile(BackgroundImagePath);
+            if (CanvasBitmap == null)
+            {
+                return;
+            }
             float rotationDegree = 0;
             // Once set, IsFlipped stays set for every later image, which is turned 180 degrees.
             if (IsFlipped)
@@ -102,7 +106,10 @@ namespace Theatre
                                                 ScalingFactor * (float)(di.X + di.Width - 1),
                                                 ScalingFactor * (float)(di.Y + di.Height - 1));
                     System.Console.WriteLine("\nStage Rect:  [ {0} ] scaling factor: {1} \n di: {2}\n",stageRect, ScalingFactor, di);
-                    canvas.DrawBitmap(CanvasBitmap, null, stageRect, null);
+                    if (CanvasBitmap != null)
+                    {
+                        canvas.DrawBitmap(CanvasBitmap, null, stageRect, null);
+                    }
                 }
             }
         }
