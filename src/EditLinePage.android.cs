@@ -402,12 +402,13 @@ namespace Theatre
 		}
 
 		/// <summary>
-		/// Builds a comma-separated label from the ticked roles, such as "A, B", and adds those
-		/// roles to CurLine.Characters.
+		/// Builds a comma-separated label from the ticked roles, such as "A, B", and sets
+		/// CurLine.Characters to those roles.
 		/// </summary>
 		void ChangeMultipleRoles()
 		{
 			string sp = "";
+			CurLine.Characters.Clear ();
 			foreach (SelectableItem si in SelItems) {
 				if (si.Selected) {
 					if (sp != "") {
