@@ -427,10 +427,8 @@ namespace Theatre
 			var voiceName = "";
 			if (languageName.Contains(" - "))
 			{
-				// Splitting on '-' rather than " - " means a language or voice name with a hyphen
-				// of its own is cut at that hyphen, so the lookup below may miss and fall back to
-				// English.
-				var splitLst = languageName.Split('-');
+				// Split on the first " - " only, so hyphens inside a language or voice name are kept.
+				var splitLst = languageName.Split(new[] { " - " }, 2, StringSplitOptions.None);
 
 				languageName = splitLst[0].Trim();
 				if (splitLst.Length > 1)
