@@ -5,10 +5,10 @@ namespace Theatre
 	public class EnhancedEditor : Editor
 	{
 		/// <summary>
-		/// One-way binding pushes the editor's cursor offset out to a bound view model; it starts
+		/// Two-way binding pushes the editor's cursor offset out to a bound view model; it starts
 		/// at 0.
 		/// </summary>
-		public static readonly BindableProperty CursorPosProperty = BindableProperty.Create<EnhancedEditor, int>(p => p.CursorPos, 0, BindingMode.OneWay);
+		public static readonly BindableProperty CursorPosProperty = BindableProperty.Create<EnhancedEditor, int>(p => p.CursorPos, 0, BindingMode.TwoWay);
 		public int WorkAroundCursorPos { get; set; }
 
 		public int CursorPos
