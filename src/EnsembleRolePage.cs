@@ -280,6 +280,12 @@ namespace Theatre
                         selActList.Add(parsedId);
                 }
             }
+            foreach (int actId in CurrentEditedEnsembleItem.Actors)
+            {
+                // Actors with no matching contact cannot appear in the picker, so they are kept.
+                if (!ActorSelItems.Exists(x => x.Id == actId.ToString()))
+                    selActList.Add(actId);
+            }
             selActList = selActList.OrderBy(actId => actId).ToList();
             
 
