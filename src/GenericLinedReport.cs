@@ -370,6 +370,8 @@ namespace Theatre
                 if (col.DataType == "S" && col.Width > 0)
                 {
                     pxt = new PdfFormattedParagraph();
+                    Sao.Font.Size = FontSizeLine;
+                    if (col.FontSize > 0) { Sao.Font.Size = col.FontSize; }
                     pxt.Blocks.Add(new PdfFormattedTextBlock(col.ValString, Sao.Font));
 
                     col.FormattedContent = new PdfFormattedContent();
