@@ -22,6 +22,8 @@ namespace Theatre
             // The native view is created only on first attach.
             if (e.OldElement == null)
                 SetNativeControl(new DrawView(Context));
+            if (e.NewElement != null)
+                UpdateDrawSettingsControl();
         }
 
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
