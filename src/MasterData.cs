@@ -5,6 +5,7 @@ using System.IO;
 using Mono.Data.Sqlite;
 using System.Data;
 using Newtonsoft.Json;
+using System.Globalization;
 
 namespace Theatre
 {
@@ -691,7 +692,7 @@ namespace Theatre
                     // The date is normalised to MM/dd/yyyy, and an unparsable date becomes "".
                     // EvtDateDTime is then parsed from that normalised text and keeps its default
                     // value when the date is "".
-                    if (DateTime.TryParse(reader["EvtDate"].ToString(), out dt))
+                    if (DateTime.TryParse(reader["EvtDate"].ToString(), CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
                     {
                         ce.EvtDate = dt.ToString("MM/dd/yyyy");
                     }
@@ -702,7 +703,7 @@ namespace Theatre
 
                     ce.BeginTime = reader["BeginTime"].ToString();
                     ce.EndTime = reader["EndTime"].ToString();
-                    DateTime.TryParse(ce.EvtDate, out ce.EvtDateDTime);
+                    DateTime.TryParse(ce.EvtDate, CultureInfo.InvariantCulture, DateTimeStyles.None, out ce.EvtDateDTime);
 
 
                     ce.ChangedDTime = reader["ChangedDTime"].ToString();
@@ -807,6 +808,7 @@ namespace Theatre
                 {
                     List<MasterOption> opts = JsonConvert.DeserializeObject<List<MasterOption>>(options);
                     var retVal = PostOptionUpdatesFromCloud(opts);
+                    if (!retVal) throw new Exception(DB_Error);
                 }
 
 
@@ -840,7 +842,7 @@ namespace Theatre
         /// <summary>
         /// Replaces the whole Options table, every setting type at once, with the downloaded rows.
         /// An empty list returns early and keeps the local options. Errors are logged into
-        /// DB_Error, but the method still returns true.
+        /// DB_Error, and the method then returns false.
         /// </summary>
         public bool PostOptionUpdatesFromCloud(List<MasterOption> updates)
         {
@@ -882,6 +884,7 @@ namespace Theatre
             {
                 DB_Error = ex.Message;
                 System.Console.WriteLine("Error: " + ex.Message);
+                returnValue = false;
             }
             return returnValue;
         }
