@@ -557,6 +557,7 @@ namespace Theatre {
 			}
 			else
 			{
+				if (IsRecording) RecordStopLine();
 				BtnPlayPause.Text = "Play";
 				BtnRecordStop.Text = "Record";
 				ShowButtons();

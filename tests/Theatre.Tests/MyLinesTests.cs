@@ -229,6 +229,12 @@ namespace Theatre.Tests
             run.Answer("Yes");
             Assert.False(File.Exists(file));
             Assert.False(run.Button("Play").IsEnabled);
+
+            // Recording on to the next line, and from the scene's last line, which stops there.
+            run.Tap("Record");
+            for (int i = 0; i < 3; i++)
+                run.Tap("Stop then record next line");
+            Assert.Equal(new[] { "000004", "000005", "000006" }, HostDevice.Recorded.Skip(1).Select(Path.GetFileNameWithoutExtension));
         });
 
         [Fact]
