@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -631,11 +632,11 @@ namespace Theatre
 
 			// A date that can't be parsed becomes DateTime.MinValue. A missing begin date
 			// therefore starts the range at the earliest possible date.
-			if (!DateTime.TryParse(ReportSettings.SignInDayBegin, out dtBegin))
+			if (!DateTime.TryParse(ReportSettings.SignInDayBegin, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtBegin))
 			{
 				dtBegin = new DateTime();
 			}
-			if (!DateTime.TryParse(ReportSettings.SignInDayEnd, out dtEnd))
+			if (!DateTime.TryParse(ReportSettings.SignInDayEnd, CultureInfo.InvariantCulture, DateTimeStyles.None, out dtEnd))
 			{
 				dtEnd = new DateTime();
 			}
@@ -884,11 +885,11 @@ namespace Theatre
 			DateTime dt;
 			dt = new DateTime();
 			// A date that fails to parse leaves its picker at whatever date it already had.
-			if (DateTime.TryParse( ReportSettings.SignInDayBegin, out dt))
+			if (DateTime.TryParse(ReportSettings.SignInDayBegin, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
 			{
 				DatePickSignInBegin.Date = dt;
 			}
-			if (DateTime.TryParse(ReportSettings.SignInDayEnd, out dt))
+			if (DateTime.TryParse(ReportSettings.SignInDayEnd, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
 			{
 				DatePickSignInEnd.Date = dt;
 			}
