@@ -146,6 +146,12 @@ namespace Theatre
 				}
 			}
 
+			if (ParallelDialog.Columns.Count > 0)
+			{
+				WriteScriptColumnsToPdf();
+				ParallelDialog.Columns.Clear();
+			}
+
 			// Forces last parallel block into doc. add going to a new page or calling "EndDOcument."
 			Rpt.Pages[Rpt.Pages.Count - 1].Graphics.CompressAndClose();
 			EndDocument();
@@ -563,10 +569,16 @@ namespace Theatre
 									isRowCompletelyDone = false;
 								}
 							}
+							else
+							{
+								height = 0;
+								isRowCompletelyDone = false;
+							}
 						}
 						else
 						{
 							CurPage.Graphics.DrawFormattedContent(lineCells[c].FormattedContent, pt(xpos), pt(CurY), pt(width), pt(height));
+							lineCells[c] = null;
 						}
 
 						maxHeight = Math.Max(maxHeight, height);
