@@ -25,9 +25,9 @@ namespace Theatre
             }
             set
             {
-                // This replaces the flag rather than adding to it. Assigning the value already
-                // held sets it to false, even if other fields changed earlier.
-                SettingsHaveChanged = (currentGroup != value);
+                // This only adds to the flag. Assigning the value already held leaves it as it
+                // was, so earlier changes stay pending.
+                SettingsHaveChanged = SettingsHaveChanged || (currentGroup != value);
                 currentGroup = value;
             }
         }
