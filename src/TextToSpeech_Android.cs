@@ -79,9 +79,14 @@ namespace Theatre
             }
             catch (Exception e)
             {
-                // Any failure is only logged, so the caller is not told and Recorder may be left
-                // non-null and unstarted.
+                // Any failure is only logged, so the caller is not told; the unstarted Recorder is
+                // released and cleared.
                 Console.WriteLine("Exception: [ {0} ]", e.Message.ToString());
+                if (Recorder != null)
+                {
+                    Recorder.Release();
+                    Recorder = null;
+                }
             }            
         }
 
@@ -120,6 +125,10 @@ namespace Theatre
             // loads fName.
             if (!IsPlaybackPaused)
             {
+                if (Player != null)
+                {
+                    Player.Release();
+                }
                 Player = new MediaPlayer();
                 Player.SetDataSource(AudioFilePath);
                 Player.Prepare();

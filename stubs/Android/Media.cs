@@ -93,6 +93,11 @@ namespace Android.Media
             outputFile = null;
             started = false;
         }
+
+        public void Release()
+        {
+            Reset();
+        }
     }
 
     public class MediaPlayer : Java.Lang.Object
@@ -140,6 +145,14 @@ namespace Android.Media
         }
 
         public void Stop()
+        {
+            run++;
+        }
+
+        /// <summary>
+        /// A released player stops, and its playback never completes.
+        /// </summary>
+        public void Release()
         {
             run++;
         }
