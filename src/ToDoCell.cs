@@ -67,8 +67,9 @@ namespace Theatre
                     DueDateLabel.Text = reqDate;
                 }
 
-                // The colour is never reset for other items, so a reused cell keeps this colour
-                // once it has been set.
+                // The colour is reset for every item, so a reused cell does not keep this colour
+                // from a previous item.
+                NoteLabel.TextColor = Color.Black;
                 if (ToDoPage.CurFilterType == 2 && item.Completed == "Y")
                 {
                     NoteLabel.TextColor = Color.FromRgb(0, 188, 188);
