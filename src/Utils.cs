@@ -122,7 +122,7 @@ namespace Theatre
 
             s = DateTime.Now.ToString("HH:mm:ss.fff") + " - " + s;
 
-            AppendLineToLogFile(s);
+            if (LogFileName != "") { AppendLineToLogFile(s); }
 
             Console.WriteLine(s);
         }
