@@ -253,9 +253,9 @@ namespace Theatre
 				}
 				if (sMsg != "")
 				{
-					// _basePage is set by SetupNewServiceCall; the alert is raised from the worker
-					// task.
-					_basePage.DisplayAlert("Error", sMsg, "OK");
+					// _basePage is set by SetupNewServiceCall; the alert is raised on the main
+					// thread.
+					Device.BeginInvokeOnMainThread(() => _basePage.DisplayAlert("Error", sMsg, "OK"));
 				}
 				return res;
 			});
