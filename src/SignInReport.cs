@@ -230,7 +230,7 @@ namespace Theatre
                     Slo.Y = pt(CurY);
                     // Unlike BeginTime, EvtDate is parsed without TryParse, so an unparsable date
                     // throws here.
-                    dt = DateTime.Parse(evt.EvtDate);
+                    dt = DateTime.Parse(evt.EvtDate, System.Globalization.CultureInfo.InvariantCulture);
                     outStr = dt.ToString("M/dd");
                     CurPage.Graphics.DrawString(outStr, Sao, Slo);
                     CurY += .180;
