@@ -949,9 +949,9 @@ namespace Theatre
             });
 
 
-            DateTime threeBlankMice = DateTime.Parse("2015-01-01 00:00:00.000");
-            DateTime twoBlackCats = DateTime.Parse("2015-01-01 00:00:00.100");
-            TimeSpan duration = twoBlackCats.Subtract(threeBlankMice);
+            DateTime delayStart = DateTime.Parse("2015-01-01 00:00:00.000");
+            DateTime delayEnd = DateTime.Parse("2015-01-01 00:00:00.100");
+            TimeSpan duration = delayEnd.Subtract(delayStart);
 
             if (numLines == 1)
             {

@@ -1,6 +1,6 @@
 // Stand-in replacement of the app's web service (ML_Service.svc) for local runs and tests.
 // It is not the original service: it answers the calls the app makes, in the shapes the app
-// reads (see shared/SERVICE.md), and keeps its data in the store folder named on the command line.
+// reads, and keeps its data in the store folder named on the command line.
 //
 //   dotnet run --project stubs/ScriptService -- <storeFolder> --urls http://127.0.0.1:5099
 //   dotnet ScriptService.dll <storeFolder> 5099

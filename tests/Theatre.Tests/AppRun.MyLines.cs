@@ -9,7 +9,7 @@ using Xamarin.Forms;
 namespace Theatre.Tests
 {
     /// <summary>
-    /// Helpers of the MyLines job tests: a hand-made script (JOBS.md §S), its rows, and the calls the
+    /// Helpers of the MyLines job tests: a hand-made script, its rows, and the calls the
     /// script page's JavaScript makes.
     /// </summary>
     public partial class AppRun
