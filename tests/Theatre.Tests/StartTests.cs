@@ -61,7 +61,7 @@ namespace Theatre.Tests
         {
             AppRun run = AppRun.Start("StagePro", tablet: true);
 
-            Assert.Equal(3, run.Ad.DeviceLevel);
+            Assert.Equal(DeviceType.LargeTablet, run.Ad.DeviceLevel);
             Assert.Equal(new[] { "Avatars", "Blocking", "Rehearsal Notes", "Cues" }, run.MenuNames().Skip(6).Take(4));
         });
     }

@@ -33,7 +33,7 @@ namespace Theatre.MyLines.Droid
             CrossCurrentActivity.Current.Activity = this;
 
 
-            LoadApplication(new App(1));
+            LoadApplication(new App(AppStyleType.MyLines));
         }
 
         public void OnActivityCreated(Android.App.Activity activity, Android.OS.Bundle savedInstanceState)

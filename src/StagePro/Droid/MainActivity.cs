@@ -34,7 +34,7 @@ namespace Theatre.StagePro.Droid
             CrossCurrentActivity.Current.Activity = this;
 
 
-            LoadApplication(new App(2));
+            LoadApplication(new App(AppStyleType.StagePro));
         }
 
         /// <summary>
