@@ -166,7 +166,7 @@ namespace Theatre
 		async void ShowSystemInfo()
 		{
 
-			var title = "Sys Info";
+			var message = "Sys Info";
 			var ver = ad.appVersion;
 
 			// The build number is appended only when it has visible text.
@@ -174,14 +174,14 @@ namespace Theatre
 				ver += " (" + ad.AppBuildNo + ")";
 
 			var app = ad.IsMyLines ? "MyLines" : "StagePro";
-			title = "App: " + app + "\nApp Version: " + ver + "\nRegistered Number: " + ad.getSetting("UserID", "");
+			message = "App: " + app + "\nApp Version: " + ver + "\nRegistered Number: " + ad.getSetting("UserID", "");
 			var email = ad.getSetting("SignOnEmail", "");
 			if (email != "")
-				title += ("\nEmail: " + email);
-			title = title + "\nOS Version: " + ad.osVersion + "\nDevice : " + ad.deviceName;
+				message += ("\nEmail: " + email);
+			message = message + "\nOS Version: " + ad.osVersion + "\nDevice : " + ad.deviceName;
 			// The "Support" choice returns true and opens the diagnostics menu; "OK" just closes.
 			if (await DisplayAlert("System Information",
-				   title, "Support", "OK"))
+				   message, "Support", "OK"))
 			{
 				AppData.Instance.MainMenu.Selected("mnuDiagnostics");
 			}

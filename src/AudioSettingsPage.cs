@@ -85,7 +85,7 @@ namespace Theatre
 			};
 			CueSwitch.Toggled += CuesToggled;
 
-			var CuesSlider = new StackLayout
+			var CuesSwitchRow = new StackLayout
 			{
 				Padding = new Thickness(6, 0, 0, 0),
 				Orientation = StackOrientation.Horizontal,
@@ -108,7 +108,7 @@ namespace Theatre
 			};
 			SelectedRoleSwitch.Toggled += SelectedRoleToggled;
 
-			var SelectedRoleSlider = new StackLayout
+			var SelectedRoleSwitchRow = new StackLayout
 			{
 				Padding = new Thickness(6, 0, 0, 0),
 				Orientation = StackOrientation.Horizontal,

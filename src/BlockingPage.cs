@@ -271,17 +271,16 @@ namespace Theatre
             MenuShowLineNums = new SelectableItem { Title = "Show Line numbers", Id = "LN", SelPos = 1, Selected = false };
             MenuStagePosition = new SelectableItem { Title = "Stage on right/left", Id = "SP", SelPos = 2, Selected = false };
 
-            // This local variable hides the field of the same name. The "PN" entry controls
-            // private notes, and page numbers get the "SPN" entry, which is added only when the
-            // script has page numbers.
-            var MenuShowPageNumbers = new SelectableItem { Title = "Private Notes", Id = "PN", SelPos = 3, Selected = false };
-            var MenuShowPageNumbers2 = new SelectableItem { Title = "Show Page Numbers", Id = "SPN", SelPos = 4, Selected = false };
+            // The "PN" entry controls private notes, and page numbers get the "SPN" entry, which is
+            // added only when the script has page numbers.
+            var menuPrivateNotes = new SelectableItem { Title = "Private Notes", Id = "PN", SelPos = 3, Selected = false };
+            var menuShowPageNumbers = new SelectableItem { Title = "Show Page Numbers", Id = "SPN", SelPos = 4, Selected = false };
             l1.Add(MenuGridLines);
             l1.Add(MenuStagePosition);
-            l1.Add(MenuShowPageNumbers);
+            l1.Add(menuPrivateNotes);
             if (Sd.HasPageNumbers)
             {
-                l1.Add(MenuShowPageNumbers2);
+                l1.Add(menuShowPageNumbers);
             }
 
             InitializeRightMenu(l1, 200);

@@ -25,8 +25,8 @@ namespace Theatre
 		private int SelectedSceneNum;
 		private String CurrentRowHtmlId = "";
 		private SelectableItem MenuGridLines;
-		private int CurrentFirstLine;
-		private int CurrentLastLine;   
+		private int CurrentFirstScene;
+		private int CurrentLastScene;   
 
 
 		public CallShowPage()
@@ -87,7 +87,7 @@ namespace Theatre
 			SetCurrentGridLineMenu();
 			// Rebuilds the table for the remembered scene range so the new grid setting shows at
 			// once.
-			SetupScene(CurrentFirstLine, CurrentLastLine);
+			SetupScene(CurrentFirstScene, CurrentLastScene);
 
 		}
 
@@ -212,8 +212,8 @@ namespace Theatre
 			CurrentRowHtmlId = "";
 			String curId = "r_" + firstPos;
 			// Remembered so ToggleGridLines can redraw the same range.
-			CurrentFirstLine = scenePosFirst;
-			CurrentLastLine = scenePosLast;
+			CurrentFirstScene = scenePosFirst;
+			CurrentLastScene = scenePosLast;
 		}
 
 

@@ -43,7 +43,7 @@ namespace Theatre
 			tapGestureRecognizer.Tapped += OnRoleTapped;
 			MemberRoleLabel.GestureRecognizers.Add(tapGestureRecognizer);
 
-			var x = new Label() {
+			var spacer = new Label() {
 				WidthRequest=40,
 				TextColor=App.MenuBackGround,
 				Text=" "
@@ -83,7 +83,7 @@ namespace Theatre
 				Orientation = StackOrientation.Horizontal,
 				VerticalOptions = LayoutOptions.StartAndExpand,
 				Children = {
-					MemberNameLabel, MemberRoleLabel,x,CastCbx,CrewCbx,SignInCbx
+					MemberNameLabel, MemberRoleLabel,spacer,CastCbx,CrewCbx,SignInCbx
 				}
 			};
 			View = RowPanel;
@@ -162,16 +162,16 @@ namespace Theatre
 		{
 			base.OnBindingContextChanged();
 
-			var md = (CastMember)BindingContext;
+			var castMember = (CastMember)BindingContext;
 			// Member stays unset until a non-null context arrives; a tap or check before that
 			// would fail on Member.
-			if (md != null) {
-				Member = md;
-				CastCbx.IsChecked = md.IsCastMember;
-				CrewCbx.IsChecked = md.IsCrewMember;
-				SignInCbx.IsChecked = md.IsSignIn;
-				UpdateRolesColumn(md.Role, true);
-				MemberNameLabel.Text = md.MemberName;
+			if (castMember != null) {
+				Member = castMember;
+				CastCbx.IsChecked = castMember.IsCastMember;
+				CrewCbx.IsChecked = castMember.IsCrewMember;
+				SignInCbx.IsChecked = castMember.IsSignIn;
+				UpdateRolesColumn(castMember.Role, true);
+				MemberNameLabel.Text = castMember.MemberName;
 			}
 		}
 

@@ -458,7 +458,7 @@ namespace Theatre
         // return cast into a coma delimited set of myLines user ids..
         string GetMylinesIdsForProduction()
         {
-            string pp = "";
+            string userIds = "";
 
             foreach (CastMember cm in Pd.Cast)
             {
@@ -470,13 +470,13 @@ namespace Theatre
                 ContactInfo ci = Md.Contacts.Find(x => x.ContactId == cm.ContactId.ToString());
                 if (ci != null && ci.MyLinesUserId != "" && ci.MyLinesUserId != "0")
                 {
-                    if (pp != "")
-                        pp += ",";
-                    pp += ci.MyLinesUserId;
+                    if (userIds != "")
+                        userIds += ",";
+                    userIds += ci.MyLinesUserId;
                 }
             }
 
-            return pp;
+            return userIds;
         }
         //========================================================================
         public async System.Threading.Tasks.Task<bool> SynchronizeDeviceAndCloud(bool masterOnly = false, string successString = "")

@@ -436,10 +436,10 @@ namespace Theatre {
 					wa.AddParam ("PerformanceSDB", productionContents);
 						
 					//get all files in stage folder that end in .Png
-					var dirs = Directory.EnumerateFiles (stageFolder).Where (dir => dir.EndsWith (".Png")).Select (dir => dir.Substring (dir.LastIndexOf ("/") + 1));
+					var stageFileNames = Directory.EnumerateFiles (stageFolder).Where (path => path.EndsWith (".Png")).Select (path => path.Substring (path.LastIndexOf ("/") + 1));
 
 					List <SupportFileInfo> farray = new List<SupportFileInfo>();
-					foreach (string name in dirs) {
+					foreach (string name in stageFileNames) {
 						System.Console.WriteLine ("stage: " + name);
 						string pathAndName = stageFolder + "/" + name;
 						SupportFileInfo fi = new SupportFileInfo ();

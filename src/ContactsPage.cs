@@ -812,9 +812,9 @@ namespace Theatre
                 return;
             }
             // The full name is passed along with the number to the call request.
-            string billTo = CurrContact.FirstName + " " + CurrContact.LastName;
+            string displayName = CurrContact.FirstName + " " + CurrContact.LastName;
 
-            Messaging.MakePhoneCall(phoneNumber, billTo, this);
+            Messaging.MakePhoneCall(phoneNumber, displayName, this);
         }
 
         /// <summary>

@@ -89,7 +89,7 @@ namespace Theatre
 				return;
 			}
             EditText editText = Control;
-			TextView xxx = Control;
+			TextView textView = Control;
 		}
 	}
 }

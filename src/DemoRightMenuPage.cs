@@ -356,7 +356,7 @@ namespace Theatre
         public override void PopupIsComplete()
         {
             Console.WriteLine("\nPopupComplete CloseType:{0} ID:{1} Text:{2}", PopupCloseType , PopupId , PopupSelText);
-            // Any close reason other than INPUT_VALUE is reported as a cancel, and the switch on
+            // Any close reason other than PopupResult.Ok is reported as a cancel, and the switch on
             // PopupId is skipped.
             if (PopupCloseType != PopupResult.Ok) // cancelled
             {

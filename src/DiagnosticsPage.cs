@@ -36,7 +36,7 @@ namespace Theatre
             //Declarations
             Label LabelIntro;
             Button ButtonSendFiles;
-            Button ButtonToggleState;
+            Button ButtonRefreshServer;
             string ScriptTitle = Ad.scriptTitle;
 
             CbxLogFiles = new CheckBox { Text = "Send Log Files" };
@@ -66,7 +66,7 @@ namespace Theatre
                 IsEnabled = true,
                 Command = new Command(() => SendDataFiles())
             };
-            ButtonToggleState = new Button
+            ButtonRefreshServer = new Button
             {
                 Text = " Refresh Server ",
                 IsEnabled = true,
@@ -75,7 +75,7 @@ namespace Theatre
 
             //Button formatting
             Utils.FormatButton(ButtonSendFiles, App.TextBackground);
-            Utils.FormatButton(ButtonToggleState, App.TextBackground);
+            Utils.FormatButton(ButtonRefreshServer, App.TextBackground);
 
             //Create the page layout
             PageLayout = new RelativeLayout
@@ -87,11 +87,11 @@ namespace Theatre
 
             LabelIntro = new Label { Text = "Select information to send for support." };
 
-            // Despite the names, ControlXPos is the running vertical offset (passed as yPos) and
-            // ControlYPos is the row spacing of 35; each row adds 35 before placing its control.
-            int ControlXPos = 25;
-            int ControlYPos = 35;
-            AddControlToLayout(LabelIntro, 10, ControlXPos);
+            // RowYPos is the running vertical offset (passed as yPos) and RowSpacing is the row
+            // spacing of 35; each row adds 35 before placing its control.
+            int RowYPos = 25;
+            int RowSpacing = 35;
+            AddControlToLayout(LabelIntro, 10, RowYPos);
             // When there is no current script the current-script box is never added to the layout,
             // and it is forced off here so it cannot be sent.
             if (Ad.scriptID == "")
@@ -101,14 +101,14 @@ namespace Theatre
             }
             else
             {
-                ControlXPos += ControlYPos; AddControlToLayout(CbxCurrentScript, 30, ControlXPos);
+                RowYPos += RowSpacing; AddControlToLayout(CbxCurrentScript, 30, RowYPos);
             }
-            ControlXPos += ControlYPos; AddControlToLayout(CbxAllScripts, 30, ControlXPos);
-            ControlXPos += ControlYPos; AddControlToLayout(CbxLogFiles, 30, ControlXPos);
+            RowYPos += RowSpacing; AddControlToLayout(CbxAllScripts, 30, RowYPos);
+            RowYPos += RowSpacing; AddControlToLayout(CbxLogFiles, 30, RowYPos);
             // The PDF option is only shown for StagePro, so in MyLines CbxPdfFiles stays unchecked
             // and PDFs are never sent.
-            if (Ad.IsStagePro) { ControlXPos += ControlYPos; AddControlToLayout(CbxPdfFiles, 30, ControlXPos); }
-            ControlXPos += ControlYPos; AddControlToLayout(ButtonSendFiles, 55, ControlXPos);
+            if (Ad.IsStagePro) { RowYPos += RowSpacing; AddControlToLayout(CbxPdfFiles, 30, RowYPos); }
+            RowYPos += RowSpacing; AddControlToLayout(ButtonSendFiles, 55, RowYPos);
 
             bool IsRegistered = (!(Ad.getSetting("UserID", "") == ""));
             // Refresh Server is only offered to registered MyLines users; the button exists for
@@ -118,8 +118,8 @@ namespace Theatre
                 Label LabelCloud = new Label() { Text = "Other options." };
                 // The cloud section is pushed down by two rows to set it apart, then the button
                 // follows 27 units below the label (35 - 8).
-                ControlXPos += (ControlYPos * 2); AddControlToLayout(LabelCloud, 10, ControlXPos);
-                ControlXPos += ControlYPos - 8; AddControlToLayout(ButtonToggleState, 55, ControlXPos);
+                RowYPos += (RowSpacing * 2); AddControlToLayout(LabelCloud, 10, RowYPos);
+                RowYPos += RowSpacing - 8; AddControlToLayout(ButtonRefreshServer, 55, RowYPos);
             }
         }
         private async void RefreshServer()

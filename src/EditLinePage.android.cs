@@ -51,7 +51,7 @@ namespace Theatre
 			LineTypeSegment.AddSegment ("Line", "");
 			LineTypeSegment.AddSegment ("Act/Scene", "");
 			LineTypeSegment.AddSegment ("Staging", "");
-			LineTypeSegment.SelectedSegmentChanged+= OnPlaybackTypeChanged;
+			LineTypeSegment.SelectedSegmentChanged+= OnLineTypeChanged;
 
 			RelativeLayout layout = new RelativeLayout (){ VerticalOptions = LayoutOptions.FillAndExpand, HorizontalOptions = LayoutOptions.FillAndExpand };
 			layout.BackgroundColor = App.TextBackground;
@@ -841,7 +841,7 @@ namespace Theatre
 		/// Ignored while SettingUpData. Only user changes set DataChanged. Act/scene and direction
 		/// lines show a blank role label.
 		/// </summary>
-		void OnPlaybackTypeChanged(object sender, int SegmentIndex)
+		void OnLineTypeChanged(object sender, int SegmentIndex)
 		{
 			if (SettingUpData) {
 				return;

@@ -195,7 +195,7 @@ namespace Theatre
 				Command = new Command (() => { Console.WriteLine ("AddLines Button"); AddLine(); }),
 			};
 
-			Button BtnPopMenu1 = new Button () {
+			Button BtnSelectScene = new Button () {
 				IsEnabled = true,
 				BackgroundColor = App.ClrGroupBackground,
 				WidthRequest = 60,
@@ -204,7 +204,7 @@ namespace Theatre
 				Command = new Command (() => { Console.WriteLine ("Scene Button"); SelectScene(); }),
 			};
 
-			Button BtnPopMenu2 = new Button () {
+			Button BtnFirstLine = new Button () {
 				IsEnabled = true,
 				BackgroundColor = App.ClrGroupBackground,
 				WidthRequest = 60,
@@ -214,7 +214,7 @@ namespace Theatre
 			};
 
 
-			Button BtnPopMenu3 = new Button () {
+			Button BtnLastLine = new Button () {
 				IsEnabled = true,
 				BackgroundColor = App.ClrGroupBackground,
 				WidthRequest = 60,
@@ -235,17 +235,17 @@ namespace Theatre
 
 			Utils.FormatButton(BtnRoles, App.ClrGroupBackground, "");
 			Utils.FormatButton(BtnAddLines, App.ClrGroupBackground, "");
-			Utils.FormatButton(BtnPopMenu2, App.ClrGroupBackground, "");
-			Utils.FormatButton(BtnPopMenu3, App.ClrGroupBackground, "");
-			Utils.FormatButton(BtnPopMenu1, App.ClrGroupBackground, "");
+			Utils.FormatButton(BtnFirstLine, App.ClrGroupBackground, "");
+			Utils.FormatButton(BtnLastLine, App.ClrGroupBackground, "");
+			Utils.FormatButton(BtnSelectScene, App.ClrGroupBackground, "");
 
 			// Buttons are placed in a 3-column by 2-row grid, with the column given first and the
 			// row second.
 			ad.AddButtonBarItem (ToolBar, BtnRoles, 0, 0, 3, 2);
 			ad.AddButtonBarItem (ToolBar, BtnAddLines, 0, 1, 3, 2);
-			ad.AddButtonBarItem (ToolBar, BtnPopMenu2, 1, 0, 3, 2);
-			ad.AddButtonBarItem (ToolBar, BtnPopMenu3, 1, 1, 3, 2);
-			ad.AddButtonBarItem (ToolBar, BtnPopMenu1, 2, 0, 3, 2);
+			ad.AddButtonBarItem (ToolBar, BtnFirstLine, 1, 0, 3, 2);
+			ad.AddButtonBarItem (ToolBar, BtnLastLine, 1, 1, 3, 2);
+			ad.AddButtonBarItem (ToolBar, BtnSelectScene, 2, 0, 3, 2);
 
 			ad.AddGroupSeperater (ToolBar);
 
@@ -260,7 +260,7 @@ namespace Theatre
 			};
 
 			// wire of selected event
-			ScriptInfoList.ItemSelected += PopMenuSelected;
+			ScriptInfoList.ItemSelected += LineRowSelected;
 
 
 			RelativeLayout detailsLayout = new RelativeLayout {
@@ -519,7 +519,7 @@ namespace Theatre
 				return;
 			ScriptInfoList.SelectedItem = LinesInScene[LinesInScene.Count - 1];
 			// Setting then clearing the selection keeps the target row scrolled into view without
-			// leaving it highlighted. The cleared value reaches PopMenuSelected as null, so the
+			// leaving it highlighted. The cleared value reaches LineRowSelected as null, so the
 			// chosen add position is not reset here.
 			ScriptInfoList.SelectedItem = null;
 		}
@@ -572,7 +572,7 @@ namespace Theatre
 		/// Only a real row selection updates the add position. The null sent when code clears the
 		/// selection is ignored.
 		/// </summary>
-		void PopMenuSelected(object sender, SelectedItemChangedEventArgs e) {
+		void LineRowSelected(object sender, SelectedItemChangedEventArgs e) {
 			LineItem ln = e.SelectedItem as LineItem;
 			if (ln == null) return;
 			SelectedRowLinePos = ln.Pos;

@@ -158,8 +158,8 @@ namespace Theatre
             double  rlsHeight = RolesScroller.Height ;
 
            int  kBtnHeight  = 40;
-           int  kVextraSpace = 6 ;
-            int  kHextraSpace = 8 ;
+           int  kHorizontalSpace = 6 ;
+            int  kVerticalSpace = 8 ;
 
             int  columns  = (int)(rlsWidth  / 256);
             if (columns < 1)
@@ -169,7 +169,7 @@ namespace Theatre
             if (rows * columns < Roles.Count)
                 { rows++;}
 
-            int  minRows  = (int)((rlsHeight-kHextraSpace) / kBtnHeight);
+            int  minRows  = (int)((rlsHeight-kVerticalSpace) / kBtnHeight);
 
             if (rows < minRows)
                 { rows = minRows ;}
@@ -177,11 +177,11 @@ namespace Theatre
             System.Console.WriteLine("SizeChangedRoles: ({0},{1})", rlsWidth, rlsHeight);
 
             int row = 0 ;
-            double x = kVextraSpace ;
+            double x = kHorizontalSpace ;
 
             foreach(RoleItem item in Roles)
                 {
-                AbsoluteLayout.SetLayoutBounds(item.Selected,     new Rectangle(x , kBtnHeight*row+kHextraSpace,    rlsWidth/columns-kVextraSpace, kBtnHeight));
+                AbsoluteLayout.SetLayoutBounds(item.Selected,     new Rectangle(x , kBtnHeight*row+kVerticalSpace,    rlsWidth/columns-kHorizontalSpace, kBtnHeight));
                 row++;
                 if (row >= rows)  { row = 0 ; x += rlsWidth/columns ;}
                 }

@@ -103,12 +103,12 @@ namespace Theatre
                 // Contact IDs are compared as strings, so the integer actor IDs are converted
                 // first. Actors with no matching contact are left out of the names but still count
                 // toward the height.
-                List<ContactInfo> lstssci = Md.Contacts.Where(con => sIds.Contains(con.ContactId)).OrderBy(con => con.LastName).ThenBy(con => con.FirstName).ToList();
-                foreach (ContactInfo ssci in lstssci)
+                List<ContactInfo> actorContacts = Md.Contacts.Where(con => sIds.Contains(con.ContactId)).OrderBy(con => con.LastName).ThenBy(con => con.FirstName).ToList();
+                foreach (ContactInfo contact in actorContacts)
                 {
                     if (actorNames != "")
                         actorNames = actorNames + "\n";
-                    actorNames = actorNames + ssci.FirstName + " " + ssci.LastName;
+                    actorNames = actorNames + contact.FirstName + " " + contact.LastName;
                 }
                 if(eri.Actors.Count > 1)
                 {
@@ -131,13 +131,13 @@ namespace Theatre
 
             // The cast throws if the cell is bound to anything other than an EnsembleRoleItem; a
             // null context is skipped.
-            var gs = (EnsembleRoleItem)BindingContext;
+            var roleItem = (EnsembleRoleItem)BindingContext;
             
-            if (gs != null)
+            if (roleItem != null)
             {
-                this.Role = gs;
-                RoleNameLabel.Text = gs.Name;
-                UpdateNamesColumn(gs, true);
+                this.Role = roleItem;
+                RoleNameLabel.Text = roleItem.Name;
+                UpdateNamesColumn(roleItem, true);
             }
 
         }

@@ -51,10 +51,10 @@ public class Helpers : IHelpers
         ad.AudioBasePath += "/MyLines";
         Console.WriteLine("Audio Path: {0}", ad.AudioBasePath);
 
-		string rego = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+		string personalFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
 		// The settings file sits in the same Personal folder as the scripts.
-		ad.appSettingsPath = System.IO.Path.Combine(rego, "AppSettings.txt");
+		ad.appSettingsPath = System.IO.Path.Combine(personalFolder, "AppSettings.txt");
 
 		ad.deviceType = "Android";
 		ad.appVersion = getAppVersion();
@@ -205,7 +205,7 @@ public class Helpers : IHelpers
 		{
 			using (Stream outf = System.IO.File.Create(file))
 			{
-				ReadBinaryFile(asIn, outf);
+				CopyBinaryFile(asIn, outf);
 			}
 		}
 	}
@@ -230,14 +230,14 @@ public class Helpers : IHelpers
 		{
 			using (FileStream outStream = System.IO.File.Create(destFile))
 			{
-				ReadBinaryFile(asIn, outStream);
+				CopyBinaryFile(asIn, outStream);
 			}
 		}
 	}
 	/// <summary>
 	/// Copies in 1 KB chunks until Read returns 0; the caller owns and disposes both streams.
 	/// </summary>
-	void ReadBinaryFile(Stream InputFile, Stream OutputFile)
+	void CopyBinaryFile(Stream InputFile, Stream OutputFile)
 	{
 		byte[] buffer = new byte[1024];
 		int length;

@@ -132,12 +132,12 @@ namespace Theatre
         /// </summary>
         public void SaveMasterPreferences(List<PrefItem> prefs,string keyGroup ,string ownerId="")
         {
-            string sql = "Open DB";
+            string progress = "Open DB";
             try
             {
                 OpenDb();
                 BeginTransaction();
-                sql = "Clear keys: " + keyGroup;
+                progress = "Clear keys: " + keyGroup;
                 using (SqliteCommand cmd = CreateCommand())
                 {
                     cmd.CommandText = "delete from options   where SettingType=@SettingType ";
@@ -148,7 +148,7 @@ namespace Theatre
                 foreach (PrefItem pref in prefs)
                 {
                     idx++;
-                    sql = "Add:" + idx;
+                    progress = "Add:" + idx;
                     using (SqliteCommand cmd = CreateCommand())
                     {
                         cmd.CommandText = "insert into options (SettingType,SettingValue) " +
@@ -209,7 +209,7 @@ namespace Theatre
             catch (Exception ex)
             {
                 System.Console.WriteLine("Error: " + ex.Message);
-                Utils.DisplayException(ex, "MB001",sql);
+                Utils.DisplayException(ex, "MB001",progress);
             }
         }
 
@@ -222,16 +222,16 @@ namespace Theatre
         {
             List < MasterOption > returnValue = null;
 
-            string sql = "Open DB";
+            string progress = "Open DB";
             try
             {
                 OpenDb();
-                sql = "Check Posted";
+                progress = "Check Posted";
                 string postFlag = GetDataBaseSetting("Options_Posted", "Y");
                 if (postFlag == "N")
                 {
                     returnValue = new List<MasterOption>();
-                    sql = "Select Options";
+                    progress = "Select Options";
                    using (SqliteCommand cmd = CreateCommand())
                     {
                         cmd.CommandText = "select * from options order by SettingType ";
@@ -253,7 +253,7 @@ namespace Theatre
             catch (Exception ex)
             {
                 System.Console.WriteLine("Error: " + ex.Message);
-                Utils.DisplayException(ex,"MB002",sql);
+                Utils.DisplayException(ex,"MB002",progress);
             }
             return returnValue;
         }
@@ -800,8 +800,8 @@ namespace Theatre
                 BeginTransaction();
                 if (contacts != "")
                 {
-                    List<ContactInfo> opts1 = JsonConvert.DeserializeObject<List<ContactInfo>>(contacts);
-                    var retVal = PostContactUpdatesFromCloud(opts1);
+                    List<ContactInfo> contactUpdates = JsonConvert.DeserializeObject<List<ContactInfo>>(contacts);
+                    var retVal = PostContactUpdatesFromCloud(contactUpdates);
                 }
 
                 if (options != "")
@@ -814,8 +814,8 @@ namespace Theatre
 
                 if (calendarEvents != "")
                 {
-                    List<CalendarEvent> opts = JsonConvert.DeserializeObject<List<CalendarEvent>>(calendarEvents);
-                    var retVal = PostCalendarEventsUpdatesFromCloud(opts, scriptId);
+                    List<CalendarEvent> eventUpdates = JsonConvert.DeserializeObject<List<CalendarEvent>>(calendarEvents);
+                    var retVal = PostCalendarEventsUpdatesFromCloud(eventUpdates, scriptId);
 
                 }
                 SetDataBaseSetting("CloudDTime", cloudDTime);

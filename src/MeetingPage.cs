@@ -753,10 +753,10 @@ namespace Theatre
 
             // -10 acts as the meeting number when no meeting is set, so meeting mode shows only
             // placeholders.
-            int rehNum = -10;
+            int meetingNum = -10;
             if (CurrentMeeting != null)
             {
-                rehNum = CurrentMeeting.MeetingNum;
+                meetingNum = CurrentMeeting.MeetingNum;
             }
 
             List<MeetingItem> mns;
@@ -765,7 +765,7 @@ namespace Theatre
                 // In meeting mode, items with an empty CreatedDTime are kept even though they
                 // belong to no meeting, so placeholder entries in Notes stay visible. All-notes
                 // mode and search filter them out.
-                mns = Notes.Where(mi => mi.MeetingNum == rehNum || mi.CreatedDTime =="").ToList();
+                mns = Notes.Where(mi => mi.MeetingNum == meetingNum || mi.CreatedDTime =="").ToList();
             }
             else
             {

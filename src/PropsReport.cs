@@ -28,16 +28,16 @@ namespace Theatre
         public void GeneratePropsReport()
         {
             List<PropItem> props4Report;
-            string AAA = "";
+            string selectionFlags = "";
 
             //Get Props2Report string eg:
             //"YYY" or "YYN" or "NNN"
-            AAA = (SelGet ? "Y" : "N") +
+            selectionFlags = (SelGet ? "Y" : "N") +
                 (SelBuy ? "Y" : "N") +
                 (SelMake ? "Y" : "N");
 
             //No specific Props2Report options to be filtered on...
-            if (AAA == "YYY" || AAA == "NNN")
+            if (selectionFlags == "YYY" || selectionFlags == "NNN")
             {
                 props4Report = Props;
             }

@@ -590,11 +590,11 @@ namespace Theatre
                     wa.SetupNewServiceCall("UploadMasterDatabase", this);
                     wa.AddParam("UserID", Ad.getSetting("UserID", ""));
                     string metaStr = "";
-                    string scriptFile1 = Ad.scriptBasePath + "/__Masters__/" + Ad.getSetting("UserID", "") + ".sdb";
+                    string masterFile = Ad.scriptBasePath + "/__Masters__/" + Ad.getSetting("UserID", "") + ".sdb";
                     // The whole Master.sdb is encoded into one string parameter, so memory use
                     // grows with the file size. The logged length is the encoded size, not the
                     // byte count.
-                    metaStr = WebAccess.GetFileAsEncodedString(scriptFile1);
+                    metaStr = WebAccess.GetFileAsEncodedString(masterFile);
                     System.Console.WriteLine("encode Size:" + metaStr.Length);
                     wa.AddParam("MasterSDB", metaStr);
                     ShowActivity(true);

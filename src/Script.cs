@@ -1375,12 +1375,12 @@ namespace Theatre
 				string ln;
 				int lineNo = 0;
 				char[] sArray = { ':' };
-				using (StreamReader fileName = File.OpenText(localSettingsPath))
+				using (StreamReader reader = File.OpenText(localSettingsPath))
 				{
-					while (fileName.EndOfStream == false)
+					while (reader.EndOfStream == false)
 					{
 						lineNo++;
-						ln = fileName.ReadLine();
+						ln = reader.ReadLine();
 						if (ln.Trim() != "")
 						{
 							string[] resp = ln.Split(sArray, 2);
@@ -1865,10 +1865,10 @@ namespace Theatre
         private void GetOwnerIdFromOutsideOfScript()
         {
 			AppData ad = AppData.Instance;
-            var scriptX = ad.scriptID.Split('-');
-            if (scriptX.Length == 3)
+            var scriptIdParts = ad.scriptID.Split('-');
+            if (scriptIdParts.Length == 3)
             {
-                OwnerId = scriptX[1];
+                OwnerId = scriptIdParts[1];
             }
             if (OwnerId == "")
             {

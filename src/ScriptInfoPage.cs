@@ -137,8 +137,8 @@ namespace Theatre
                 }
             }
 
-            var LabelCastList    = new Label { Text = "ID: " + ad.scriptID, TextColor = Color.Black, Margin = new Thickness(10, 0) };
-            var LabelCastVersion = new Label { Text = (ad.scriptTitle ?? ""), TextColor = Color.Black, Margin = new Thickness(10, 0), };
+            var LabelScriptId    = new Label { Text = "ID: " + ad.scriptID, TextColor = Color.Black, Margin = new Thickness(10, 0) };
+            var LabelScriptTitle = new Label { Text = (ad.scriptTitle ?? ""), TextColor = Color.Black, Margin = new Thickness(10, 0), };
 
             RoleNameLabel = new Label { Text = "Role", TextColor = Color.Black, Margin = new Thickness(14, 0, 0, 0) };
             LineCountLabel = new Label
@@ -192,8 +192,8 @@ namespace Theatre
            
               // Display order is ID, title, update date, expiry, header, list, then the check
               // button.
-              LayoutPanel.Children.Add(LabelCastList);
-            LayoutPanel.Children.Add(LabelCastVersion);
+              LayoutPanel.Children.Add(LabelScriptId);
+            LayoutPanel.Children.Add(LabelScriptTitle);
             if (!(lblUpdated      == null)) LayoutPanel.Children.Add(lblUpdated);
             if (!(lblExpirationDate == null)) LayoutPanel.Children.Add(lblExpirationDate);
 

@@ -192,10 +192,10 @@ namespace Theatre
 			// Now add the nulls to make them all the same length
 			for (int colIdx = 0; colIdx < ParallelDialog.Columns.Count; colIdx++)
 			{
-				ScriptColumnInfo pdi = ParallelDialog.Columns[colIdx];
-				while (pdi.Lines.Count < maxRowCnt)
+				ScriptColumnInfo sci = ParallelDialog.Columns[colIdx];
+				while (sci.Lines.Count < maxRowCnt)
 				{
-					pdi.Lines.Add(null);
+					sci.Lines.Add(null);
 				}
 			}
 
@@ -244,7 +244,7 @@ namespace Theatre
 					for (int segIdx = 0;segIdx<li.BlockSegments.Count;segIdx++)
 					{
 						LineItem li2 = li.BlockSegments[segIdx];
-						string xx = li2.Blocking == null ? "NULL" : li2.Blocking.Positions;
+						string segmentPositions = li2.Blocking == null ? "NULL" : li2.Blocking.Positions;
 
 						BlockingItem bi_;
 						// A segment with no positions gets no blocking and draws no stage.
@@ -871,14 +871,14 @@ namespace Theatre
 		private void PrintBookPageNumber(string pageNum)
 		{
 			string str = "- Page " + pageNum + " -";
-			PdfPen defaultBrush = new PdfPen(PdfRgbColor.Red, .02);
+			PdfPen pageNumberPen = new PdfPen(PdfRgbColor.Red, .02);
 			// The current pen and font are saved and put back afterwards, so the red page marker
 			// does not change other text.
 			PdfPen op = Sao.Pen;
 			PdfFont font = Sao.Font;
 
 			Sao.Font = FontBookPage;
-			Sao.Pen = defaultBrush;
+			Sao.Pen = pageNumberPen;
 			Slo.HorizontalAlign = PdfStringHorizontalAlign.Left;
 
 			Slo.X = pt(MarginLeft + 0.2);
@@ -1145,7 +1145,7 @@ namespace Theatre
 			double X;
 			double Y;
 
-			PdfBrush xc = new PdfBrush();
+			PdfBrush avatarBrush = new PdfBrush();
 			foreach (string s in av)
 			{
 				if (IsValidAvatarData(s))
@@ -1175,7 +1175,7 @@ namespace Theatre
 
 					// The font index is the number of stages in the row, so the avatar letters
 					// shrink as the stages get narrower.
-					CurPage.Graphics.DrawString(c, FontAvatarsByColumns[colCnt], xc, pt(X), pt(Y));
+					CurPage.Graphics.DrawString(c, FontAvatarsByColumns[colCnt], avatarBrush, pt(X), pt(Y));
 				}
 			}
 		}
@@ -1331,12 +1331,12 @@ namespace Theatre
 
 			PdfFormattedParagraph par = CreateStandardParagraph();
 			par.Blocks.Add(new PdfFormattedTextBlock("TestRole", FontBoldDialog));
-			PdfFormattedContent FormattedDir = new PdfFormattedContent();
-			FormattedDir.Paragraphs.Add(par);
-			FormattedDir.Wrap(pt(2));
+			PdfFormattedContent roleContent = new PdfFormattedContent();
+			roleContent.Paragraphs.Add(par);
+			roleContent.Wrap(pt(2));
 			// The height is twice a one-line bold name wrapped to 2 inches, used as the space a
 			// role heading needs.
-			BasicRoleHeight = inch(FormattedDir.Height)*2;
+			BasicRoleHeight = inch(roleContent.Height)*2;
 		}
 	}
 }

@@ -614,7 +614,7 @@ namespace Theatre
 					Directory.Move(fileScriptSourcePath, fileScriptTargetPath);
 
 					// force refresh of list
-                    SelectScriptListView.ItemsSource = await xLoadAvailableScripts();
+                    SelectScriptListView.ItemsSource = await LoadScriptFolders();
 
                     break;
 
@@ -747,7 +747,7 @@ namespace Theatre
 
     
         // Lists the script folders on the device that contain a Script.sdb file.
-private async Task<List<AvailScriptInfo>> xLoadAvailableScripts()
+private async Task<List<AvailScriptInfo>> LoadScriptFolders()
 {
             SelectedScriptID = "";
             SelectedScriptName = "";

@@ -226,7 +226,7 @@ namespace Theatre
 					using (SqliteCommand cmd = Connection.CreateCommand())
 					{
 						cmd.CommandText = sql;
-						int ttt = cmd.ExecuteNonQuery();
+						cmd.ExecuteNonQuery();
 					}
 				}
 

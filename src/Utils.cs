@@ -151,8 +151,8 @@ namespace Theatre
             }
             else
             {
-                var T = Xamarin.Forms.Application.Current.MainPage;
-                if (T != null)
+                var mainPage = Xamarin.Forms.Application.Current.MainPage;
+                if (mainPage != null)
                 {
                     string msg = "";
                     if (OptionalCode != "")
@@ -162,7 +162,7 @@ namespace Theatre
                     if (e != null) { msg += e.Message; }
                     Utils.Log("ut3: Exception: " + ErrorCode + "  --> " + msg);
 
-                    await T.DisplayAlert("Exception: " + ErrorCode, msg, "OK");
+                    await mainPage.DisplayAlert("Exception: " + ErrorCode, msg, "OK");
                 }
             }
         }
@@ -268,16 +268,16 @@ namespace Theatre
         /// </summary>
         public static string TimeStamp()
         {
-            DateTime cetTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
-            string s = cetTime.ToString("yyyy-MM-dd HH:mm:ss");
+            DateTime easternTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
+            string s = easternTime.ToString("yyyy-MM-dd HH:mm:ss");
 
             return s;
         }
 
         public static string DateStamp()
         {
-            DateTime cetTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
-            string s = cetTime.ToString("yyyy-MM-dd");
+            DateTime easternTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.FindSystemTimeZoneById("America/New_York"));
+            string s = easternTime.ToString("yyyy-MM-dd");
 
             return s;
         }
@@ -301,7 +301,7 @@ namespace Theatre
         /// </summary>
         public static string GetValForKey(List<string> items, string key, string defVal = "")
         {
-            string title = defVal;
+            string result = defVal;
             if (items != null)
             {
                 foreach (var item in items)
@@ -309,11 +309,11 @@ namespace Theatre
                     if (item.StartsWith(key + "=", StringComparison.CurrentCultureIgnoreCase))
                     {
                         int len = key.Length + 1;
-                        title = item.Substring(len);
+                        result = item.Substring(len);
                     }
                 }
             }
-            return title;
+            return result;
         }
 
 

@@ -156,15 +156,15 @@ namespace Theatre
                     Constraint.RelativeToParent((parent) => { return parent.Height; })
                 );
 
-            var bg = new Image { Source = ImageSource.FromResource("page_btn_left.png"), Opacity = 0.15 };
-            bg.GestureRecognizers.Add(
+            var leftArrow = new Image { Source = ImageSource.FromResource("page_btn_left.png"), Opacity = 0.15 };
+            leftArrow.GestureRecognizers.Add(
                 new TapGestureRecognizer((sender) =>
                 {
                     prevGroup();
                 }));
 
-            var bi = new Image { Source = ImageSource.FromResource("page_btn_right.png"), Opacity = 0.15 };
-            bi.GestureRecognizers.Add(
+            var rightArrow = new Image { Source = ImageSource.FromResource("page_btn_right.png"), Opacity = 0.15 };
+            rightArrow.GestureRecognizers.Add(
                 new TapGestureRecognizer((sender) =>
                 {
                     nextGroup();
@@ -180,14 +180,14 @@ namespace Theatre
                );
 
             // Each arrow is 30 by 100 at its edge, with its top at half the height.
-            MainPanel.Children.Add(bg,
+            MainPanel.Children.Add(leftArrow,
                Constraint.Constant(0),
                Constraint.RelativeToParent((parent) => { return parent.Height / 2; }),
                Constraint.Constant(30),
                Constraint.Constant(100)
            );
 
-            MainPanel.Children.Add(bi,
+            MainPanel.Children.Add(rightArrow,
                Constraint.RelativeToParent((parent) => { return parent.Width - 30; }),
                Constraint.RelativeToParent((parent) => { return parent.Height / 2; }),
                Constraint.Constant(30),

@@ -61,9 +61,9 @@ namespace Theatre
 			{
 				using (FileStream fileStream = new FileStream(sFileName, FileMode.Open))
 				{
-					byte[] imageByteArray = new byte[fileStream.Length];
-					fileStream.Read(imageByteArray, 0, (int)fileStream.Length);
-					encodedData = System.Convert.ToBase64String(imageByteArray);
+					byte[] fileBytes = new byte[fileStream.Length];
+					fileStream.Read(fileBytes, 0, (int)fileStream.Length);
+					encodedData = System.Convert.ToBase64String(fileBytes);
 				}
 			}
 			return encodedData;
@@ -93,9 +93,9 @@ namespace Theatre
 				Directory.CreateDirectory(s);
 			}
 			byte[] bytes = Convert.FromBase64String(encodedData);
-			using (Stream sourceStream = File.Create(fileName))
+			using (Stream outputStream = File.Create(fileName))
 			{
-				sourceStream.Write(bytes, 0, bytes.Length);
+				outputStream.Write(bytes, 0, bytes.Length);
 			}
 
 		}
