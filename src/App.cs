@@ -243,7 +243,7 @@ namespace Theatre
             if (Device.OS == TargetPlatform.Android)
             {
                 // MyLines uses text to speech
-                if (AppType == 1)
+                if (AppType == AppStyleType.MyLines)
                 {
                     System.Collections.Generic.List<TtsLanguage> Languages = new System.Collections.Generic.List<TtsLanguage>();
                     DependencyService.Get<ITextToSpeech>().GetLanguages(Languages);

@@ -29,7 +29,7 @@ namespace Theatre
         public int ResMinBothDevInd = -1;
         public double DeviceScalingFactor = 1;
         public int LandscapeWidth = -1;
-        public int DeviceLevel = 3;
+        public int DeviceLevel = DeviceType.LargeTablet;
         public string SampleScriptName = "";
         public string SampleScriptId = "";
         public string SampleOwnerId = "";
@@ -110,8 +110,8 @@ namespace Theatre
 
 		public void SetAppType(int type)
 		{
-			IsMyLines = (type == 1);
-			IsStagePro = (type == 2);
+			IsMyLines = (type == AppStyleType.MyLines);
+			IsStagePro = (type == AppStyleType.StagePro);
 			SampleScriptName = "The Importance of Being Earnest";
 			SampleScriptId = "SAMP_EARNEST";
             SampleOwnerId = "100001";
@@ -147,9 +147,9 @@ namespace Theatre
 				}
 				tBar.Children.Add(btn,
 								Constraint.RelativeToParent((parent) => { return (double)xPos * parent.Width / (double)numBtnsWide; }),
-								Constraint.RelativeToParent((parent) => { return (double)parent.Height / (double)numRows * yPos; }),
-								Constraint.RelativeToParent((parent) => { return (double)parent.Width / (double)numBtnsWide; }),
-								Constraint.RelativeToParent((parent) => { return (double)parent.Height / (double)numRows; })
+								Constraint.RelativeToParent((parent) => { return parent.Height / (double)numRows * yPos; }),
+								Constraint.RelativeToParent((parent) => { return parent.Width / (double)numBtnsWide; }),
+								Constraint.RelativeToParent((parent) => { return parent.Height / (double)numRows; })
 								);
 				return;
 			}
@@ -159,9 +159,9 @@ namespace Theatre
 			}
 			tBar.Children.Add(btn,
 							Constraint.RelativeToParent((parent) => { return (double)xPos * parent.Width / (double)numBtnsWide+2; }),
-							Constraint.RelativeToParent((parent) => { return (double)parent.Height / (double)numRows * yPos+2-yPos; }),
-							Constraint.RelativeToParent((parent) => { return (double)parent.Width / (double)numBtnsWide-4; }),
-							Constraint.RelativeToParent((parent) => { return (double)parent.Height / (double)numRows-3; })
+							Constraint.RelativeToParent((parent) => { return parent.Height / (double)numRows * yPos+2-yPos; }),
+							Constraint.RelativeToParent((parent) => { return parent.Width / (double)numBtnsWide-4; }),
+							Constraint.RelativeToParent((parent) => { return parent.Height / (double)numRows-3; })
 							);
 		}
 
@@ -342,11 +342,11 @@ namespace Theatre
 			ReadColorSchemes();
 
 			if (LandscapeWidth >= 950)
-				DeviceLevel = 3;  // iPad Pro
+				DeviceLevel = DeviceType.LargeTablet;  // iPad Pro
 			else if (LandscapeWidth >= 735)
-				DeviceLevel = 2;  // iPad full size mini
+				DeviceLevel = DeviceType.Tablet;  // iPad full size mini
 			else
-				DeviceLevel = 1;
+				DeviceLevel = DeviceType.Phone;
 
 			loadSettings();
 			ChangeToSavedColorScheme();

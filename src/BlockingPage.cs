@@ -1333,7 +1333,7 @@ namespace Theatre
         {
             // Only a close type of 1 applies the result. Any other close type leaves everything
             // unchanged.
-            if (this.PopupCloseType != 1)
+            if (this.PopupCloseType != PopupResult.Ok)
                 return;
 
             switch (PopupId)

@@ -136,7 +136,7 @@ namespace Theatre
 
 			// Only close type 1 applies the selection; any other close leaves the current scenes
 			// unchanged.
-			if (PopupCloseType != 1)
+			if (PopupCloseType != PopupResult.Ok)
 			{
 				return;
 			}

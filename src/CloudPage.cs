@@ -45,7 +45,7 @@ namespace Theatre {
 			Pd = Ad.Performance;
 
 			// Device level 3 uses the short 29-point rows; every other level uses 50.
-			TimestampHeight = (Ad.DeviceLevel == 3) ? 29 : 50;
+			TimestampHeight = (Ad.DeviceLevel == DeviceType.LargeTablet) ? 29 : 50;
 
 			System.Console.WriteLine("Base: \n" + Ad.scriptBasePath);
 			System.Console.WriteLine("PurchasedScriptPage  constructor");
@@ -156,13 +156,13 @@ namespace Theatre {
 
 			FullLayout.Children.Add(btnDownload, Constraint.RelativeToParent((parent) => {
 				return (parent.Width / 8);
-			}), Constraint.Constant(140+(Ad.DeviceLevel<3 ? 20 : 0)), Constraint.RelativeToParent((parent) => {
+			}), Constraint.Constant(140+(Ad.DeviceLevel<DeviceType.LargeTablet ? 20 : 0)), Constraint.RelativeToParent((parent) => {
 				return (parent.Width / 4);
 			}), null);
 
 			FullLayout.Children.Add(btnUpload, Constraint.RelativeToParent((parent) => {
 				return (parent.Width / 8)*5;
-			}), Constraint.Constant(140+(Ad.DeviceLevel<3 ? 20 : 0)), Constraint.RelativeToParent((parent) => {
+			}), Constraint.Constant(140+(Ad.DeviceLevel<DeviceType.LargeTablet ? 20 : 0)), Constraint.RelativeToParent((parent) => {
 				return (parent.Width / 4);
 			}), null);
 

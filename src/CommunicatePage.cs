@@ -139,7 +139,7 @@ namespace Theatre
 
             // At device level 3 crew starts a second column at the top. Otherwise it follows
             // straight under the cast list.
-            if (Ad.DeviceLevel == 3)
+            if (Ad.DeviceLevel == DeviceType.LargeTablet)
             {
                 y = 0;
                 col = 1;

@@ -98,13 +98,13 @@ namespace Theatre
             FullLayout.Children.Add(ListLayout,
                 Constraint.Constant(border),
                 Constraint.Constant(border),
-                Constraint.RelativeToParent((parent) => { return (Ad.DeviceLevel == 3) ? parent.Width * .40 : parent.Width; }),
+                Constraint.RelativeToParent((parent) => { return (Ad.DeviceLevel == DeviceType.LargeTablet) ? parent.Width * .40 : parent.Width; }),
                 Constraint.RelativeToParent((parent) => { return parent.Height - border * 2; })
             );
 
             // Below level 3 the detail layout is not added here. ShowContactPage hands it to a
             // separate page instead.
-            if (Ad.DeviceLevel == 3)
+            if (Ad.DeviceLevel == DeviceType.LargeTablet)
             {
                 FullLayout.Children.Add(DetailLayout,
                     Constraint.RelativeToParent((parent) => { return parent.Width * .41; }),
@@ -201,7 +201,7 @@ namespace Theatre
                 // edit. An enabled Done means a field changed, so the edit is saved; otherwise it
                 // is cancelled. This must run before CurrContact is replaced below, or the edits
                 // would go to the newly picked contact.
-                if (BtnCancel.IsVisible && Ad.DeviceLevel==3 && (BtnEditDone.Text.ToUpper() == "DONE") )
+                if (BtnCancel.IsVisible && Ad.DeviceLevel==DeviceType.LargeTablet && (BtnEditDone.Text.ToUpper() == "DONE") )
                 {
                     if (BtnEditDone.IsEnabled)
                     {
@@ -216,7 +216,7 @@ namespace Theatre
                 Console.WriteLine("selected:" + CurrContact.LastName);
                 SetupCurrentContact();
                 // On small devices each selection opens the detail page in display mode.
-                if (Ad.DeviceLevel < 3)
+                if (Ad.DeviceLevel < DeviceType.LargeTablet)
                 {
                     BtnEditDone.Text = "Edit";
                     ShowContactPage();
@@ -655,7 +655,7 @@ namespace Theatre
 
             SetButtonViews();
 
-            if (Ad.DeviceLevel < 3)
+            if (Ad.DeviceLevel < DeviceType.LargeTablet)
             {
                 BtnEditDone.Text = "Done";
                 ShowContactPage();

@@ -388,7 +388,7 @@ namespace Theatre {
     }
     public override void PopupIsComplete() {
       // Only close type 1 applies the selection; any other close discards it.
-      if (PopupCloseType != 1) {
+      if (PopupCloseType != PopupResult.Ok) {
         return;
       }
       switch (PopupId) {

@@ -37,7 +37,7 @@ namespace Theatre
                     (byte)(255 * customEditor.TextColor.B),
                     (byte)(255 * customEditor.TextColor.A)
                     );
-                ((TextView)Control).SetTextColor(clr);
+                Control.SetTextColor(clr);
             }
 		}
 		protected override void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -62,7 +62,7 @@ namespace Theatre
         void SetCursorPosition(int cursorPos)
         {
             EditText editText = Control;
-            int currPos = ((TextView)Control).SelectionStart;
+            int currPos = Control.SelectionStart;
 
             CustomExtendedEditor ee = (CustomExtendedEditor)this.Element;
 
@@ -72,9 +72,9 @@ namespace Theatre
             }
             else
             {
-                cursorPos = Math.Min(cursorPos, ((EditText)Control).Text?.Length ?? 0);
+                cursorPos = Math.Min(cursorPos, Control.Text?.Length ?? 0);
                 ee.WorkAroundCursorPos = cursorPos;  // setting our workaround var
-                ((EditText)Control).SetSelection(cursorPos);
+                Control.SetSelection(cursorPos);
             }
             // After a negative request this write raises one more change that sets the selection
             // to the spot it already holds; the next write is equal and raises none.

@@ -475,7 +475,7 @@ namespace Theatre
             Console.WriteLine("\nPopupComplete CloseType:{0} ID:{1} Text:{2}", PopupCloseType, PopupId, PopupSelText);
 
 // Was the OK button selected = value 1
-            if (PopupCloseType != 1)
+            if (PopupCloseType != PopupResult.Ok)
                 return;
 
             switch (PopupId)

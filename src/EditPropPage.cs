@@ -44,7 +44,7 @@ namespace Theatre
 		{
 			// Only a popup closed with close type 1 applies its selection; any other close leaves
 			// the fields unchanged.
-			if (PopupCloseType != 1)
+			if (PopupCloseType != PopupResult.Ok)
 				return;
 
 			switch (PopupId)

@@ -47,7 +47,7 @@ namespace Theatre
                 devClass = "sp";
                 // Only DeviceLevel 3 gets the 20 tablet pictures; every other level falls back to
                 // the 14 handheld ones.
-                if (ad.DeviceLevel == 3) 
+                if (ad.DeviceLevel == DeviceType.LargeTablet) 
                     { picCount = 20;
                     deviceType = "tab";
                     }

@@ -26,7 +26,7 @@ namespace Theatre
             MenuLabel = new Label { YAlign = TextAlignment.Center, TextColor = App.MenuText };
 
             // DeviceLevel below 3 gets 18pt text; 3 or more gets 24pt.
-            MenuLabel.FontSize = AppData.Instance.DeviceLevel < 3 ? 18 : 24;
+            MenuLabel.FontSize = AppData.Instance.DeviceLevel < DeviceType.LargeTablet ? 18 : 24;
             MenuLabel.FontFamily = "Bold helvetica";
 
             // The binding and the explicit set in OnBindingContextChanged both read MenuName.

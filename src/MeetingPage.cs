@@ -422,7 +422,7 @@ namespace Theatre
             PuCategoryLabel.Text = CurrentNote.Type;
             
 
-            MakeGenericPopup("EDIT_POPUP_NOTE", NoteEditView, 316, 340, Ad.DeviceLevel == 1 ? 3 : 40);
+            MakeGenericPopup("EDIT_POPUP_NOTE", NoteEditView, 316, 340, Ad.DeviceLevel == DeviceType.Phone ? 3 : 40);
         }
 
 
@@ -435,7 +435,7 @@ namespace Theatre
             Console.WriteLine("\nES - PopupComplete CloseType:{0} SelID:{1} Text:{2} POS:{3}  ID:{4}",
                 PopupCloseType, PopupSelId, PopupSelText, PopupSelRow, PopupId);
 
-            if (PopupCloseType == 0)  // Cancel
+            if (PopupCloseType == PopupResult.Cancel)  // Cancel
             {
                 // Cancelling the category picker keeps the note editor's selection. Any other
                 // cancel clears the list selection.

@@ -1133,7 +1133,7 @@ namespace Theatre
         public override void PopupIsComplete()
         {
             // Only close type 1 acts. Any other close leaves scene, rehearsal and names unchanged.
-            if (PopupCloseType != 1)
+            if (PopupCloseType != PopupResult.Ok)
             {
                 return;
             }

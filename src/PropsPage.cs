@@ -83,7 +83,7 @@ namespace Theatre
                                                       // On DeviceLevel 3 the list takes the left half and
                                                       // the detail panel is placed to its right; otherwise
                                                       // the list fills the width.
-                                                      return Ad.DeviceLevel == 3 ? parent.Width * 0.5 : parent.Width;
+                                                      return Ad.DeviceLevel == DeviceType.LargeTablet ? parent.Width * 0.5 : parent.Width;
                                                   }),
                                                    Constraint.RelativeToParent((parent) =>
                                                    {
@@ -92,7 +92,7 @@ namespace Theatre
 
             // DetailLayout is only added to this page on DeviceLevel 3. Smaller devices show it
             // inside EditPropPage instead.
-            if (Ad.DeviceLevel == 3)
+            if (Ad.DeviceLevel == DeviceType.LargeTablet)
             {
                 FullLayout.Children.Add(DetailLayout, Constraint.RelativeToParent((parent) =>
                                                        {
@@ -171,7 +171,7 @@ namespace Theatre
             PropList.ItemSelected += (sender, e) =>
             {
                 if (CurrProp != null)
-                    if (Ad.DeviceLevel == 3)
+                    if (Ad.DeviceLevel == DeviceType.LargeTablet)
                     {
                         SaveChanges();
                     }
@@ -183,7 +183,7 @@ namespace Theatre
                 SetupCurrentProp(true, true);
                 // On small devices the pushed page always opens in display mode, hence the "Edit"
                 // label.
-                if (Ad.DeviceLevel < 3)
+                if (Ad.DeviceLevel < DeviceType.LargeTablet)
                 {
                     BtnEditDone.Text = "Edit";
                     ShowPropPage();
@@ -876,7 +876,7 @@ namespace Theatre
             BuildFilterLayout();
             // The last argument is the popup's top offset: 3 on DeviceLevel 1, otherwise 40.
             MakeGenericPopup("FILTER_DATA", FilterView, 330, 430,
-                             Ad.DeviceLevel == 1 ? 3 : 40);
+                             Ad.DeviceLevel == DeviceType.Phone ? 3 : 40);
 
         }
         private void ShowFilterLabel()
@@ -1057,7 +1057,7 @@ namespace Theatre
 
             // Small devices show the picker from the pushed EditPropPage, which gets the same
             // SelItems list so PopupIsComplete reads the choices made there.
-            if (Ad.DeviceLevel == 3)
+            if (Ad.DeviceLevel == DeviceType.LargeTablet)
                 SelectFromList("SEL_SCENES", "Select Scene", SelItems, true, 320, true);
             else
             {
@@ -1085,7 +1085,7 @@ namespace Theatre
             }
 
             // Filter pickers always open on this page, since the filter popup belongs here.
-            if (Ad.DeviceLevel == 3 || selectionType == "F")
+            if (Ad.DeviceLevel == DeviceType.LargeTablet || selectionType == "F")
                 SelectFromList("SEL_TYPE_" + selectionType, "Select Type", SelItems, false, 320, true);
             else
                 PopupPropDetail.SelectFromList("SEL_TYPE_" + selectionType, "Select Type", SelItems, false, 320, true);
@@ -1108,7 +1108,7 @@ namespace Theatre
                 SelItems.Add(si);
             }
 
-            if (Ad.DeviceLevel == 3 || selectionType == "F")
+            if (Ad.DeviceLevel == DeviceType.LargeTablet || selectionType == "F")
                 SelectFromList("SEL_LOCATION_" + selectionType, "Select Location", SelItems, false, 320, true);
             else
                 PopupPropDetail.SelectFromList("SEL_LOCATION_" + selectionType, "Select Location", SelItems, false, 320, true);
@@ -1120,7 +1120,7 @@ namespace Theatre
         /// </summary>
         public override void PopupIsComplete()
         {
-            if (PopupCloseType != 1)
+            if (PopupCloseType != PopupResult.Ok)
                 return;
 
             //popupId,msg,SelectionType (F = For Filter, E = For Edit)
@@ -1326,7 +1326,7 @@ namespace Theatre
             // The text is set to "Edit" so that EditDonePressed switches into edit mode.
             BtnEditDone.Text = "Edit";
             EditDonePressed();
-            if (Ad.DeviceLevel < 3)
+            if (Ad.DeviceLevel < DeviceType.LargeTablet)
             {
                 BtnEditDone.Text = "Done";
                 ShowPropPage();

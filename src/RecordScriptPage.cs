@@ -167,7 +167,7 @@ namespace Theatre
             Console.WriteLine("After Selection");
 
             // CloseType 0 means the popup was left with back, so the scene stays unchanged.
-            if (PopupCloseType == 0) return;      // if going back no need to do anything
+            if (PopupCloseType == PopupResult.Cancel) return;      // if going back no need to do anything
 
             switch (PopupId)
             {

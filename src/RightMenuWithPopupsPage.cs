@@ -391,8 +391,8 @@ namespace Theatre
                 }
             }
 
-            if( PopupCloseType == -1) {
-                PopupCloseType = 0;
+            if( PopupCloseType == PopupResult.Open) {
+                PopupCloseType = PopupResult.Cancel;
             }
             PopupIsComplete();
 
@@ -591,7 +591,7 @@ namespace Theatre
             Device.BeginInvokeOnMainThread(() =>
             {
 
-                PopupCloseType = -1;
+                PopupCloseType = PopupResult.Open;
                 this.PopupId = popupID;
                 System.Console.WriteLine("start of  MakeGenericPopup");
 
@@ -719,7 +719,7 @@ namespace Theatre
             PopupSelId = sel.Id;
             PopupSelText = sel.Title;
             PopupSelRow = sel.SelPos;
-            PopupCloseType = 1;
+            PopupCloseType = PopupResult.Ok;
             this.CloseGenericPopup(false);
 
         }
@@ -778,7 +778,7 @@ namespace Theatre
                     {
                         this.PopupSelText = this.PopupEditorView.Text;
                     }
-                    this.PopupCloseType = 1;
+                    this.PopupCloseType = PopupResult.Ok;
                     this.CloseGenericPopup(false);
                 });
 
@@ -790,7 +790,7 @@ namespace Theatre
             CancelBtn.Command = new Command(() =>
             {
                 System.Console.WriteLine("Cancel Pressed");
-                this.PopupCloseType = 0;
+                this.PopupCloseType = PopupResult.Cancel;
                 this.CloseGenericPopup(false);
             });
 
@@ -934,7 +934,7 @@ namespace Theatre
                     }
                 }
                 this.PopupSelText = newValue;
-                this.PopupCloseType = 1;
+                this.PopupCloseType = PopupResult.Ok;
                 this.CloseGenericPopup(false);
 
             });
@@ -944,7 +944,7 @@ namespace Theatre
             CancelBtn.Command = new Command(() =>
             {
                 System.Console.WriteLine("Cancel Pressed");
-                this.PopupCloseType = 0;
+                this.PopupCloseType = PopupResult.Cancel;
                 this.CloseGenericPopup(false);
             });
 

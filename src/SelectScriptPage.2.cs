@@ -572,7 +572,7 @@ namespace Theatre
         override async public void PopupIsComplete()
         {
             Console.WriteLine("\nPopupComplete CloseType:{0} ID:{1} Text:{2}", PopupCloseType, PopupId, PopupSelText);
-            if (PopupCloseType != 1)
+            if (PopupCloseType != PopupResult.Ok)
             {
                 // Not clicking OK on pop-up so just exit
 				return;

@@ -33,10 +33,10 @@ namespace Theatre
             // Responsible column starts at 60% plus 3 px; it is 19% wide when the due-date column
             // is shown and 39% otherwise, filling the rest of the row.
             RowPanel.Children.Add(AssignedLabel, Constraint.RelativeToParent((parent) => { return parent.Width * .6 + 3; }), 
-                              Constraint.Constant(1), Constraint.RelativeToParent((parent) => { return parent.Width * (Ad.DeviceLevel == 3 ? .19 : .39); }), null);
+                              Constraint.Constant(1), Constraint.RelativeToParent((parent) => { return parent.Width * (Ad.DeviceLevel == DeviceType.LargeTablet ? .19 : .39); }), null);
 
             // Without this column DueDateLabel is still filled in but never shown.
-            if (Ad.DeviceLevel == 3)
+            if (Ad.DeviceLevel == DeviceType.LargeTablet)
             {
                 RowPanel.Children.Add(DueDateLabel, Constraint.RelativeToParent((parent) => { return parent.Width * .8 + 3; }), 
                   Constraint.Constant(1), Constraint.RelativeToParent((parent) => { return parent.Width * .19; }), null);

@@ -521,7 +521,7 @@ namespace Theatre
 
                 MakeGenericPopup("ADD_NOTE", EditToDoView, inWidth,
                     -40,      // Align Left
-                    Ad.DeviceLevel == 1 ? 3 : 40);  // Align Top - Different for Phone
+                    Ad.DeviceLevel == DeviceType.Phone ? 3 : 40);  // Align Top - Different for Phone
 
             }
             catch (Exception ex)
@@ -558,7 +558,7 @@ namespace Theatre
             NoteEditorView.Text = td.Note;
             CbxComplete.IsChecked = td.Completed == "Y" ? true : false;
             CbxDueDate.IsChecked = td.RequiredDTime != "";
-            DueDatePicker.IsVisible = (bool)CbxDueDate.IsChecked;
+            DueDatePicker.IsVisible = CbxDueDate.IsChecked;
             if(td.RequiredDTime == "")
             {
                 // With no due date stored, the picker starts at today. It is only saved if the Due
@@ -593,11 +593,11 @@ namespace Theatre
             ToDoItem td = EditingToDoItem;
 
             td.Note = NoteEditorView.Text;
-            td.Completed = (bool)CbxComplete.IsChecked ? "Y" : "N";
+            td.Completed = CbxComplete.IsChecked ? "Y" : "N";
             // The due date is cleared first and only set when the box is checked. Unchecking the
             // box therefore removes a previously stored date.
             td.RequiredDTime = "";
-            if ((bool)CbxDueDate.IsChecked)
+            if (CbxDueDate.IsChecked)
             {
                 // The date is stored as text, for example 2024-03-09, and the time of day is
                 // dropped.
@@ -771,7 +771,7 @@ namespace Theatre
         {
             // Visibility follows the check box, so the picker is hidden whenever no due date is
             // wanted.
-            DueDatePicker.IsVisible = (bool)CbxDueDate.IsChecked;
+            DueDatePicker.IsVisible = CbxDueDate.IsChecked;
         }
     }
 }

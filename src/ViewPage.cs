@@ -679,7 +679,7 @@ namespace Theatre
         {
             System.Console.WriteLine("\nPopupComplete CloseType:{0} ID:{1} Text:{2}",PopupCloseType,PopupId, PopupSelText);
             // Only close type 1 acts. Any other close leaves everything unchanged.
-            if (PopupCloseType != 1)
+            if (PopupCloseType != PopupResult.Ok)
             {
                 return;
             }
