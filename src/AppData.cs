@@ -669,13 +669,11 @@ namespace Theatre
 
 		private void CopyFileFromAppInstall(string sourceAppFile, string destFile)
 		{
-			string targetFile = sourceAppFile;
-
 			Stream input;
 
 			var assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
-            input=  assembly.GetManifestResourceStream(targetFile);
+            input=  assembly.GetManifestResourceStream(sourceAppFile);
 
             Stream output = File.Create(destFile);
 			input.CopyTo(output);

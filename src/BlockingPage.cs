@@ -629,7 +629,6 @@ namespace Theatre
             int xPos = 0;
             Button chkBtn;
             QuickEditNotation quickNote;
-            Button newBtn;
             for (int i = 0; i < Md.QuickNotations.Count; i++)
             {
                 colNum = i % btnsPerLine;
@@ -641,8 +640,7 @@ namespace Theatre
                 quickNote = Md.QuickNotations[i];
                 xPos = colWidth * colNum;
 
-                newBtn = new Button { IsEnabled = true, CommandParameter = quickNote.InsertText, Text = quickNote.ButtonLabel };
-                chkBtn = newBtn;
+                chkBtn = new Button { IsEnabled = true, CommandParameter = quickNote.InsertText, Text = quickNote.ButtonLabel };
                 chkBtn.Clicked += QuickEditPressed;
                 Utils.FormatButton(chkBtn, App.TextBackground);
 

@@ -140,8 +140,7 @@ namespace Theatre
 			{
 				return;
 			}
-			String popId = PopupId;
-			if (popId == "SEL_SCENES") {
+			if (PopupId == "SEL_SCENES") {
 				// The range runs from the first ticked scene to the last, so gaps between ticked
 				// scenes are still shown; with three ticks at 1, 3 and 5 the table covers scenes 1
 				// to 5.

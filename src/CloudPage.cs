@@ -218,9 +218,7 @@ namespace Theatre {
 
 			this.SizeChanged += sizeChanged;
 
-			ScrollView theStuff = new ScrollView () { Content = FullLayout};
-
-			DetailArea = theStuff;
+			DetailArea = new ScrollView () { Content = FullLayout};
 		}
 
 

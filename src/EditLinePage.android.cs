@@ -434,8 +434,7 @@ namespace Theatre
 				Console.WriteLine (""+CurLine.Characters);
 					
 					// Ticks roles already on the line, compared without regard to case.
-					bool sortMatch = CurLine.Characters.Exists(x => x.ToUpper() == si.Title.ToUpper());
-					si.Selected = sortMatch;
+					si.Selected = CurLine.Characters.Exists(x => x.ToUpper() == si.Title.ToUpper());
 				SelItems.Add (si);
 			}
 			// The two non-role choices are only offered when adding a line, after all real roles,

@@ -57,8 +57,6 @@ namespace Theatre
 				}
 			};
 
-			LineEditCell thisCell = this;
-
 			// enclose stack one in another stack to position it
 			// need this stack to put stack one and edit button side by side
 			RowPanel = new StackLayout {
@@ -73,7 +71,7 @@ namespace Theatre
 
 
 
-			thisCell.View = RowPanel;
+			View = RowPanel;
 
 		}
 

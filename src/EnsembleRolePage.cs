@@ -255,9 +255,7 @@ namespace Theatre
         {
             if (PopupCloseType == PopupResult.Ok)
             {
-                string id = PopupId;
-
-                if (id == "SELECT_NAMES")
+                if (PopupId == "SELECT_NAMES")
                 {
                     ProcessActorSelection();
                 }

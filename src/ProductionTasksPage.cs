@@ -294,8 +294,7 @@ namespace Theatre
 
             List<DrawingItem> diList = new List<DrawingItem>();
             var di = new DrawingItem("Image");
-            var x = Ad.scriptBasePath + "/" + Ad.scriptID + "/" + s.Stages[0];
-            di.ImagePath = x;
+            di.ImagePath = Ad.scriptBasePath + "/" + Ad.scriptID + "/" + s.Stages[0];
             di.X = 30; di.Y = 10; di.Width = 300; di.Height = 100;
             diList.Add(di);
 

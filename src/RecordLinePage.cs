@@ -580,10 +580,9 @@ namespace Theatre {
 
 			e.HeightRequest = 200;
 
-			Editor v = e;
-			v.Text = "  ";
+			e.Text = "  ";
 
-			return v;
+			return e;
 		}
 
 

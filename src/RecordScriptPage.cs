@@ -39,8 +39,7 @@ namespace Theatre
             // page.
             ScriptInfoList.ItemSelected += (sender, e) =>
             {
-                var noteInfo = e.SelectedItem as LineItem;
-                SelectedLine = noteInfo;
+                SelectedLine = e.SelectedItem as LineItem;
                 Console.WriteLine("Item Selected");
             };
 

@@ -290,8 +290,7 @@ namespace Theatre
 				Console.WriteLine("test Generic popup");
 				BlockingReport();
 			});
-			var btnPopupBlocking = btGenerate;
-			Utils.FormatButton(btnPopupBlocking, App.TextBackground);
+			Utils.FormatButton(btGenerate, App.TextBackground);
 
 
 			LayoutScript = new
@@ -314,7 +313,7 @@ namespace Theatre
 
 			AddOptionPair(LayoutScript, 180, -10, "Role Position", SegScriptRolePosition);
 
-			AddOptionPair(LayoutScript, 230, 0, "", btnPopupBlocking);
+			AddOptionPair(LayoutScript, 230, 0, "", btGenerate);
 
 			LabelScriptStatus = new Label { Text = "   "};
 			AddOptionPair(LayoutScript, 280, 0, "", LabelScriptStatus);
@@ -357,8 +356,7 @@ namespace Theatre
 				Console.WriteLine("Generate To Do Report");
 				GenerateToDoReport();
 			});
-			var btnPopupBlocking = btGenerate;
-			Utils.FormatButton(btnPopupBlocking, App.TextBackground);
+			Utils.FormatButton(btGenerate, App.TextBackground);
 
 
 			LayoutToDo = new
@@ -373,7 +371,7 @@ namespace Theatre
 			AddOptionPair(LayoutToDo, 95, -4, "Title", EditToDoTitle);
 			AddOptionPair(LayoutToDo, 150, -10, "Orientation", SegToDoOrientation);
 			AddOptionPair(LayoutToDo, 220, -10, "Status", SegToDoStatus);
-			AddOptionPair(LayoutToDo, 300, 0, "", btnPopupBlocking);
+			AddOptionPair(LayoutToDo, 300, 0, "", btGenerate);
 
 		}
 
@@ -410,8 +408,7 @@ namespace Theatre
 				Console.WriteLine("Generate Property Report");
 				GeneratePropertyReport();
 			});
-			var btnPopupBlocking = btGenerate;
-			Utils.FormatButton(btnPopupBlocking, App.TextBackground);
+			Utils.FormatButton(btGenerate, App.TextBackground);
 
 
 			LayoutProps = new
@@ -431,7 +428,7 @@ namespace Theatre
 			AddOptionPair(LayoutProps, 304, 0, "", CBoxPropsSelectMake);
 			AddOptionPair(LayoutProps, 340, 0, "Show", CBoxPropsShowScenes);
 			AddOptionPair(LayoutProps, 360, 0, "", CBoxPropsShowComments);
-			AddOptionPair(LayoutProps, 400, 0, "", btnPopupBlocking);
+			AddOptionPair(LayoutProps, 400, 0, "", btGenerate);
 
 		}
 
@@ -457,8 +454,7 @@ namespace Theatre
 				Console.WriteLine("Generate Sign In Sheet");
 				GenerateSignInSheet();
 			});
-			var btnPopupBlocking = btGenerate;
-			Utils.FormatButton(btnPopupBlocking, App.TextBackground);
+			Utils.FormatButton(btGenerate, App.TextBackground);
 
 			// Day pickers
 			DatePickSignInBegin = new DatePicker
@@ -503,7 +499,7 @@ namespace Theatre
 			AddOptionPair(LayoutSignIn, 264, 0, "", CBoxSignInHeaderTime);
 			AddOptionPair(LayoutSignIn, 284, 0, "", CBoxSignInHeaderTask);
 			AddOptionPair(LayoutSignIn, 321, -4, "Footer Note", EditSignInFooter);
-			AddOptionPair(LayoutSignIn, 370, 0, "", btnPopupBlocking);
+			AddOptionPair(LayoutSignIn, 370, 0, "", btGenerate);
 
 
 		}
@@ -519,8 +515,7 @@ namespace Theatre
 			btGenerate.Command = new Command(() => {
 				GenerateRolesByScene();
 			});
-			var btnPopupBlocking = btGenerate;
-			Utils.FormatButton(btnPopupBlocking, App.TextBackground);
+			Utils.FormatButton(btGenerate, App.TextBackground);
 
 
 			LayoutMisc = new
@@ -531,16 +526,15 @@ namespace Theatre
 			};
 
 			AddOptionsHeader(LayoutMisc, 5, "Miscellaneous Reports");
-			AddOptionPair(LayoutMisc, 45, -11, "Roles By Scene", btnPopupBlocking, "", 0, null, 0, 200);
+			AddOptionPair(LayoutMisc, 45, -11, "Roles By Scene", btGenerate, "", 0, null, 0, 200);
 
 			var btGenerate2 = new Button
 			{ Text = "      Generate Report      ", IsEnabled = true, };
 			btGenerate2.Command = new Command(() => {
 				GenerateProgramInfo();
 			});
-			var btnPopupBlocking2 = btGenerate2;
-			Utils.FormatButton(btnPopupBlocking2, App.TextBackground);
-			AddOptionPair(LayoutMisc, 85, -11, "Playbill Information", btnPopupBlocking2, "", 0, null, 0, 200);
+			Utils.FormatButton(btGenerate2, App.TextBackground);
+			AddOptionPair(LayoutMisc, 85, -11, "Playbill Information", btGenerate2, "", 0, null, 0, 200);
 		}
 
 

@@ -1135,13 +1135,12 @@ namespace Theatre
 
 
 			// Get the avatars and print them
-			string d = blockPos;
 			// A position string that contains a caret draws only the stage image, with no avatars.
-			if (d.Contains("^"))
+			if (blockPos.Contains("^"))
 			{
 				return;
 			}
-			string[] av = d.Split(';');
+			string[] av = blockPos.Split(';');
 			double X;
 			double Y;
 

@@ -825,8 +825,7 @@ namespace Theatre
             linePos--;
             if (linePos >= 0)
             {
-                var grpInfo = scr.GetGroupPosForLine(linePos);
-                int grp = grpInfo;
+                int grp = scr.GetGroupPosForLine(linePos);
                 if (grp < 0)
                 {
                     return;

@@ -56,10 +56,9 @@ namespace Theatre
 		public static string GetFileAsEncodedString(string fileName)
 		{
 			string encodedData = "";
-			string sFileName = fileName;
-			if (File.Exists(sFileName))
+			if (File.Exists(fileName))
 			{
-				using (FileStream fileStream = new FileStream(sFileName, FileMode.Open))
+				using (FileStream fileStream = new FileStream(fileName, FileMode.Open))
 				{
 					byte[] fileBytes = new byte[fileStream.Length];
 					fileStream.Read(fileBytes, 0, (int)fileStream.Length);
