@@ -872,7 +872,7 @@ namespace Theatre
             bool fnd = false;
             int i;
             int last;
-            int prevColumn = -1;
+            int prevColumn = 0;
             int maxCol = -1;
 
             if (pos >= lines.Count)
@@ -1467,7 +1467,7 @@ namespace Theatre
             try
             {
                 pngFiles = Directory.EnumerateFiles(basePath)
-                  .Where(dir => dir.EndsWith(".Png"))
+                  .Where(dir => dir.EndsWith(".Png", StringComparison.OrdinalIgnoreCase))
                   .Select(dir => dir.Substring(dir.LastIndexOf("/") + 1));
                 foreach (var pngFile in pngFiles)
                 {
@@ -1495,7 +1495,7 @@ namespace Theatre
 		{
             IEnumerable<String> pngFiles = null;
 
-            pngFiles = Directory.EnumerateFiles(basePath).Where(dir => dir.EndsWith(".png"));
+            pngFiles = Directory.EnumerateFiles(basePath).Where(dir => dir.EndsWith(".png", StringComparison.OrdinalIgnoreCase));
 
             if (pngFiles.Count() > 0)
 			{
@@ -1668,9 +1668,9 @@ namespace Theatre
             if (this.ScriptError == "")
             {
                 this.setupBookmarks();
+                ApplyAllHilightOverrides();
                 getCustomValues();
 
-                ApplyAllHilightOverrides();
                 this.setupGroups();
                 this.setupHeaderAndFooter();
                 this.LoadStages();

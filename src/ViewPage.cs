@@ -1386,6 +1386,8 @@ namespace Theatre
 
         private void AndroidCallAfterMediaStop()
         {
+            // A page turn sets this callback for the one stop that follows it.
+            CallbackAfterMediaStop = null;
             // Restart after paging is skipped when only the selected roles play and cues are off.
             if (ad.script.settings.AudioPlaybackSelectedRoles && ! ad.script.settings.AudioPlaybackCues)
             {
@@ -1640,11 +1642,16 @@ namespace Theatre
                 // and that also blocks turning the page.
                 if (AutoPlayScript && !CurrentGroupIsSelectedRole() )
                 {
-                    if (!PlayStopButtonPressed)
+                    // nextGroup itself stops this group and plays the next, so the stop below is
+                    // only for the last group or after the button.
+                    if (!PlayStopButtonPressed && curGroup < scr.groups.Count - 1)
                     {
                         nextGroup();
                     }
-                    StopCurrentGroup();
+                    else
+                    {
+                        StopCurrentGroup();
+                    }
                 }
                 else
                 {

@@ -68,6 +68,26 @@ namespace Theatre.Tests
         });
 
         [Fact]
+        public void LearnScriptLineByLineTurnsThePagesSpeakingEachLineOnceAndStopStops() => Fresh.Run(() =>
+        {
+            AppRun.MakeScript("TEST1", 4, true, "AudioPlaybackType:TTS", "GroupingMode:1");
+            AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:TEST1");
+            run.Open("mnuView");
+            SwipeGestureRecognizer left = (SwipeGestureRecognizer)run.Web.GestureRecognizers[0];
+            for (int page = 1; page <= 2; page++)
+            {
+                left.SendSwiped(run.Web, SwipeDirection.Left);
+                run.Idle();
+            }
+            run.Until(() => HostDevice.Spoken.Count == 2);
+            run.Tap("Stop");
+            Assert.Throws<System.TimeoutException>(() => run.Until(() => HostDevice.Spoken.Count > 2, 3));
+            run.Tap("Play");
+            run.Until(() => run.Shows("Play") && HostDevice.Spoken.Count == 5);
+            Assert.Equal(new[] { "To be or not to be 1.", "My lord 2?", "My lord 2?", "To be or not to be 3.", "My lord 4?" }, HostDevice.Spoken.Select(s => s.Text));
+        });
+
+        [Fact]
         public void PurchaseFromTheFiftyLinePromptAndFromInfoLeavesTheInstallUnpaid() => Fresh.Run(() =>
         {
             AppRun.MakeScript("LONG1", 60, iiap: false);
@@ -105,7 +125,11 @@ namespace Theatre.Tests
         [Fact]
         public void VisualSettingsAreSavedAndShapeTheNextDisplay() => Fresh.Run(() =>
         {
-            AppRun.MakeScript("TEST1");
+            // The direction starts a parallel table; HAMLET's last line is marked as not his, so the
+            // three lines after his second are skipped cues.
+            AppRun.MakeScript("TEST1", 6, true, "SelectedRoles:HAMLET", "OverrideHilightCue:7", "LimitCueLines:True", "NumCueLinesToShow:1");
+            AppRun.Exec("TEST1/Script.sdb", "ALTER TABLE Lines ADD COLUMN [Column] TEXT");
+            AppRun.Exec("TEST1/Script.sdb", "UPDATE Lines SET [Column] = '1' WHERE id = 2");
             AppRun run = AppRun.Start("MyLines", false, "CurrentScriptID:TEST1");
             run.Open("mnuView");
             run.RightMenu("CVS");
@@ -122,6 +146,8 @@ namespace Theatre.Tests
             Assert.Contains(".DLG, .LINE {\nfont-size: 20pt;", html);
             Assert.Contains("content: ':' ;", html);
             Assert.Contains("background-color: Aqua;", html);
+            Assert.Contains("<table class='PARALLEL'>", html);
+            Assert.Contains("[... 3 cues skipped. ...]", html);
         });
 
         [Fact]
