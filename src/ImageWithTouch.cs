@@ -207,7 +207,7 @@ namespace Theatre
                     }
                     else
                     {
-                        x = (int)((av.CurX + av.CenterOffsetX) / xTranslate + 1 + 0.5);
+                        x = (int)((av.CurX + av.CenterOffsetX + 1) / xTranslate + 0.5);
                         y = (int)((av.CurY - av.CenterOffsetY - StageYPos - 1) / yTranslate + 0.5);
                     }
                     ret = ret + av.Name + ":" + x + "," + y;

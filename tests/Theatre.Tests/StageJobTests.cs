@@ -72,16 +72,47 @@ namespace Theatre.Tests
             run.Native("RowHtmlPressed", "r_24", web);
 
             Assert.Contains("ShowAsBlocking('r_23', true)", js);
-            Assert.Equal(new[] { "Act_2|Jack:501,400|N" }, Rows(run, "Production.sdb", "select Stage, Positions, Posted from Blocking where LineId = 24"));
+            Assert.Equal(new[] { "Act_2|Jack:502,400|N" }, Rows(run, "Production.sdb", "select Stage, Positions, Posted from Blocking where LineId = 24"));
             Assert.Equal(new[] { "Jack waits by the tea-table.|N" }, Rows(run, "Production.sdb", "select PrivateNote, Posted from PrivateScriptNotes where LineId = 24"));
             Assert.Equal(new[] { "1" }, Rows(run, "Production.sdb", "select Value from Settings where Parameter = 'BlockingScenePos'"));
             Assert.StartsWith("X Jack and Algernon", Rows(run, "Script.sdb", "select Line from Lines where id = 24").Single());
 
-            // The page opened again shows the line's new blocking.
+            // The page opened again shows the line's new blocking, and Jack keeps his place when Lane is moved.
             run.Open("mnuAbout");
+            stage = AttachStageRenderer();
             run.Open("mnuBlocking");
-            Assert.Contains("<tr id='r_23' class='HasBlocking'", ((HtmlWebViewSource)AppRun.Find<HybridWebView>(run.Current).Single().Source).Html);
+            web = AppRun.Find<HybridWebView>(run.Current).Single();
+            Assert.Contains("<tr id='r_23' class='HasBlocking'", ((HtmlWebViewSource)web.Source).Html);
+            run.Native("_PageLoaded", "", web);
+            run.Native("RowHtmlPressed", "r_23", web);
+            DrawingItem lane = ImageWithTouch._instance.DrawSettings.DrawList.Single(d => d.TextValue == "Lane");
+            top = ImageWithTouch._instance.DrawSettings.DrawList[0].Y;
+            Touch(run, stage, MotionEventActions.Down, lane.X + lane.Width / 2, lane.Y - lane.Height / 2);
+            Touch(run, stage, MotionEventActions.Move, 100, top + 51);
+            Touch(run, stage, MotionEventActions.Up, 100, top + 51);
+            run.Native("RowHtmlPressed", "r_24", web);
+            Assert.Equal(new[] { "Act_2|Jack:502,400;Lane:202,160|N" }, Rows(run, "Production.sdb", "select Stage, Positions, Posted from Blocking where LineId = 24"));
         });
+
+        [Fact]
+        public void BlockingOffersTheEmptyStageToAProductionWithoutStagePictures()
+        {
+            Fresh.Run(() =>
+            {
+                AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+                foreach (string picture in Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", "SAMP_EARNEST"), "*.Png"))
+                    File.Delete(picture);
+            });
+            Fresh.Run(() =>
+            {
+                AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+                AttachStageRenderer();
+                run.Open("mnuBlocking");
+                run.Tap("Select Stage");
+                run.Choose("emptystage.png");
+                Assert.Contains(AppRun.Find<Label>(run.Current), l => l.Text == "emptystage");
+            }, sameHome: true);
+        }
 
         [Fact]
         public void RehearsalNotesAreAddedFromAQuickNoteOrTypedForRolesThenEditedAndRemoved() => Fresh.Run(() =>
