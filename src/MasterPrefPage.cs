@@ -527,13 +527,13 @@ namespace Theatre
             bool up = false;
             bool down = false;
 
-            // Only meeting topics can be reordered, because only their stored value carries a
-            // position. Cue buttons are a fixed set of three, so they can be edited but not added
+            // Only meeting topics and blocking buttons can be reordered, because only their stored
+            // values carry a position. Cue buttons are a fixed set of three, so they can be edited but not added
             // or removed.
             switch (CurrentTabCode)
             {
                 case "MT":
-                case "BR":
+                case "BE":
                     if (SelectedPref != null)
                     {
                         rem = true;
@@ -836,13 +836,18 @@ namespace Theatre
             var answer = await DisplayAlert("Delete Event", "Are you sure you want to delete this item: " + SelectedPref.Val1 + "?", "Yes", "No");
             if (answer)
             {
-                // After a removal the remaining items are re-stored, so meeting topic positions
-                // close the gap.
+                // After a removal the remaining items are renumbered and re-stored, so positions
+                // close the gap and Sequence stays equal to list index.
                 Preferences.Remove(SelectedPref);
+                for (int i = 0; i < Preferences.Count; i++)
+                {
+                    Preferences[i].Sequence = i;
+                }
                 SetupComputedSettingValues();
                 SavePreferencesToDatabase();
                 PrefList.ItemsSource = null;
                 PrefList.ItemsSource = Preferences;
+                PrefList.SelectedItem = null;
             }
         }
 

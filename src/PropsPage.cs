@@ -837,17 +837,17 @@ namespace Theatre
                 if (CBoxType.IsChecked)
                 {
                     // An empty filter text matches every prop, because Contains("") is true.
-                    matchVal = FilterType.Text.ToUpper();
+                    matchVal = (FilterType.Text ?? "").ToUpper();
                     SearchProps = SearchProps.Where(pi => pi.Type.ToUpper().Contains(matchVal)).ToList();
                 }
                 if (CBoxLocated.IsChecked)
                 {
-                    matchVal = FilterLocated.Text.ToUpper();
+                    matchVal = (FilterLocated.Text ?? "").ToUpper();
                     SearchProps = SearchProps.Where(pi => pi.HomeLocation.ToUpper().Contains(matchVal)).ToList();
                 }
                 if (CBoxComments.IsChecked)
                 {
-                    matchVal = FilterComments.Text.ToUpper();
+                    matchVal = (FilterComments.Text ?? "").ToUpper();
                     SearchProps = SearchProps.Where(pi => pi.Comment.ToUpper().Contains(matchVal)).ToList();
                 }
 

@@ -296,6 +296,7 @@ namespace Theatre.Tests
             Assert.Equal(new[] { "Cigarette case", "Gloves", "Tea service" }, ((IEnumerable<IEnumerable<PropItem>>)list.ItemsSource).SelectMany(g => g).Select(p => p.Name));
             run.Tap("Filter");
             run.TapSegment(AppRun.Find<SegmentControl>(run.Popup()).First(), 1);
+            run.TapView(AppRun.Find<Theatre.CheckBox>(run.Popup()).Single(c => c.Text == " Comments"));
             run.Tap(run.Button("Search", run.Popup()));
             Assert.Equal("Silver salver", ((IEnumerable<IEnumerable<PropItem>>)list.ItemsSource).SelectMany(g => g).Single().Name);
 
@@ -397,6 +398,12 @@ namespace Theatre.Tests
             enter("Publicity", null);
             select("Sound");
             run.Tap("Move Up");
+            select("Costumes");
+            run.Tap("Remove");
+            run.Answer("Yes");
+            Assert.False(run.Button("Remove").IsEnabled);
+            select("Publicity");
+            run.Tap("Move Up");
             run.TapSegment(tabs, 1);
             run.Tap("Add");
             enter("Furniture", null);
@@ -407,6 +414,7 @@ namespace Theatre.Tests
             run.TapSegment(tabs, 3);
             run.Tap("Add");
             enter("Kneel", "Kneels ");
+            run.Tap("Move Up");
             run.TapSegment(tabs, 4);
             select("Late Entrance");
             run.Tap("Edit");
@@ -420,15 +428,15 @@ namespace Theatre.Tests
             enter("GO", "-GO!");
 
             System.Func<string, string> options = type => string.Join("|", run.Rows(Md, "select SettingValue from Options where SettingType = '" + type + "' order by rowid").Select(r => r["SettingValue"]));
-            Assert.Equal("General:1|Costumes:2|Lights:3|Props:4|Sound:5|Scenery:6|Publicity:7", options("Meeting"));
+            Assert.Equal("General:1|Lights:2|Props:3|Sound:4|Publicity:5|Scenery:6", options("Meeting"));
             Assert.Equal("Costume|Hand|Personal|Set|Furniture", options("PropType"));
             Assert.Equal("Actor|SL Table|SL Wings|SR Table|SR Wings", options("PropHome"));
-            Assert.EndsWith("|SR:SR :9|Kneel:Kneels :10", options("BlockingEdit"));
+            Assert.EndsWith("|Kneel:Kneels :9|SR:SR :10", options("BlockingEdit"));
             Assert.Contains("Late Entrance:Came on late.", options("QNotes"));
             Assert.Equal("F:Fly|L:Light|S:Sound|V:Video", options("CueType"));
             Assert.Equal("GO:-GO!", options("CueGo"));
             Assert.Equal("N", run.Rows(Md, "select Value from Settings where Parameter = 'Options_Posted'").Single()["Value"]);
-            Assert.Equal(new[] { "General", "Costumes", "Lights", "Props", "Sound", "Scenery", "Publicity" }, run.Ad.Master.MeetingCategories.Select(m => m.NoteType));
+            Assert.Equal(new[] { "General", "Lights", "Props", "Sound", "Publicity", "Scenery" }, run.Ad.Master.MeetingCategories.Select(m => m.NoteType));
         });
 
         [Fact]
