@@ -528,8 +528,8 @@ namespace Theatre
             bool down = false;
 
             // Only meeting topics and blocking buttons can be reordered, because only their stored
-            // values carry a position. Cue buttons are a fixed set of three, so they can be edited but not added
-            // or removed.
+            // values carry a position. Cue buttons are a fixed set of three, so they can be edited
+            // but not added or removed.
             switch (CurrentTabCode)
             {
                 case "MT":

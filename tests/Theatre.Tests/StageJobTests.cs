@@ -99,8 +99,8 @@ namespace Theatre.Tests
         {
             Fresh.Run(() =>
             {
-                AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
-                foreach (string picture in Directory.GetFiles(Path.Combine(Environment.GetEnvironmentVariable("HOME"), "Documents", "SAMP_EARNEST"), "*.Png"))
+                AppRun run = AppRun.Start("StagePro", true, "CurrentScriptID:SAMP_EARNEST");
+                foreach (string picture in Directory.GetFiles(Path.Combine(run.Personal, "SAMP_EARNEST"), "*.Png"))
                     File.Delete(picture);
             });
             Fresh.Run(() =>
